@@ -1,0 +1,13 @@
+/*
+ * Lists four ProfileStatsAnswer outcomes. Done is declared first, so it is the enum's default
+ * value.
+ */
+namespace JalriTix.Core.Online;
+
+public enum ProfileStatsAnswer
+{
+    Done,
+    TooSoon,
+    SignedOut,
+    NotDone,
+}
