@@ -10,27 +10,7 @@ namespace JalriTix.Core.Analysis
         string Game,
         string GameName,
         int Runs,
-        string From,
+        string? From,
         IReadOnlyList<ControlFinding> Findings,
-        string Line);
-
-    /// <summary>One finding about how a game was steered.</summary>
-    public sealed record ControlFinding(
-        string Id,
-        int Percent,
-        string Measured,
-        string Check,
-        string Short);
-
-    /// <summary>Throttle, brake and steering summary of one run.</summary>
-    public sealed record RunControls(
-        string RunId,
-        double? ThrottleMax,
-        double? ThrottleMin,
-        double ThrottleAboveSeconds,
-        double? BrakeMax,
-        double? BrakeMin,
-        int BrakePresses,
-        double? SteeringRest,
-        double SteeringSeconds);
+        string? Line);
 }

@@ -1,4 +1,3 @@
-using JalriTix.Core.Sim;
 using JalriTix.Core.Telemetry;
 
 namespace JalriTix.Core.Analysis;

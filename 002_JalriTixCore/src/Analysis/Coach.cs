@@ -86,7 +86,12 @@ public static partial class Coach
     {
         int a = zone.Start;
         int b = Math.Min(zone.End, t.Count - 1);
-        if (b <= a) return new ZoneStats();
+        if (b <= a) return new ZoneStats
+        {
+            Time = 0, EntryKmh = 0, MinKmh = 0, MinAt = 0, ExitKmh = 0, BrakePoint = null, PeakBrake = 0,
+            ThrottlePoint = null, CoastMetres = 0, FullThrottlePct = 0, MaxSlipDeg = 0, HandbrakeMetres = 0,
+            Stopped = false, Impact = false, GearAtMin = 0,
+        };
         float step = t.Step;
 
         var speed  = t[Ch.Speed];
@@ -191,7 +196,7 @@ public static partial class Coach
         double length = (n - 1) * t.Step;
         double time = t[Ch.Time][n - 1] - t[Ch.Time][0];
         return new RunStats(
-            PeakKmh:        peak * 3.6,
+            TopKmh:         peak * 3.6,
             AvgKmh:         time > 0 ? length / time * 3.6 : 0,
             FullThrottlePct: all.FullThrottlePct,
             BrakingPct:     100 * braking / length,
@@ -298,7 +303,7 @@ public static partial class Coach
             int lo = Math.Clamp((int)Math.Round(stats.MinAt / trace.Step), 0, last);
             int hi = Math.Min(Math.Clamp(zone.End, 0, last), c.End + (int)(20.0 / trace.Step));
             if (hi <= lo) return null;
-            return WheelSlip.Exit(trace, series, calibration, lo, hi, c.Direction);
+            return WheelSlip.Exit(trace, series, calibration, lo, hi, c.Direction, null);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace JalriTix.Core.Analysis;
 /// Turns a corner of the trace into the facts measured there, checks the
 /// wheelspin and lock-up readings, and words the cause for the driver.
 /// </summary>
-public static class CornerCauses
+public static partial class CornerCauses
 {
     // ── The causes ─────────────────────────────────────────────────────
     public const string TooFast = "entry-too-fast";

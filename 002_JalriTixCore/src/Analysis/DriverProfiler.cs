@@ -8,7 +8,7 @@ public static class DriverProfiler
     public static List<CornerObservation> Observe(Run run)
     {
         var out_ = new List<CornerObservation>();
-        var trace = Trace.FromRun(run, resampleHz: 1f);
+        var trace = Trace.FromRun(run, step: 1f);
         if (trace.Count < 50) return out_;
         var corners = StageMap.FindCorners(trace, StageMap.Curvature(trace));
         var incidents = Incidents.Detect(run, UnitSystem.Metric).Where(e => e.Kind != "penalty" && e.Metres >= 0).Select(e => e.Metres).ToList();

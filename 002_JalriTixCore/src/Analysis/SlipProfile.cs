@@ -56,12 +56,12 @@ public sealed record SlipProfile(
         var reason = slipped.Count > 0 ? null : runs.Select(r => r.SlipReason).FirstOrDefault(r => r != null) ?? "not-available";
         var launch = LearnLaunch(runs);
         if (slipped.Count == 0) return new SlipProfile(first.Game, first.Car, first.Surface, first.SurfaceState, runs.Count, 0, reason, null, null, null, null, null, launch);
-        var exits = ByGrade(slipped.SelectMany(r => r.Exits.Select(e => (Grade: e.Grade, RunId: r.RunId, Value: (double?)e.Value))),
+        var exits = ByGrade(slipped.SelectMany(r => r.Exits.Select(e => (Grade: e.Severity, RunId: r.RunId, Value: (double?)e.MedianSlip))),
             v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
-        var brakings = slipped.SelectMany(r => r.Brakings.Where(b => b.Slip != null).Select(b => (b.Grade, r.RunId, b.Slip))).ToList();
+        var brakings = slipped.SelectMany(r => r.Brakings.Where(b => b.Front != null).Select(b => (b.Severity, r.RunId, b.Front))).ToList();
         var rearMark = slipped.Select(r => r.RearMark).FirstOrDefault(m => m != null);
         List<(string Grade, string RunId, double? Value)> lates = rearMark == null
-            ? slipped.SelectMany(r => r.Brakings.Where(b => b.Late != null).Select(b => (b.Grade, r.RunId, b.Late))).ToList()
+            ? slipped.SelectMany(r => r.Brakings.Where(b => b.Rear != null).Select(b => (b.Severity, r.RunId, b.Rear))).ToList()
             : new();
         var brakingSlip = ByGrade(brakings, v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
         var lateSlip = ByGrade(lates, v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
@@ -145,7 +145,7 @@ public sealed record SlipProfile(
             var overOnly = sufficient2.Any(b => b.From >= best.To && b.AgainstCellG <= best.AgainstCellG - 0.05);
             // Cells are sorted by gear and speed.
             var cells = tally.Cells.Where(kv => kv.Value.N >= 30)
-                .Select(kv => new PowerCell(kv.Key.Gear, kv.Key.SpeedCell, kv.Value.N, Round(kv.Value.Sum / kv.Value.N, 4)))
+                .Select(kv => new PowerCell(kv.Key.Grid, kv.Key.Car, kv.Value.N, Round(kv.Value.Sum / kv.Value.N, 4)))
                 .OrderBy(c => c.Gear).ThenBy(c => c.SpeedCell).ToList();
             return new PowerBand(best.From, best.To, overOnly, bands, cells);
         }, basis, runsEarly: 2, runsSettled: 5);

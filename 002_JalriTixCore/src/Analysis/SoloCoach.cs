@@ -99,7 +99,7 @@ public static class SoloCoach
             {
                 case "impact": case "stop": case "reset":
                     anchors.Add(new LeadUps.Incident(findings.Count - 1,
-                        first.Kind == "impact" ? first.Metres : Math.Max(0, Math.Min(group.FromMetres, first.Metres)), first.Kind));
+                        first.Kind == "impact" ? first.Metres : Math.Max(0, Math.Min(group.FromMetres, first.Metres)), first.Kind, null));
                     break;
             }
         }
@@ -330,7 +330,7 @@ public static class SoloCoach
         // Places where something happened: a corner near one of them is not read as cornering.
         var incidents = owned.Concat(nearStops)
             .Concat(self.YouIncidents.Where(e => e.Metres >= 0 && (e.Kind != "penalty" || e.Metres >= 40))
-                .Select(e => (e.Metres, e.Metres)))
+                .Select(e => (From: e.Metres, To: e.Metres)))
             .ToList();
         var stops = self.YouIncidents.Where(e => e.Kind is "stop" or "reset" && e.Metres >= 0)
             .Select(e => e.Metres).Concat(nearStops.Select(n => n.To)).ToList();
@@ -466,7 +466,7 @@ public static class SoloCoach
             var article = CornerCauses.ArticleOf(reading) ?? Coach.Causes[row].Article;
             output.Add(new Finding(reading.ZoneIndex, first.Code, mine.Sum(f => f.Seconds),
                 first.Title, detail, mine.Skip(1).Select(f => f.Code).Distinct().ToArray(), article,
-                Estimated: true, ConfirmsLead: reading.Cause, Evidence: reading.Evidence));
+                Estimated: true, Cause: reading.Cause, Evidence: reading.Evidence));
         }
         return output;
     }

@@ -1,5 +1,3 @@
-using JalriTix.Core.Data;
-using JalriTix.Core.Models;
 
 namespace JalriTix.Core.Analysis;
 

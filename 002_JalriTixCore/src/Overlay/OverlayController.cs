@@ -66,7 +66,7 @@ public sealed class OverlayController
             switch (State)
             {
                 case OverlayState.Open:
-                    _host.Hide(closeKeyOwned: OpenedBy == OverlayOpenedBy.Keyboard);
+                    _host.Hide(restoreFocus: OpenedBy == OverlayOpenedBy.Keyboard);
                     Closed();
                     return;
                 case OverlayState.Pinned:
@@ -91,7 +91,7 @@ public sealed class OverlayController
         lock (_gate)
         {
             if (State != OverlayState.Open) return;
-            _host.Hide(closeKeyOwned: OpenedBy == OverlayOpenedBy.Keyboard);
+            _host.Hide(restoreFocus: OpenedBy == OverlayOpenedBy.Keyboard);
             Closed();
         }
     }
@@ -110,7 +110,7 @@ public sealed class OverlayController
         {
             if (State != OverlayState.Open || _stageInProgress() || string.IsNullOrWhiteSpace(change))
                 return false;
-            _host.Hide(closeKeyOwned: OpenedBy == OverlayOpenedBy.Keyboard);
+            _host.Hide(restoreFocus: OpenedBy == OverlayOpenedBy.Keyboard);
             // An unknown corner falls back to the top right.
             string corner = Array.IndexOf(Corners, _corner()) >= 0 ? _corner() : TopRight;
             _host.ShowPinned(change.Trim(), string.IsNullOrWhiteSpace(backup) ? null : backup.Trim(), corner);
@@ -137,7 +137,7 @@ public sealed class OverlayController
     {
         lock (_gate)
         {
-            if (State == OverlayState.Open) _host.Hide(closeKeyOwned: false);
+            if (State == OverlayState.Open) _host.Hide(restoreFocus: false);
             if (State == OverlayState.Pinned) _host.HidePinned();
             Closed();
         }

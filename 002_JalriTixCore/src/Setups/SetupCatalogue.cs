@@ -129,7 +129,7 @@ public static class SetupCatalogue
             @"^\s*(-?[\d,]*\.?\d+)\s*%?\s*-\s*(-?[\d,]*\.?\d+)");
         if (!m.Success) return null;
         double lo = Num(m.Groups[1].Value), hi = Num(m.Groups[2].Value);
-        return lo <= hi ? new SetupRange(lo, hi) : null;
+        return lo <= hi ? new SetupRange(lo, hi, null) : null;
     }
 
     /// <summary>
@@ -185,9 +185,9 @@ public static class SetupCatalogue
             SetupRaise raise, string why = "", string[] sources = null)
         {
             list.Add(new SetupEntry(Wrc, key, label, tab, unit, family, raise,
-                rangeSource: SetupLimitSource.Screen, stepSource: SetupLimitSource.Unknown,
-                sources: sources ?? [WrcScreen],
-                note: why.Length == 0 ? "The game does not show the step."
+                RangeSource: SetupLimitSource.Screen, StepSource: SetupLimitSource.Unknown,
+                Sources: sources ?? [WrcScreen],
+                Why: why.Length == 0 ? "The game does not show the step."
                     : why + " The game does not show the step."));
         }
 
@@ -268,8 +268,8 @@ public static class SetupCatalogue
 
         list.Add(new SetupEntry(Wrc, "tyres.compound", "Tyre fitted for next stage", "Tyres",
             "", "tire compound", SetupRaise.NotNumeric,
-            rangeSource: SetupLimitSource.NotNumeric, stepSource: SetupLimitSource.NotNumeric,
-            sources: [WrcScreen]));
+            RangeSource: SetupLimitSource.NotNumeric, StepSource: SetupLimitSource.NotNumeric,
+            Sources: [WrcScreen]));
     }
 
     private static void AddAcr(List<SetupEntry> list)
@@ -280,10 +280,10 @@ public static class SetupCatalogue
             SetupRaise raise, string why = "")
         {
             list.Add(new SetupEntry(Acr, key, label, tab, unit, family, raise,
-                rangeSource: raise == SetupRaise.NotNumeric ? SetupLimitSource.NotNumeric : SetupLimitSource.Unknown,
-                stepSource: raise == SetupRaise.NotNumeric ? SetupLimitSource.NotNumeric : SetupLimitSource.Unknown,
-                sources: [AcrScreen, AcrSave],
-                note: raise == SetupRaise.NotNumeric ? why : (why + " The game's save file holds the values but no ranges or steps, and no screen picture with ranges has been kept.").Trim()));
+                RangeSource: raise == SetupRaise.NotNumeric ? SetupLimitSource.NotNumeric : SetupLimitSource.Unknown,
+                StepSource: raise == SetupRaise.NotNumeric ? SetupLimitSource.NotNumeric : SetupLimitSource.Unknown,
+                Sources: [AcrScreen, AcrSave],
+                Why: raise == SetupRaise.NotNumeric ? why : (why + " The game's save file holds the values but no ranges or steps, and no screen picture with ranges has been kept.").Trim()));
         }
 
         foreach (var (Name, Front) in new[] { ("Front", true), ("Rear", false) })
@@ -344,9 +344,9 @@ public static class SetupCatalogue
             SetupRaise raise, string why = "")
         {
             list.Add(new SetupEntry(Dr2, key, label, tab, unit, family, raise,
-                rangeSource: SetupLimitSource.Unknown, stepSource: SetupLimitSource.Unknown,
-                sources: [Dr2Screen],
-                note: (why + " The Tune Vehicle screens show a slider with its end words but not the range or the step.").Trim()));
+                RangeSource: SetupLimitSource.Unknown, StepSource: SetupLimitSource.Unknown,
+                Sources: [Dr2Screen],
+                Why: (why + " The Tune Vehicle screens show a slider with its end words but not the range or the step.").Trim()));
         }
 
         foreach (var (Name, Front) in new[] { ("Front", true), ("Rear", false) })
@@ -429,9 +429,9 @@ public static class SetupCatalogue
                           f.Step is null ? "The car's files give no step for this setting." : "";
             var note = (why + " " + why2).Trim();
             list.Add(new SetupEntry(Rbr, key, label, tab, unit, family, raise,
-                rangeSource: rangeSource, stepSource: stepSource,
-                sources: [RbrFiles, RbrSetup, RbrStrings],
-                rbr: f, note: note));
+                RangeSource: rangeSource, StepSource: stepSource,
+                Sources: [RbrFiles, RbrSetup, RbrStrings],
+                Rbr: f, Why: note));
         }
 
         foreach (var (Name, Front, Code) in new[] { ("Front", true, "LF"), ("Rear", false, "LB") })
@@ -530,19 +530,19 @@ public static class SetupCatalogue
 
         list.Add(new SetupEntry(Rbr, "steer.rotation", "Steering wheel rotation (RallySimFans plugin)",
             "RallySimFans plugin", "°", "steering wheel rotation", SetupRaise.MoreLock,
-            rangeSource: SetupLimitSource.Unknown, stepSource: SetupLimitSource.Unknown,
-            sources: [RbrRsfLog],
-            note: "The plugin's log gives the rotation it asked the wheel for, but no range or step."));
+            RangeSource: SetupLimitSource.Unknown, StepSource: SetupLimitSource.Unknown,
+            Sources: [RbrRsfLog],
+            Why: "The plugin's log gives the rotation it asked the wheel for, but no range or step."));
         // The tyre choice: not a number, so no range or step.
         list.Add(new SetupEntry(Rbr, "tyres.compound", "Tyres", "Tyres", "",
             "tire compound", SetupRaise.NotNumeric,
-            rangeSource: SetupLimitSource.NotNumeric, stepSource: SetupLimitSource.NotNumeric,
-            sources: [RbrSetup]));
+            RangeSource: SetupLimitSource.NotNumeric, StepSource: SetupLimitSource.NotNumeric,
+            Sources: [RbrSetup]));
 
         // The gear set choice, read the same way the tyre choice is.
         list.Add(new SetupEntry(Rbr, "rbr.gearSet", "Gear set",
             "Gearbox", "", "gear set", SetupRaise.NotNumeric,
-            rangeSource: SetupLimitSource.NotNumeric, stepSource: SetupLimitSource.NotNumeric,
-            sources: [RbrFiles, RbrSetup]));
+            RangeSource: SetupLimitSource.NotNumeric, StepSource: SetupLimitSource.NotNumeric,
+            Sources: [RbrFiles, RbrSetup]));
     }
 }

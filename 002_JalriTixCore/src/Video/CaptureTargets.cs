@@ -13,12 +13,12 @@ public static class CaptureTargets
     /// <summary>
     /// Wider than this and the display is a triple-screen setup, of which only the middle screen is recorded.
     /// </summary>
-    private const double SurroundAspect = 3.2;
+    internal const double SurroundAspect = 3.2;
 
     /// <summary>
     /// The largest side the video encoder takes.
     /// </summary>
-    private const int MaxEncoderSide = 4096;
+    internal const int MaxEncoderSide = 4096;
 
     [DllImport("dxgi.dll", EntryPoint = "CreateDXGIFactory1")]
     private static extern int CreateDXGIFactory1(ref Guid riid, [MarshalAs(UnmanagedType.Interface)] out IDXGIFactory1? factory);
@@ -88,35 +88,10 @@ public static class CaptureTargets
     /// </summary>
     private static CaptureRegion Region(OutputInfo output, RECT area, string what)
     {
-        var x = area.Left - output.Bounds.Left;
-        var y = area.Top - output.Bounds.Top;
-        var width = area.Right - area.Left;
-        var height = area.Bottom - area.Top;
-        var note = "";
-        if ((double)width / height > SurroundAspect)
-        {
-            var third = width / 3;
-            x += third;
-            width = third;
-            note = ", center screen";
-        }
-
-        if (width > MaxEncoderSide)
-        {
-            var cropped = Math.Min(MaxEncoderSide, height * 16 / 9);
-            x += (width - cropped) / 2;
-            width = cropped;
-            note += ", cropped to 16:9";
-        }
-
-        if (height > MaxEncoderSide)
-        {
-            y += (height - MaxEncoderSide) / 2;
-            height = MaxEncoderSide;
-        }
-
-        width &= ~1;
-        height &= ~1;
+        var crop = CaptureCrop.For(area.Right - area.Left, area.Bottom - area.Top, out var note);
+        var x = area.Left - output.Bounds.Left + crop.X;
+        var y = area.Top - output.Bounds.Top + crop.Y;
+        var (width, height) = (crop.Width, crop.Height);
         return new CaptureRegion(output.Adapter, output.Output, x, y, width, height, $"{what}{note} ({width}x{height})");
     }
 

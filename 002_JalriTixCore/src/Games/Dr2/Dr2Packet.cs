@@ -41,7 +41,7 @@ public readonly struct Dr2Packet
     public (float X, float Y, float Z) AxisA => (this[11], this[12], this[13]);
     public (float X, float Y, float Z) AxisB => (this[14], this[15], this[16]);
 
-    // Wheels, front-left, front-right, rear-left, rear-right
+    // Wheels, rear-left, rear-right, front-left, front-right
     public float SuspensionPosition(int wheel)  => this[17 + wheel];
     public float SuspensionVelocity(int wheel)  => this[21 + wheel];
     public float WheelSpeed(int wheel)          => this[25 + wheel];

@@ -408,7 +408,7 @@ public sealed class Dr2RunTracker : IRunTracker
         _meta = new RunMeta
         {
             Game = "dr2",
-            StageKey = stage is not null ? $"dr2:{stage.Id}" : unknown.Key,
+            StageKey = stage is not null ? $"dr2:{stage.Id}" : unknown.Id,
             Location = stage?.Location ?? "",
             Stage = stage?.Name ?? unknown.Name,
             StageLength = length,
@@ -485,7 +485,7 @@ public sealed class Dr2RunTracker : IRunTracker
             // The start-line z, when there is one, helps pick the stage.
             var (stage, _, car) = Identify(length, _hasGrid ? _gridZ : null, p, signature);
             ShowIdle(p, stage?.Location ?? "", stage?.Name ?? Dr2Names.UnknownStage(length).Name, car?.Name ?? Dr2Names.UnknownCar(p.MaxEngineRate, p.MaxGears), length);
-            _live = _live with { StageKey = stage is not null ? $"dr2:{stage.Id}" : Dr2Names.UnknownStage(length).Key };
+            _live = _live with { StageKey = stage is not null ? $"dr2:{stage.Id}" : Dr2Names.UnknownStage(length).Id };
         }
         else UpdateLive(p, 0, length);
     }
@@ -522,7 +522,7 @@ public sealed class Dr2RunTracker : IRunTracker
     {
         var frame = new float[Channels.Count];
         frame[(int)Ch.Time] = clock;
-        frame[(int)Ch.Dist] = distance;
+        frame[(int)Ch.Distance] = distance;
         frame[(int)Ch.Speed] = Math.Abs(p.Speed);
         frame[(int)Ch.Throttle] = Math.Clamp(p.Throttle, 0, 1);
         frame[(int)Ch.Brake] = Math.Clamp(p.Brake, 0, 1);
@@ -530,11 +530,11 @@ public sealed class Dr2RunTracker : IRunTracker
         frame[(int)Ch.Steering] = Math.Clamp(p.Steering, -1, 1);
         frame[(int)Ch.Gear] = GearOf(p);
         frame[(int)Ch.Rpm] = (float)(p.EngineRate * (60 / (2 * Math.PI)));
-        frame[(int)Ch.PosX] = p.PositionX;
-        frame[(int)Ch.PosY] = p.PositionY;
-        frame[(int)Ch.PosZ] = p.PositionZ;
-        frame[(int)Ch.LatG] = p.LongitudinalG;
-        frame[(int)Ch.LngG] = p.LateralG;
+        frame[(int)Ch.X] = p.PositionX;
+        frame[(int)Ch.Y] = p.PositionY;
+        frame[(int)Ch.Z] = p.PositionZ;
+        frame[(int)Ch.LatG] = p.LateralG;
+        frame[(int)Ch.LongG] = p.LongitudinalG;
         // FL FR RL RR.
         frame[(int)Ch.WheelFL] = p.WheelSpeed(2);
         frame[(int)Ch.WheelFR] = p.WheelSpeed(3);
@@ -548,9 +548,9 @@ public sealed class Dr2RunTracker : IRunTracker
         frame[(int)Ch.BrakeTempFR] = p.BrakeTemperature(3);
         frame[(int)Ch.BrakeTempRL] = p.BrakeTemperature(0);
         frame[(int)Ch.BrakeTempRR] = p.BrakeTemperature(1);
-        frame[(int)Ch.RealTime] = real;
+        frame[(int)Ch.Clock] = real;
         frame[(int)Ch.Penalty] = penalty;
-        frame[(int)Ch.Lateral] = p.VelocityY;
+        frame[(int)Ch.VertSpeed] = p.VelocityY;
         frame[(int)Ch.DamperSpeedFL] = p.SuspensionVelocity(2);
         frame[(int)Ch.DamperSpeedFR] = p.SuspensionVelocity(3);
         frame[(int)Ch.DamperSpeedRL] = p.SuspensionVelocity(0);

@@ -125,7 +125,7 @@ public static partial class Dr2ScreenParser
             if (gray is not null && Dr2Font.Templates.Count > 0)
             {
                 var box = ValueBox(line, gray.Width, gray.Height);
-                var fromText = FromShapes(GlyphReader.ReadNumber(gray, box.Left, box.Top, box.Right, box.Bottom, Dr2Font.Templates, forgiving: true), row.Key, cleaned);
+                var fromText = FromShapes(GlyphReader.ReadNumber(gray, box.Left, box.Top, box.Right, box.Bottom, Dr2Font.Templates, strict: false), row.Key, cleaned);
 
                 // Where the glyph reading and the text reading are both there and differ, the key is left out
                 // altogether rather than picking one of them.

@@ -289,7 +289,7 @@ public sealed class RbrRunTracker : IRunTracker
         f[(int)Ch.Time] = t;
         f[(int)Ch.Distance] = distance;
         f[(int)Ch.Speed] = speed;
-        f[(int)Ch.WheelSpeed] = speed;
+        f[(int)Ch.GameSpeed] = speed;
         f[(int)Ch.Throttle] = Math.Clamp(p.Throttle, 0, 1);
         f[(int)Ch.Brake] = Math.Clamp(p.Brake, 0, 1);
         f[(int)Ch.Clutch] = Math.Clamp(p.Clutch, 0, 1);
@@ -298,12 +298,13 @@ public sealed class RbrRunTracker : IRunTracker
         f[(int)Ch.Gear] = gear;
         f[(int)Ch.Rpm] = p.Rpm;
         f[(int)Ch.X] = p.PositionX;
-        f[(int)Ch.Z] = p.PositionZ;
-        f[(int)Ch.Y] = p.PositionY;
-        f[(int)Ch.Surge] = f[(int)Ch.SurgeAcceleration] = p.SurgeAcceleration;
-        f[(int)Ch.Sway] = f[(int)Ch.SwayAcceleration] = p.SwayAcceleration;
-        f[(int)Ch.Slip] = speed > 3 ? (float)(Math.Atan2(-p.Sway, Math.Abs(p.Surge) < 0.01f ? 0.01f : p.Surge) * 180 / Math.PI) : 0f;
-        f[(int)Ch.WheelSpeedFrontLeft] = f[(int)Ch.WheelSpeedFrontRight] = f[(int)Ch.WheelSpeedRearLeft] = f[(int)Ch.WheelSpeedRearRight] = speed;
+        // The game is Z-up: height goes to Y, as for the other games.
+        f[(int)Ch.Z] = p.PositionY;
+        f[(int)Ch.Y] = p.PositionZ;
+        f[(int)Ch.LongG] = f[(int)Ch.GameLongG] = p.SurgeAcceleration;
+        f[(int)Ch.LatG] = f[(int)Ch.GameLatG] = p.SwayAcceleration;
+        f[(int)Ch.SlipAngle] = speed > 3 ? (float)(Math.Atan2(-p.Sway, Math.Abs(p.Surge) < 0.01f ? 0.01f : p.Surge) * 180 / Math.PI) : 0f;
+        f[(int)Ch.WheelFL] = f[(int)Ch.WheelFR] = f[(int)Ch.WheelRL] = f[(int)Ch.WheelRR] = speed;
 
         f[(int)Ch.SuspFL] = p.SpringDeflection(0);
         f[(int)Ch.SuspFR] = p.SpringDeflection(1);
@@ -323,12 +324,12 @@ public sealed class RbrRunTracker : IRunTracker
         f[(int)Ch.RollRate] = p.RollRate;
         f[(int)Ch.PitchRate] = p.PitchRate;
         f[(int)Ch.YawRate] = p.YawRate;
-        f[(int)Ch.PositionMotionZ] = p.Heave;
-        f[(int)Ch.HeaveAcceleration] = (float)(p.HeaveAcceleration / G);
-        f[(int)Ch.EngineTemperature] = Celsius(p.EngineTemperature);
-        f[(int)Ch.EngineCoolantTemperature] = Celsius(p.EngineCoolantTemperature);
-        f[(int)Ch.RadiatorCoolantTemperature] = Celsius(p.RadiatorCoolantTemperature);
-        f[(int)Ch.FootbrakePressure] = p.FootbrakePressure;
+        f[(int)Ch.VertSpeed] = p.Heave;
+        f[(int)Ch.VertG] = (float)(p.HeaveAcceleration / G);
+        f[(int)Ch.EngineTemp] = Celsius(p.EngineTemperature);
+        f[(int)Ch.CoolantTemp] = Celsius(p.EngineCoolantTemperature);
+        f[(int)Ch.RadiatorTemp] = Celsius(p.RadiatorCoolantTemperature);
+        f[(int)Ch.BrakePressure] = p.FootbrakePressure;
         f[(int)Ch.HandbrakePressure] = p.HandbrakePressure;
 
         for (var i = 0; i < 4; i++)
@@ -346,16 +347,16 @@ public sealed class RbrRunTracker : IRunTracker
             }
 
             f[(int)Ch.TyreTempFL + i] = Celsius(p.TyreTemperature(i));
-            f[(int)Ch.TyreCarcassFL + i] = Celsius(p.TyreCarcassTemperature(i));
-            f[(int)Ch.TyreTreadFL + i] = Celsius(p.TyreTreadTemperature(i));
+            f[(int)Ch.TyreCarcassTempFL + i] = Celsius(p.TyreCarcassTemperature(i));
+            f[(int)Ch.TyreTreadTempFL + i] = Celsius(p.TyreTreadTemperature(i));
             f[(int)Ch.TyrePressureFL + i] = p.TyrePressure(i) / 1000f;           // kPa
             f[(int)Ch.TyreWearFL + i] = wear / 8f;
-            f[(int)Ch.TyreWearMaxFL + i] = maxWear;
-            f[(int)Ch.TyreTempMinFL + i] = Celsius(coldest);
-            f[(int)Ch.TyreTempMaxFL + i] = Celsius(hottest);
-            f[(int)Ch.BrakeDiskTempFL + i] = Celsius(p.BrakeDiskLayerTemperature(i));
+            f[(int)Ch.TyreWearWorstFL + i] = maxWear;
+            f[(int)Ch.TyreSegTempMinFL + i] = Celsius(coldest);
+            f[(int)Ch.TyreSegTempMaxFL + i] = Celsius(hottest);
+            f[(int)Ch.BrakeLayerTempFL + i] = Celsius(p.BrakeDiskLayerTemperature(i));
             f[(int)Ch.BrakeWearFL + i] = p.BrakeDiskWear(i);
-            f[(int)Ch.DamperVelocityFL + i] = p.DamperVelocity(i);
+            f[(int)Ch.DamperSpeedFL + i] = p.DamperVelocity(i);
             f[(int)Ch.DamperDamageFL + i] = p.DamperDamage(i);
             f[(int)Ch.SpringForceFL + i] = p.SpringForce(i);
             f[(int)Ch.DamperForceFL + i] = p.DamperForce(i);
