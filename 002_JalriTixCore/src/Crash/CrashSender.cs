@@ -46,14 +46,14 @@ public sealed class CrashSender
             await _one.WaitAsync(cancel);
             try
             {
+                var e = _store.Get(id);
+                if (e is null || !e.SendApproved)
+                    continue;
+
                 // One attempt per report per session.
                 lock (_triedThisSession)
                     if (!_triedThisSession.Add(id))
                         continue;
-
-                var e = _store.Get(id);
-                if (e is null || !e.SendApproved)
-                    continue;
 
                 bool ok;
                 try { ok = await _post(e, cancel); }

@@ -32,7 +32,10 @@ public sealed partial class KnowledgeBase
 
     public Article SaveNote(string? id, string title, string category, string tags, string? stageKey, string body)
     {
-        id = string.IsNullOrWhiteSpace(id) ? "note-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") : SafeId().Replace(id, "-");
+        var isNew = string.IsNullOrWhiteSpace(id);
+        id = isNew ? "note-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") : SafeId().Replace(id, "-");
+        // A new note never overwrites one saved in the same second.
+        for (var (stamp, n) = (id, 2); isNew && File.Exists(Path.Combine(_userDir, id + ".md")); n++) id = $"{stamp}-{n}";
         var sb = new StringBuilder();
         sb.AppendLine("---");
         sb.AppendLine("id: " + id);
