@@ -234,9 +234,8 @@ public sealed partial class App : IDisposable
         if (Options.Server is not null && _updates.IsDue(now, StageInProgress))
         {
             _updates.Completed(now);
-            _ = CheckForUpdate().ContinueWith(t => { if (t.Result.StartsWith("Version")) _print(t.Result); },
-                TaskContinuationOptions.OnlyOnRanToCompletion);
-            if (Settings.ProfileStats) _ = ProfileStatsSender.StepAsync(true);
+            _ = CheckForUpdate().ContinueWith(t => { if (t.IsCompletedSuccessfully && t.Result.StartsWith("Version")) _print(t.Result); });
+            if (Settings.ProfileStats) _ = ProfileStatsSender.StepAsync(true).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         }
         Briefing.Update(live, Settings.Briefing, (l, _) => BriefingFor(l.Game, l.StageKey, l.Car, l.Stage));
         // A game that was running and is gone has ended its stage.

@@ -65,7 +65,8 @@ public sealed partial class Commands
         try { return command.Run(args); }
         catch (MissingArgument missing) { return $"{missing.Message} Usage: {command.Usage}"; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
-                                       or FormatException or ArgumentException or NotSupportedException or PlatformNotSupportedException)
+                                       or FormatException or ArgumentException or NotSupportedException or PlatformNotSupportedException
+                                       or HttpRequestException or TaskCanceledException or SharpGen.Runtime.SharpGenException)
         {
             return $"{command.Name}: {ex.Message}";
         }
