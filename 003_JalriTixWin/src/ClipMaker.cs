@@ -143,7 +143,7 @@ public static class ClipMaker
       vt.Set(MediaTypeAttributeKeys.FrameSize, Pack(r.Width, r.Height));
       vt.Set(MediaTypeAttributeKeys.FrameRate, Pack(r.FrameRate, 1));
       vt.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
-      vt.Set(MediaTypeAttributeKeys.Mpeg2Profile, (uint)eAVEncH264VProfile.eAVEncH264VProfile_High);
+      vt.Set(MediaTypeAttributeKeys.Mpeg2Profile, HardwareEncoder.H264ProfileHigh);
       vt.Set(MediaTypeAttributeKeys.MaxKeyframeSpacing, (uint)r.FrameRate);
       video = writer.AddStream(vt);
     }
@@ -207,7 +207,7 @@ public static class ClipMaker
       bool video1 = !videoDone && (soundDone || vTime <= sTime);
       var stream = video1 ? SourceReaderIndex.FirstVideoStream : SourceReaderIndex.FirstAudioStream;
       using var sample = reader.ReadSample(stream, 0, out _, out var flags, out long time);
-      if (flags.HasFlag(SourceReaderFlag.Endofstream) || flags.HasFlag(SourceReaderFlag.Error))
+      if (flags.HasFlag(SourceReaderFlag.EndOfStream) || flags.HasFlag(SourceReaderFlag.Error))
       { if (video1) videoDone = true; else soundDone = true; continue; }
       if (sample is null) continue;
       if (video1)

@@ -89,9 +89,9 @@ public sealed class GlobalHotkey : IDisposable
 		{
 			// Always unregisters first, so a failed change leaves no chord registered at all.
 			Unregister();
-			if (keys == null) { StopRecording(); Keys = null; return State = HotkeyState.Off; }
+			if (keys == null) { StopRecording(); Keys = null; return State = HotkeyState.None; }
 			// An invalid chord leaves Keys unchanged and registers nothing.
-			if (!Valid(keys)) return State = HotkeyState.Unavailable;
+			if (!Valid(keys)) return State = HotkeyState.Invalid;
 			// Only the three modifier bits pass through; MOD_NOREPEAT makes a held chord raise one
 			// WM_HOTKEY.
 			if (RegisterHotKey(IntPtr.Zero, Id, (uint)((keys.Modifiers & (MOD_ALT | MOD_CONTROL | MOD_SHIFT)) | MOD_NOREPEAT), (uint)keys.Key))
@@ -100,14 +100,14 @@ public sealed class GlobalHotkey : IDisposable
 				StopRecording();
 				_registered = true;
 				Keys = keys;
-				return State = HotkeyState.Enabled;
+				return State = HotkeyState.Set;
 			}
 
 			int error = Marshal.GetLastWin32Error();
 			// Resume passes adopt so the chord is kept for the next try even when another app
 			// holds it.
 			if (adopt) Keys = keys;
-			return State = error == ERROR_HOTKEY_ALREADY_REGISTERED ? HotkeyState.Conflict : HotkeyState.Unavailable;
+			return State = error == ERROR_HOTKEY_ALREADY_REGISTERED ? HotkeyState.InUse : HotkeyState.Invalid;
 		});
 
 	/// <summary>Unregister the hotkey and start recording chords; resumes after PauseLimit</summary>
@@ -115,7 +115,7 @@ public sealed class GlobalHotkey : IDisposable
 		=> Run(() =>
 		{
 			Unregister();
-			// With no Keys, State stays Off while chords are still recorded.
+			// With no Keys, State stays None while chords are still recorded.
 			if (Keys != null)
 				State = HotkeyState.Paused;
 			// Removes any earlier hook and timer, so calling Pause twice never stacks them.
@@ -135,7 +135,7 @@ public sealed class GlobalHotkey : IDisposable
 		{
 			StopRecording();
 			// Already on the hotkey thread, so Run inside Set runs inline; a null Keys turns into
-			// Off.
+			// None.
 			return Set(Keys, true);
 		});
 

@@ -20,7 +20,7 @@ namespace JalriTix.Win;
 public sealed class HardwareEncoder : IDisposable
 {
     const int VideoInterlaceProgressive = 2;
-    const uint H264ProfileHigh = 100;
+    internal const uint H264ProfileHigh = 100;
 
     static int _started;
 

@@ -71,7 +71,7 @@ public static class ImageFiles
 
         var cropped = new byte[cw * ch * 4];
         for (var row = 0; row < ch; row++)
-            Buffer.BlockCopy(bgra, ((y0 + row) * width + x0) * 4, cropped, row * cw * 4, cw * 4);
+            System.Buffer.BlockCopy(bgra, ((y0 + row) * width + x0) * 4, cropped, row * cw * 4, cw * 4);
 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tempPath = path + ".tmp";

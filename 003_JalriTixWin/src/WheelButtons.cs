@@ -570,12 +570,12 @@ public sealed class WheelButtons : IDisposable
             }
 
             // Both snapshots are taken under _gate. StartCapture cancels other captures, so at
-            // most one slot is Capturing and FirstOrDefault finds it.
+            // most one slot is Waiting and FirstOrDefault finds it.
             WheelSlot capturing;
             List<WheelBinding> bindings;
             lock (_gate)
             {
-                capturing = _slots.FirstOrDefault(s => s.Watch.Capture == WheelCaptureState.Capturing);
+                capturing = _slots.FirstOrDefault(s => s.Watch.Capture == WheelCaptureState.Waiting);
                 bindings = _slots
                     .Where(s => !s.InStage && s.Watch.Binding != null)
                     .Select(s => s.Watch.Binding)
@@ -814,9 +814,9 @@ public sealed class WheelButtons : IDisposable
             {
                 lock (_owner._gate)
                 {
-                    // Cancelling other capturing slots keeps at most one slot in Capturing, which
+                    // Cancelling other capturing slots keeps at most one slot Waiting, which
                     // is what OnInput relies on.
-                    foreach (var other in _owner._slots.Where(o => o != this && o.Watch.Capture == WheelCaptureState.Capturing))
+                    foreach (var other in _owner._slots.Where(o => o != this && o.Watch.Capture == WheelCaptureState.Waiting))
                     {
                         other.Watch.CancelCapture();
                     }

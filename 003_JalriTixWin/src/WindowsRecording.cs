@@ -90,7 +90,7 @@ public sealed class WindowsRecording : IScreenRecording
     /// directory first. Returns null when the capture could not be started.</summary>
     /// <param name="withSound">Record the game's sound into the video as well.</param>
     /// <param name="size">The size asked for; 1080p when none is given.</param>
-    public static WindowsRecording Start(CaptureTarget target, string path, bool withSound = false, VideoSizes.Choice? size = null)
+    public static WindowsRecording? Start(CaptureTarget target, string path, bool withSound = false, VideoSizes.Choice? size = null)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
@@ -98,7 +98,12 @@ public sealed class WindowsRecording : IScreenRecording
         if (withSound) recording._audioStarting = GameAudio.StartAsync(target.ProcessId);
         recording._capture = WindowsCapture.Start(
             target, recording.OnFrame, TimeSpan.FromSeconds(1.0 / FrameRate), false);
-        if (recording._capture is null) return null!;
+        if (recording._capture is null)
+        {
+            // The game's sound may already be opening: close it when it has.
+            recording._audioStarting.ContinueWith(t => t.Result?.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            return null;
+        }
 
         recording._encoding = Task.Run(recording.EncodeAsync);
         return recording;
@@ -201,17 +206,17 @@ public sealed class WindowsRecording : IScreenRecording
         var size = (attempt.Width, attempt.Height);
         var otherwise = attempt.Chosen ? "recording as at 1080p" : "using Windows' software encoder";
 
+        HardwareEncoder encoder;
         try
         {
             _audio = await WaitForAudioAsync();
 
-            HardwareEncoder encoder;
             try
             {
                 encoder = HardwareEncoder.Create(
                     _capture!.Device, FilePath, (first.Width, first.Height), size,
                     attempt.FrameRate, attempt.Bitrate, attempt.FrameRate / 2,
-                    sound: _audio is not null, squished: attempt.Chosen);
+                    withAudio: _audio is not null, hardwareOnly: attempt.Chosen);
             }
             catch (Exception ex) when (_audio is not null && ex is not HardwareEncoder.NotHardwareException)
             {
@@ -222,7 +227,7 @@ public sealed class WindowsRecording : IScreenRecording
                 encoder = HardwareEncoder.Create(
                     _capture!.Device, FilePath, (first.Width, first.Height), size,
                     attempt.FrameRate, attempt.Bitrate, attempt.FrameRate / 2,
-                    sound: false, squished: attempt.Chosen);
+                    withAudio: false, hardwareOnly: attempt.Chosen);
             }
 
             HasAudio = encoder.HasAudio;
