@@ -56,7 +56,7 @@ public static class Attempts
             ? 0
             : runs.Count(m => m.RecordedUtc > last.RecordedUtc && attempts.IsAbandoned(m.Id));
 
-    private static string GroupOf(RunMeta m) =>
+    internal static string GroupOf(RunMeta m) =>
         $"{m.StageKey}\u0001{m.Car}\u0001{(m.Source == "imported" ? "i:" + m.Driver : "own")}";
 
     // Runs are grouped by stage, car and whose they are, then walked oldest first.
