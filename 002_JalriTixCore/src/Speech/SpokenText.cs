@@ -61,6 +61,7 @@ public static class SpokenText
         var minutes = (int)Math.Floor(tenths / 60);
         var rest = Math.Round(tenths - minutes * 60, 1);
         var secs = rest.ToString("0.#", CultureInfo.InvariantCulture) + (rest == 1 ? " second" : " seconds");
-        return minutes == 0 ? secs : minutes + (minutes == 1 ? " minute " : " minutes ") + secs;
+        var mins = minutes + (minutes == 1 ? " minute" : " minutes");
+        return minutes == 0 ? secs : rest == 0 ? mins : mins + " " + secs;
     }
 }
