@@ -30,7 +30,7 @@ public sealed partial class Commands
                 return all.Count == 0 ? "No crash reports." : string.Join(Environment.NewLine,
                     all.Select(e => $"{e.Report.Id}  {e.Report.Time}  {e.Report.Message}" + (e.SendApproved ? "  (approved)" : "")));
             case "show":
-                return store.Get(Arg(a, 2, "report id"))?.Report.ToText() ?? "No such report.";
+                return store.Get(Arg(a, 2, "report id")) is { } entry ? entry.Report.ToText(entry.Note, entry.Email) : "No such report.";
             case "approve":
                 var id = Arg(a, 2, "report id");
                 if (store.Get(id) is null) return "No such report.";
