@@ -169,7 +169,8 @@ public static class Dr2Simulator
     {
         var o = options ?? new Dr2SimOptions();
         var frames = Simulator.Launch(l);
-        var length = o.TrackLength > 0 ? o.TrackLength : (float)l.Length;
+        // The straight is the start of a stage: the game reports no stage shorter than the tracker accepts.
+        var length = o.TrackLength > 0 ? o.TrackLength : Math.Max((float)l.Length, Dr2RunTracker.ShortestStage);
         var session = 400.0;
         foreach (var frame in frames)
         {

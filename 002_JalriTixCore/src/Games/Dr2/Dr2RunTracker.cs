@@ -79,7 +79,7 @@ public sealed class Dr2RunTracker : IRunTracker
     public const double MinSavedDistance = 300;
     public const double FramesPerSecond = 60;
     private const float FrameInterval = 0.014666667f;
-    private const float ShortestStage = 2000;
+    internal const float ShortestStage = 2000;
     public const float SimulatedMarker = 31337;
     private const double TrailStep = 5;
     private static readonly TimeSpan StillFor = TimeSpan.FromSeconds(0.5);
@@ -582,9 +582,15 @@ public sealed class Dr2RunTracker : IRunTracker
             frames[i][15] = frames[i][2] > 3 ? (float)(Math.Atan2(side, Math.Abs(forward) < 0.01 ? 0.01 : forward) * 180 / Math.PI) : 0;
         }
 
+        Rescale(frames);
+        return AcrAxes.Calibrate(frames, known);
+    }
+
+    /// <summary>Rescales the suspension channels to metres when they arrive in millimetres.</summary>
+    internal static void Rescale(List<float[]> frames)
+    {
         Rescale(frames, new[] { Ch.SuspFL, Ch.SuspFR, Ch.SuspRL, Ch.SuspRR }, above: 1.5);
         Rescale(frames, new[] { Ch.DamperSpeedFL, Ch.DamperSpeedFR, Ch.DamperSpeedRL, Ch.DamperSpeedRR }, above: 30);
-        return AcrAxes.Calibrate(frames, known);
     }
 
     /// <summary>Checks the acceleration signs of the run and stamps the result on it; the learned convention
