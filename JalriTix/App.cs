@@ -203,7 +203,7 @@ public sealed partial class App : IDisposable
         catch (Exception ex) { Crashed(where, ex); _print($"Error in {where}: {ex.Message}"); }
     }
 
-    private void Crashed(string source, Exception ex)
+    public void Crashed(string source, Exception ex)
     {
         try { Crashes.TrySave(_crashContext.FromException(source, ex, DateTime.UtcNow, Environment.TickCount64)); }
         catch (Exception) { } // a crash report never makes a second crash

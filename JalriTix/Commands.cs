@@ -70,6 +70,11 @@ public sealed partial class Commands
         {
             return $"{command.Name}: {ex.Message}";
         }
+        catch (Exception ex)
+        {
+            _app.Crashed("command " + command.Name, ex);
+            return $"{command.Name} failed: {ex.Message} A crash report was kept: see crash list.";
+        }
     }
 
     /// <summary>Splits a line at spaces, keeping "quoted words" together.</summary>
