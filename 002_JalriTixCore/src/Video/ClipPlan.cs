@@ -123,7 +123,7 @@ public static class ClipPlan
         {
             if (choice == original)
             {
-                sizes.Add(new(choice.Id, choice.Name, own.Width, own.Height, rate, RecordedBitrate(recordedBitrate, own.Width, own.Height), true));
+                sizes.Add(new(choice.Id, own.Height < choice.Height ? $"{own.Height}p" : choice.Name, own.Width, own.Height, rate, RecordedBitrate(recordedBitrate, own.Width, own.Height), true));
                 break;
             }
             var picture = VideoSizes.FitWithin(width, height, choice.Width, choice.Height);
@@ -180,8 +180,9 @@ public static class ClipPlan
             ? (long)Math.Round(Math.Min(SmallBudgetBytes, (SmallMaxVideoBitrate + (sound ? SoundBitsPerSecond : 0)) * seconds / 8.0))
             : (long)Math.Round((size.VideoBitrate + (sound ? SoundBitsPerSecond : 0)) * seconds / 8.0);
 
-    /// <summary>The encoder's rate for a size: <see cref="EncoderAim"/> of the size's own rate.</summary>
-    public static uint EncoderBitrate(Size size) => (uint)Math.Round(size.VideoBitrate * EncoderAim);
+    /// <summary>The encoder's rate for a size: <see cref="EncoderAim"/> of the size's own rate, a small one's from the clip's length and sound.</summary>
+    public static uint EncoderBitrate(Size size, double seconds, bool sound) =>
+        size.Small ? SmallVideoBitrate(seconds, sound, EncoderAim) : (uint)Math.Round(size.VideoBitrate * EncoderAim);
 
     private static readonly Regex MyRefusedCharacters = new("""[<>:"/\\|?*\x00-\x1F]""");
 
