@@ -146,7 +146,7 @@ public sealed partial class Commands
         var strip = ClipStrip.For(run, run.Meta.VideoOffset, _app.Units);
         var clip = new ClipRun(run.Meta.Id, path);
         clip.Run((partial, progress, stop) => ClipMaker.Make(new ClipMaker.Request(video, partial, TimeSpan.FromSeconds(start),
-                TimeSpan.FromSeconds(end - start), size.Width, size.Height, size.FrameRate, ClipPlan.EncoderBitrate(size),
+                TimeSpan.FromSeconds(end - start), size.Width, size.Height, size.FrameRate, ClipPlan.EncoderBitrate(size, end - start, info.HasAudio),
                 info.HasAudio, strip is null ? null : new ClipStripOverlay(strip), size.Small), progress, stop).Bytes,
             () => _app.StageInProgress, ex => ex.Message);
         return clip.State == ClipRun.Saved ? $"Clip saved: {clip.Path} ({VideoFolders.Size(clip.Bytes)})." : $"Clip {clip.State}: {clip.Error}";
