@@ -24,7 +24,7 @@ public sealed record CornerFacts
 	public double? AverageBrakeG { get; init; }
 	/// <summary>How many separate brake presses the corner used.</summary>
 	public int BrakePresses { get; init; }
-	/// <summary>Where the road speed sat in the corner, 0 to 1.</summary>
+	/// <summary>Where the slowest point sat in the corner, in per cent of the way through (0 to 100).</summary>
 	public double SlowestPct { get; init; }
 	public double SlowestMetres { get; init; }
 	public double SlowestKmh { get; init; }

@@ -392,7 +392,7 @@ public static class SoloCoach
         catch { slip = null; }
 
         var severityG = CornerCauses.ByGrade(
-             Enumerable.Range(0, cornerZones.Count).Where(i => leftOut[i] == null)
+             Enumerable.Range(0, cornerZones.Count).Where(i => leftOut[i] == null && facts[i].SlideBeforeDeg.HasValue)
                 .Select(i => (cornerZones[i].Zone.Corner!.Severity, facts[i].SlideBeforeDeg.Value)),
             CornerCauses.Median);
         // Per grade, so a fast sweeper is not held to a tight hairpin's exit speed.
