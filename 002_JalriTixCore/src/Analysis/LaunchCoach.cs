@@ -57,7 +57,7 @@ public static partial class LaunchCoach
     /// <summary>
     /// Launch analysis for a run: why it was slow and what to try instead.
     /// </summary>
-    public static LaunchReading ForRun(Run run, SlipProfile? profile, UnitSystem unit, WheelSlipReview? slip = null,
+    public static LaunchReading? ForRun(Run run, SlipProfile? profile, UnitSystem unit, WheelSlipReview? slip = null,
         double? firstCornerMetres = null)
     {
         var calibration = slip?.Calibration ?? WheelSlip.Calibrate(run);

@@ -152,24 +152,24 @@ public sealed record DriveReading(string Axle, double Front, double Rear, double
 }
 
 /// <summary>
-///   Whether the logging covers suspension travel, and the slip calibration read from it.
+///   Whether a run's wheel speeds can be read as slip, and the calibration read from the run to do it.
 /// </summary>
-/// <param name="Availability">"ok", "droop-only" or "not-available".</param>
-/// <param name="Reason">The sentence explaining the availability.</param>
-/// <param name="DrivenAxle">"F", "R" or "4"; null when not established.</param>
+/// <param name="Availability">"available", "less-exact" or "not-available" (<see cref="SlipIds"/>).</param>
+/// <param name="Reason">Why it is less exact or not available, a <see cref="SlipIds"/> reason; null when available.</param>
+/// <param name="DrivenAxle">"front", "rear" or "both", as the run shows it; null when not established.</param>
 /// <param name="KnownDrive">
-///   The declared drivetrain mapped to F / R / 4; null when nothing was declared. When both this
+///   The car's declared drive mapped to front / rear / both; null when nothing was declared. When both this
 ///   and <see cref="DrivenAxle"/> are set and they differ, <see cref="DrivetrainMismatch"/> is true.
 /// </param>
-/// <param name="Scale">The scale per corner.</param>
-/// <param name="ScaleFrom">Where each corner's scale came from.</param>
-/// <param name="Track">The percentile span used; null when not established.</param>
-/// <param name="FreeWheelMedian">Median of wheel speed minus road speed; null when not established.</param>
-/// <param name="DroopEnd">Per corner, mean travel at the damper's end of its range; optional.</param>
-/// <param name="DroopIsLow">Per corner, whether the firmer rate is the low-speed rate; optional.</param>
+/// <param name="Scale">Per wheel (FL, FR, RL, RR), the divisor that turns its wheel speed into ground speed.</param>
+/// <param name="ScaleFrom">Where each wheel's scale came from: "free-rolling", "clutch-in", "coasting" or "as-sent".</param>
+/// <param name="Track">The track width in metres; null when not established.</param>
+/// <param name="FreeWheelMedian">Median of (wheel speed minus road speed) over road speed on the free-rolling wheels; null when not established.</param>
+/// <param name="DroopEnd">Per wheel, the suspension travel at which it hangs in the air; NaN where the run does not say; optional.</param>
+/// <param name="DroopIsLow">Per wheel, whether that end is the low end of the travel; optional.</param>
 public sealed record SlipCalibration(
     string Availability,
-    string Reason,
+    string? Reason,
     string? DrivenAxle,
     string? KnownDrive,
     double[] Scale,
@@ -179,7 +179,7 @@ public sealed record SlipCalibration(
     double[]? DroopEnd = null,
     bool[]? DroopIsLow = null)
 {
-    /// <summary>True when the file logged suspension at all.</summary>
+    /// <summary>True when the wheel speeds can be read as slip, exactly or less so.</summary>
     public bool HasSlip => Availability != "not-available";
 
     /// <summary>True when the session declared a drivetrain and it differs from the detected driven axle.</summary>

@@ -306,10 +306,11 @@ public static partial class WheelSlip {
                     && (cal.DroopIsLow[wheel]
                         ? s[wheel][i] <= cal.DroopEnd[wheel]
                         : s[wheel][i] >= cal.DroopEnd[wheel]);
-                bool isRear = wheel % 2 == 1;
+                bool isRight = wheel % 2 == 1;
                 // Each wheel's own ground speed: the car's, plus
-                // or minus half the track times the rate of turn.
-                double valid = Math.Max(0, ground + (isRear ? +1 : -1) * width * yaw);
+                // or minus half the track times the rate of turn
+                // (the right wheels inside for a positive turn).
+                double valid = Math.Max(0, ground + (isRight ? -1 : +1) * width * yaw);
                 // The wheel speed in the game's own scale.
                 double speedAt = w[wheel][i] / cal.Scale[wheel];
                 bool gap = why != null || r.Air[wheel][i];
