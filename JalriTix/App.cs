@@ -16,6 +16,7 @@ using JalriTix.Core.Overlay;
 using JalriTix.Core.Screen;
 using JalriTix.Core.Speech;
 using JalriTix.Core.Telemetry;
+using JalriTix.Core.Text;
 using JalriTix.Core.Video;
 using JalriTix.Win;
 
@@ -96,7 +97,7 @@ public sealed partial class App : IDisposable
     public App(AppOptions options, Action<string> print, ISpeechOutput? speech = null)
     {
         Options = options;
-        _print = print;
+        _print = line => print(Spelling.Show(line));
         Directory.CreateDirectory(options.DataFolder);
         _settingsPath = Path.Combine(options.DataFolder, "settings.json");
         Settings = Settings.Load(_settingsPath);
@@ -161,7 +162,7 @@ public sealed partial class App : IDisposable
         if (_rbrListener.Error is { } rbrError) NotRunning.Add(("Richard Burns Rally telemetry", rbrError));
         try
         {
-            _dr2Socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, options.Dr2Port));
+            _dr2Socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, options.Dr2Port)) { Client = { ReceiveBufferSize = 1 << 22 } };
             _ = Task.Run(() => ReceiveDr2(_dr2Socket, _stop.Token));
         }
         catch (SocketException ex) { NotRunning.Add(("DiRT Rally 2.0 telemetry", $"Could not listen on UDP port {options.Dr2Port}: {ex.Message}")); }
@@ -235,8 +236,10 @@ public sealed partial class App : IDisposable
         {
             _updates.Completed(now);
             _ = CheckForUpdate().ContinueWith(t => { if (t.IsCompletedSuccessfully && t.Result.StartsWith("Version")) _print(t.Result); });
-            if (Settings.ProfileStats) _ = ProfileStatsSender.StepAsync(true).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         }
+        // Sends the profile's statistics when they change, or their removal once turned off.
+        if (Options.Server is not null)
+            _ = ProfileStatsSender.StepAsync(Settings.ProfileStats).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         Briefing.Update(live, Settings.Briefing, (l, _) => BriefingFor(l.Game, l.StageKey, l.Car, l.Stage));
         // A game that was running and is gone has ended its stage.
         foreach (var game in GameCatalog.All)

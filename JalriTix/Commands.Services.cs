@@ -108,7 +108,8 @@ public sealed partial class Commands
         _app.SaveSettings();
         if (_app.Options.Server is null) return "No server is set: start with --server <url>.";
         var done = sender.StepAsync(_app.Settings.ProfileStats).GetAwaiter().GetResult();
-        return done ? (_app.Settings.ProfileStats ? "Sent." : "Removed from your profile.") : "Nothing to send.";
+        return done ? (_app.Settings.ProfileStats ? "Sent." : "Removed from your profile.")
+            : _app.Settings.ProfileStats ? "Nothing new to send." : "Turned off: the removal is sent shortly.";
     }
 
     private string Update(string[] a)

@@ -62,7 +62,7 @@ public sealed partial class Commands
         if (name is "quit" or "exit") { Quit = true; return "Bye."; }
         var command = _table.FirstOrDefault(c => c.Name == name);
         if (command.Run is null) return $"Unknown command '{args[0]}'. Type help for the list.";
-        try { return command.Run(args); }
+        try { return Core.Text.Spelling.Show(command.Run(args)); }
         catch (MissingArgument missing) { return $"{missing.Message} Usage: {command.Usage}"; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
                                        or FormatException or ArgumentException or NotSupportedException or PlatformNotSupportedException
@@ -230,8 +230,7 @@ public sealed partial class Commands
 
     private string Overlay(string[] a)
     {
-        if (Opt(a, 1) == "close") _app.Overlay.Close();
-        else _app.Overlay.Toggle(OverlayOpenedBy.Keyboard);
+        if (Opt(a, 1) != "close" || _app.Overlay.State != Core.Overlay.OverlayState.Closed) _app.Overlay.Toggle(OverlayOpenedBy.Keyboard);
         return OverlayState();
     }
 
@@ -242,7 +241,7 @@ public sealed partial class Commands
         switch (Arg(a, 1, "text"))
         {
             case "off":
-                _app.Overlay.Pin(null, null);
+                if (_app.Overlay.State == Core.Overlay.OverlayState.Pinned) _app.Overlay.Toggle(OverlayOpenedBy.Keyboard);
                 return "Unpinned.";
             case "corner":
                 var corner = Arg(a, 2, "corner");
@@ -355,7 +354,7 @@ public sealed partial class Commands
                 if (isEvent) Thread.Sleep(50);
                 udp.Send(data, data.Length, isEvent ? new IPEndPoint(IPAddress.Loopback, eventPort) : to);
                 if (isEvent) Thread.Sleep(50);
-                if (i % 10 == 9) Thread.Sleep(1);
+                if (i % 5 == 4) Thread.Sleep(1);
             }
             var done = saved.Task.Wait(TimeSpan.FromSeconds(15));
             var live = _app.Trackers.First(t => t.Game == game).Live;

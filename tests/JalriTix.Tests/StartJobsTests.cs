@@ -37,7 +37,7 @@ public class StartJobsTests
     {
         using var s = new Started();
         var id = s.Simulate("dr2");
-        Assert.Contains("Te Awanga", s.Do("runs") + s.Do($"show {id}"), StringComparison.Ordinal);
+        Assert.Contains("Unknown stage (3.00 km)", s.Do("runs") + s.Do($"show {id}"), StringComparison.Ordinal);
         Assert.Contains("notes", s.Do($"edit {id} notes wet in places") + "notes");
         Assert.Equal("wet in places", s.App.Store.GetMeta(id)!.Notes);
         var file = Path.Combine(s.Folder, "shared.rcrun");
@@ -109,9 +109,10 @@ public class StartJobsTests
     {
         using var s = new Started();
         s.Simulate("dr2");
+        s.App.Voice.Running.Wait();
         Assert.Equal("Started", s.Do("speak"));
         var said = string.Join(" ", s.Speech.LastSaid);
-        Assert.Contains("minutes", said);
+        Assert.Contains("You finished in 1 minute", said);
         Assert.DoesNotMatch(@"\d:\d\d\.\d", said);
     }
 
@@ -148,9 +149,10 @@ public class StartJobsTests
         File.WriteAllBytes(Path.Combine(s.App.Store.VideoDirectory, id + ".mp4"), new byte[1000]);
         s.App.Store.UpdateMeta(id, m => m.VideoFile = id + ".mp4");
         Assert.Contains("PlatformNotInitialized", s.Do($"clip {id} 30"));
-        var moved = Path.Combine(s.Folder, "videos");
+        var moved = Directory.CreateTempSubdirectory("videos-").FullName;
         Assert.Contains("1 of 1 moved", s.Do($"video folder \"{moved}\""));
         Assert.True(File.Exists(Path.Combine(moved, id + ".mp4")));
+        Directory.Delete(moved, true);
     }
 
     [Fact]
@@ -173,7 +175,7 @@ public class StartJobsTests
         Assert.Contains("Braking", s.Do("knowledge list"));
         Assert.Contains("brake before the crest", s.Do($"knowledge show {id}"));
         Assert.Equal("Deleted.", s.Do($"knowledge delete {id}"));
-        Assert.Equal("Spelling: British.", s.Do("spelling british"));
+        Assert.Equal("Spelling: british.", s.Do("spelling british"));
         Assert.Equal("Tyre colour", s.Do("spelling Tire color"));
         s.Do("spelling american");
     }

@@ -60,7 +60,8 @@ public sealed class StartServicesTests : IDisposable
         _s.Simulate("acr");
         Assert.Equal("Sent.", _s.Do("profile-stats on"));
         Assert.Single(Kept("profile-stats"));
-        Assert.Equal("Removed from your profile.", _s.Do("profile-stats off"));
+        _s.Do("profile-stats off");
+        for (int i = 0; i < 150 && Kept("profile-stats").Length > 0; i++) Thread.Sleep(100);
         Assert.Empty(Kept("profile-stats"));
     }
 
