@@ -346,15 +346,20 @@ public sealed partial class Commands
             using var udp = new UdpClient();
             var to = new IPEndPoint(IPAddress.Loopback, port);
             var eventPort = game == GameCatalog.Wrc ? _app.Options.WrcEventPort : port;
+            // A standing start goes at the game's own pace, so the live launch call-out hears it as it happens; a whole
+            // stage is sent as fast as the program takes it.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int i = 0; i < packets.Count; i++)
             {
                 var data = packets[i].Data;
+                if (launch && packets[i].Time - packets[0].Time - clock.Elapsed.TotalSeconds is > 0.001 and var ahead)
+                    Thread.Sleep(TimeSpan.FromSeconds(ahead));
                 // WRC's start, end, pause and resume packets go to their own port, after the updates before them.
                 var isEvent = game == GameCatalog.Wrc && eventPort != port && !data.AsSpan(0, 4).SequenceEqual("SESU"u8);
                 if (isEvent) Thread.Sleep(50);
                 udp.Send(data, data.Length, isEvent ? new IPEndPoint(IPAddress.Loopback, eventPort) : to);
                 if (isEvent) Thread.Sleep(50);
-                if (i % 5 == 4) Thread.Sleep(1);
+                else if (i % 5 == 4) Thread.Sleep(1);
             }
             var done = saved.Task.Wait(TimeSpan.FromSeconds(15));
             var live = _app.Trackers.First(t => t.Game == game).Live;

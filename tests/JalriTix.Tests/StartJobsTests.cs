@@ -180,3 +180,25 @@ public class StartJobsTests
         s.Do("spelling american");
     }
 }
+
+[Collection("start")]
+public class StartLiveLaunchTests
+{
+    [Fact]
+    public void LiveLaunchSaysItsLineOnAStandingStartOnceTheCarsStartsAreLearned()
+    {
+        using var s = new Started();
+        for (int i = 0; i < 6; i++)
+        {
+            var start = Simulator.RecordWrcLaunch(new SimLaunch { ReactionSeconds = 0.2 + 0.05 * i })!;
+            start.Meta.Source = "recorded";
+            s.App.Store.Save(start);
+        }
+        s.App.Profiles.Refresh().Wait();
+        s.App.Settings.LiveLaunchDelay = 2;
+        s.Simulate("wrc launch");
+        var (said, at) = s.App.LiveLaunch.LastSaid!.Value;
+        Assert.InRange(at, 2 + 2, 2 + 2 + 5); // after GO (a 2 s countdown) and the 2 s delay, never over 5 s late
+        Assert.Contains(s.Printed, l => l.StartsWith("(voice)") && l.Contains(said[..10]));
+    }
+}
