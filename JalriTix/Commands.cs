@@ -338,10 +338,7 @@ public sealed partial class Commands
                 return "simulate takes wrc, dr2, rbr or acr.";
         }
 
-        var saved = new TaskCompletionSource<RunMeta>();
-        void OnSaved(RunMeta m) => saved.TrySetResult(m);
-        _app.RunSaved += OnSaved;
-        try
+        var saved = SavedAfter(() =>
         {
             using var udp = new UdpClient();
             var to = new IPEndPoint(IPAddress.Loopback, port);
@@ -361,13 +358,28 @@ public sealed partial class Commands
                 if (isEvent) Thread.Sleep(50);
                 else if (i % 5 == 4) Thread.Sleep(1);
             }
-            var done = saved.Task.Wait(TimeSpan.FromSeconds(15));
-            var live = _app.Trackers.First(t => t.Game == game).Live;
-            return $"Sent {packets.Count} packets to port {port}. " +
-                (done ? "Recorded " + App.Describe(saved.Task.Result) : "No run was recorded: " + live.Note);
+            // RBR's demo stops half way by the game quitting; the other games say so in their packets.
+            if (half && game == GameCatalog.Rbr) _app.Rbr.GameClosed();
+        });
+        return $"Sent {packets.Count} packets to port {port}. " + Recorded(saved, game);
+    }
+
+    /// <summary>Runs <paramref name="send"/> and waits for the run it drives to be saved; null when none is.</summary>
+    private RunMeta? SavedAfter(Action send)
+    {
+        var saved = new TaskCompletionSource<RunMeta>();
+        void OnSaved(RunMeta m) => saved.TrySetResult(m);
+        _app.RunSaved += OnSaved;
+        try
+        {
+            send();
+            return saved.Task.Wait(TimeSpan.FromSeconds(15)) ? saved.Task.Result : null;
         }
         finally { _app.RunSaved -= OnSaved; }
     }
+
+    private string Recorded(RunMeta? saved, string game) => saved is not null ? "Recorded " + App.Describe(saved)
+        : "No run was recorded: " + _app.Trackers.First(t => t.Game == game).Live.Note;
 
     /// <summary>ACR is read from shared memory, which only the game writes: its demo goes straight to the tracker.</summary>
     private string SimulateAcr(SimStage stage, SimDriver driver, bool half)
@@ -375,18 +387,12 @@ public sealed partial class Commands
         var drive = Dr2Simulator.Record(stage, driver) ?? throw new InvalidOperationException("The demo drive did not record.");
         var snapshots = AcrSimulator.Snapshots(drive, "ks_sweet_lamb", "", "ks_hyundai_i20_wrc").ToList();
         if (half) snapshots = snapshots.Take(snapshots.Count / 2).ToList();
-        var saved = new TaskCompletionSource<RunMeta>();
-        void OnSaved(RunMeta m) => saved.TrySetResult(m);
-        _app.RunSaved += OnSaved;
-        try
+        var saved = SavedAfter(() =>
         {
             var start = DateTime.UtcNow;
             foreach (var (time, snapshot) in snapshots) _app.Acr.Handle(snapshot, start.AddSeconds(time));
             if (half) _app.Acr.GameClosed();
-            var done = saved.Task.Wait(TimeSpan.FromSeconds(15));
-            return $"Sent {snapshots.Count} snapshots. " +
-                (done ? "Recorded " + App.Describe(saved.Task.Result) : "No run was recorded: " + _app.Acr.Live.Note);
-        }
-        finally { _app.RunSaved -= OnSaved; }
+        });
+        return $"Sent {snapshots.Count} snapshots. " + Recorded(saved, GameCatalog.Acr);
     }
 }

@@ -82,6 +82,7 @@ public class StartTests
     [Theory]
     [InlineData("wrc")]
     [InlineData("dr2")]
+    [InlineData("rbr")]
     public void StageStoppedHalfWayLeavesANotFinishedRun(string game)
     {
         using var s = new Started();
