@@ -126,7 +126,8 @@ public sealed partial class Commands
 
     private Run Load(string id) => _app.Store.Load(Meta(id).Id) ?? throw new InvalidOperationException($"Run '{id}' could not be read.");
 
-    private string Help() => string.Join(Environment.NewLine, _table.Select(c => $"{c.Usage,-60} {c.What}"));
+    private string Help() => string.Join(Environment.NewLine, _table.Select(c =>
+        c.Usage.Length < 60 ? $"{c.Usage,-60} {c.What}" : $"{c.Usage}{Environment.NewLine}{"",-60} {c.What}"));
 
     private string Status()
     {
