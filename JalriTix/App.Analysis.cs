@@ -85,13 +85,13 @@ public sealed partial class App
             foreach (var m in finished) if (Store.Load(m.Id) is { } run) builder.Add(run);
             theoretical = builder.Build(best.Meta.Id).TheoreticalBest;
         }
-        if (metas.FirstOrDefault() is { } last && Store.Load(last.Id) is { } lastRun)
+        if (metas.LastOrDefault() is { } last && Store.Load(last.Id) is { } lastRun)
         {
             var (_, review, words) = Review(lastRun);
             launchTry = Core.Analysis.Briefing.LaunchTry(review.Launch);
             remember = words?.Focus?.Try;
         }
-        var trend = metas.FirstOrDefault() is { } latest ? Trend(latest) : null;
+        var trend = metas.LastOrDefault() is { } latest ? Trend(latest) : null;
         return Core.Analysis.Briefing.Write(new BriefingFacts(game, stageKey, title, car, metas.Count,
             finished.Count > 0 ? finished.Min(m => m.TimeSeconds + m.PenaltySeconds) : null, theoretical,
             launchTry ?? "", remember ?? "", trend?.Spots ?? []));

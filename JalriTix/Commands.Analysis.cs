@@ -47,10 +47,11 @@ public sealed partial class Commands
     private string History(string id)
     {
         var run = Load(id);
-        var builder = new StageHistoryBuilder(run);
-        foreach (var other in SameStage(run.Meta)) builder.Add(other);
+        var runs = SameStage(run.Meta);
+        var builder = new StageHistoryBuilder(runs.Where(r => r.Meta.Finished).MinBy(r => r.Meta.TimeSeconds) ?? run);
+        foreach (var other in runs) builder.Add(other);
         var h = builder.Build(run.Meta.Id);
-        var text = new StringBuilder($"{h.Stage} in the {h.Car}: {h.RunCount} runs, {h.FinishedCount} finished.").AppendLine();
+        var text = new StringBuilder($"{h.Stage} in the {h.Car}: {h.RunCount} run{(h.RunCount == 1 ? "" : "s")}, {h.FinishedCount} finished.").AppendLine();
         if (h.BestActual is { } best) text.AppendLine($"Best: {StageTrend.StageTime(best)}");
         text.AppendLine(h.TheoreticalBest is { } t ? $"Theoretical best from your best sections: {StageTrend.StageTime(t)}"
             : $"No theoretical best: {h.WhyNoTheoreticalBest}");
@@ -78,7 +79,7 @@ public sealed partial class Commands
         var text = new StringBuilder(section.Heading ?? section.TooFew).AppendLine();
         foreach (var (label, lines) in new[] { ("Better", section.Better), ("Worse", section.Worse), ("Steady", section.Steady) })
             foreach (var line in lines) text.AppendLine($"{label}: {line.Text}");
-        if (section.Next is { } next) text.AppendLine($"Next: {next.Title}. {next.Try}");
+        if (section.Next is { } next) text.AppendLine("Next: " + (next.Title is null ? next.Text : $"{next.Title}. {next.Text} {next.Try}"));
         return text.ToString().TrimEnd();
     }
 
@@ -93,7 +94,7 @@ public sealed partial class Commands
             all.Select(SlipProfile.SurfaceOf).Distinct().ToList(), all.Select(m => m.Car).Distinct().ToList());
         var text = new StringBuilder(p.Headline).AppendLine();
         foreach (var t in p.ByType)
-            text.AppendLine($"  {t.Label}: {t.Count} corners, grip used {t.GripUsedPct:0}%, min {t.MedianMinKmh:0} km/h");
+            text.AppendLine($"  {t.Label}: {t.Count} corners, " + (t.GripUsedPct is { } g ? $"grip used {g:0}%, " : "") + $"min {t.MedianMinKmh:0} km/h");
         if (p.LeftRightGapPct is { } gap) text.AppendLine($"Left against right: {gap:+0;-0;0}%");
         return text.ToString().TrimEnd();
     }
@@ -103,8 +104,7 @@ public sealed partial class Commands
         var run = Load(id);
         var reading = LaunchCoach.ForRun(run, _app.Profiles.For(run.Meta), _app.Units);
         if (reading is null) return "No start to read in this run.";
-        var text = new StringBuilder($"{reading.Title} ({LaunchCoach.VerdictWords(reading.Verdict)})").AppendLine();
-        text.AppendLine($"To {reading.Measure}: {reading.Seconds:0.00} s" + (reading.BestSeconds is { } b ? $", your best {b:0.00} s" : ""));
+        var text = new StringBuilder(reading.Title).AppendLine();
         foreach (var says in reading.Says) text.AppendLine("  " + says);
         if (!string.IsNullOrEmpty(reading.Try)) text.AppendLine("Try: " + reading.Try);
         return text.ToString().TrimEnd();
@@ -115,7 +115,8 @@ public sealed partial class Commands
         var run = Load(id);
         var cal = WheelSlip.Calibrate(run);
         var text = new StringBuilder($"Wheel slip: {cal.Availability}" + (string.IsNullOrEmpty(cal.Reason) ? "" : $" ({cal.Reason})")).AppendLine();
-        if (cal.HasSlip) text.AppendLine($"Driven wheels: {cal.DrivenAxle}, free wheels run {cal.FreeWheelMedian * 100:0.0}% off the road speed.");
+        if (cal.HasSlip) text.AppendLine($"Driven wheels: {cal.DrivenAxle ?? "not clear from this run"}" +
+            (cal.FreeWheelMedian is { } free ? $", free wheels run {free * 100:0.0}% off the road speed." : "."));
         var review = _app.Review(run).Review;
         if (review.Slip is { } slip)
         {
@@ -158,7 +159,7 @@ public sealed partial class Commands
         var metas = _app.Store.List();
         if (!ShareCard.Offered(run.Meta, _app.Attempts())) return "Only a recorded run you kept has a share card.";
         var card = ShareCard.Build(run, self, review, words!, GameCatalog.NameOf(run.Meta.Game), ShareCard.PersonalBest(run.Meta, metas));
-        var text = new StringBuilder($"{card.GameName}: {card.Stage}, {card.Location} in the {card.Car}").AppendLine();
+        var text = new StringBuilder($"{card.GameName}: {App.Title(run.Meta)} in the {card.Car}").AppendLine();
         text.AppendLine((card.Finished && card.TimeSeconds is { } t ? StageTrend.StageTime(t) : "Not finished") + (card.PersonalBest ? "  Personal best!" : ""));
         if (card.Conditions is { } conditions) text.AppendLine(conditions);
         foreach (var item in card.Items) text.AppendLine($"  {item.Number}. {item.What} at {item.Where}: {item.Seconds:0.0} s");
@@ -171,7 +172,7 @@ public sealed partial class Commands
     {
         var m = Meta(id);
         var b = _app.BriefingFor(m.Game, m.StageKey, m.Car, App.Title(m));
-        return string.Join(Environment.NewLine, b.Lines.Select(l => string.IsNullOrEmpty(l.Label) ? l.Text : $"{l.Label}: {l.Text}")
+        return string.Join(Environment.NewLine, b.Lines.Select(l => string.IsNullOrEmpty(l.Label) ? l.Text : $"{l.Label} {l.Text}")
             .Append("Spoken: " + b.Spoken));
     }
 
@@ -200,9 +201,11 @@ public sealed partial class Commands
     {
         var s = VehicleStats.Compute(Load(id));
         var text = new StringBuilder($"Top speed {s.TopKmh:0} km/h, {s.MaxRpm:0} rpm at most, {s.Upshifts} upshifts, {s.Downshifts} downshifts, " +
-            $"{s.HandbrakePulls} handbrake pulls, front brakes {s.FrontBrakeHeatPct:0}% of the heat.").AppendLine();
+            $"{s.HandbrakePulls} handbrake pulls" + (s.FrontBrakeHeatPct > 0 ? $", front brakes {s.FrontBrakeHeatPct:0}% of the heat." : ".")).AppendLine();
         foreach (var g in s.Gears)
             text.AppendLine($"  gear {g.Gear}: {g.SharePct:0}% of the time, up to {g.MaxKmh:0} km/h" + (g.UpshiftRpm is { } r ? $", shifts up at {r:0} rpm" : ""));
+        foreach (var w in s.Wheels.Where(w => w.TravelMm > 0))
+            text.AppendLine($"  {w.Wheel}: suspension travel {w.TravelMm:0} mm" + (w.BrakePeakC > 0 ? $", brakes up to {w.BrakePeakC:0} °C" : ""));
         if (s.WidestGap() is { } gap) text.AppendLine($"Widest gap: {gap.From} to {gap.To}, revs drop {gap.DropPct:0}%.");
         return text.ToString().TrimEnd();
     }
