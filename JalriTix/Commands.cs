@@ -34,7 +34,7 @@ public sealed partial class Commands
             ("export", "export <run> <file> [tag]", "write a run, with your driver card, to share", Export),
             ("import", "import <file>", "bring in a shared run as a reference", a => Import(Arg(a, 1, "file"))),
             ("csv", "csv <run> [file]", "write a run's channels as CSV", Csv),
-            ("simulate", "simulate wrc|dr2|rbr|acr [launch|half] [clubman] [seed]", "drive a demo stage into the running program", Simulate),
+            ("simulate", "simulate wrc|dr2|rbr|acr [launch|half] [clubman] [fast] [seed]", "drive a demo stage into the running program", Simulate),
             ("speak", "speak [run|sample|stop]", "the spoken debrief of the latest run, or a run", Speak),
             ("overlay", "overlay [close]", "open or close the overlay", a => Overlay(a)),
             ("next", "next", "the overlay's next line", _ => { _app.Overlay.Next(); return OverlayState(); }),
@@ -305,7 +305,7 @@ public sealed partial class Commands
     {
         var game = Arg(a, 1, "game");
         var words = a.Skip(2).ToList();
-        bool launch = words.Contains("launch"), half = words.Contains("half");
+        bool launch = words.Contains("launch"), half = words.Contains("half"), realTime = launch || !words.Contains("fast");
         var driver = words.Contains("clubman") ? SimDriver.Clubman : SimDriver.Ace;
         var seed = words.Select(w => int.TryParse(w, out var n) ? n : (int?)null).FirstOrDefault(n => n is not null) ?? 1;
         var stage = SimStage.Generate(seed, 3000);
@@ -344,13 +344,13 @@ public sealed partial class Commands
             using var udp = new UdpClient();
             var to = new IPEndPoint(IPAddress.Loopback, port);
             var eventPort = game == GameCatalog.Wrc ? _app.Options.WrcEventPort : port;
-            // A standing start goes at the game's own pace, so the live launch call-out hears it as it happens; a whole
-            // stage is sent as fast as the program takes it.
+            // At the game's own pace, as the trackers time a run by the clock: sent faster, the run's clock runs fast
+            // too, and what is timed by it (the launch) comes out short.
             var clock = System.Diagnostics.Stopwatch.StartNew();
             for (int i = 0; i < packets.Count; i++)
             {
                 var data = packets[i].Data;
-                if (launch && packets[i].Time - packets[0].Time - clock.Elapsed.TotalSeconds is > 0.001 and var ahead)
+                if (realTime && packets[i].Time - packets[0].Time - clock.Elapsed.TotalSeconds is > 0.001 and var ahead)
                     Thread.Sleep(TimeSpan.FromSeconds(ahead));
                 // WRC's start, end, pause and resume packets go to their own port, after the updates before them.
                 var isEvent = game == GameCatalog.Wrc && eventPort != port && !data.AsSpan(0, 4).SequenceEqual("SESU"u8);

@@ -29,10 +29,10 @@ public sealed class Started : IDisposable
 
     public string Do(string line) => Commands.Execute(line);
 
-    /// <summary>The id of the run the last simulate recorded.</summary>
+    /// <summary>Drives a demo stage, as fast as the program takes it, and gives the id of the run it recorded.</summary>
     public string Simulate(string what)
     {
-        var answer = Do("simulate " + what);
+        var answer = Do("simulate " + what + " fast");
         Assert.Contains("Recorded", answer);
         return App.LastSavedId!;
     }
