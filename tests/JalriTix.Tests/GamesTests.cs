@@ -112,7 +112,7 @@ public class GamesTests
         Assert.Equal(Simulator.StageTime(frames), run.Meta.TimeSeconds, 3);
         Assert.Equal(frames[^1].Gear, run[Ch.Gear][^1]);
         Assert.Equal(1, tracker.Live.Unrecognised);
-        Assert.Equal(frames.Count + 1, tracker.Live.Packets);
+        Assert.Equal(frames.Count + 1 + RbrSimulator.CountdownSeconds * Simulator.FrameRate, tracker.Live.Packets);
     }
 
     [Fact]

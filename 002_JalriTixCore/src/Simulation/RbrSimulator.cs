@@ -13,11 +13,16 @@ public static class RbrSimulator
 {
     private const int Car = 0;
 
-    /// <summary>One datagram per frame from the start line, then one on the finish line at the stage time.</summary>
+    /// <summary>Seconds of datagrams on the start line with the clock at 0 before it runs, as the game sends through its countdown.</summary>
+    public const double CountdownSeconds = 5;
+
+    /// <summary>The countdown at negative times, one datagram per frame from the start line, then one on the finish line at the stage time.</summary>
     public static IEnumerable<(double Time, byte[] Data)> Packets(SimStage stage, List<SimFrame> frames)
     {
         if (frames.Count == 0) yield break;
         uint steps = 0;
+        for (int i = (int)(CountdownSeconds * Simulator.FrameRate); i > 0; i--)
+            yield return (-i / Simulator.FrameRate, Make(stage, frames[0], 0, 0, steps++));
         foreach (var f in frames)
             yield return (f.Time, Make(stage, f, f.Time, f.Distance, steps++));
         var end = Simulator.StageTime(frames);
