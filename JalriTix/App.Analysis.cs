@@ -58,7 +58,7 @@ public sealed partial class App
             foreach (var also in words.Also) text.AppendLine("  Also: " + also.Title);
             if (words.GoingWell is { } well) text.AppendLine("Going well: " + well);
         }
-        if (review.Launch is { } launch) text.AppendLine($"Launch: {launch.Title}");
+        if (review.Launch is { } launch) text.AppendLine($"{launch.Title}: {launch.Says.FirstOrDefault()}");
         return text.ToString().TrimEnd();
     }
 
