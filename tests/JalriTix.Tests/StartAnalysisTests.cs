@@ -45,7 +45,8 @@ public class StartAnalysisTests
     public void ProfileLeavesOutTheGripWhereABandHasNone()
     {
         using var s = new Started();
-        s.Simulate("wrc clubman");
+        var first = s.Do($"profile {s.Simulate("wrc clubman")}");
+        Assert.Contains("to practice.", first); // the headline's spelling marker never shows
         var profile = s.Do($"profile {s.Simulate("wrc")}");
         Assert.Matches(@"\d corners, min \d+ km/h", profile);
         Assert.Contains("Grade 1, tightest", profile);
