@@ -40,8 +40,8 @@ public sealed record AppOptions
     public int WrcPort { get; init; } = WrcListener.DefaultUpdatePort;
     public int WrcEventPort { get; init; } = WrcListener.DefaultEventPort;
     public int RbrPort { get; init; } = RbrListener.DefaultPort;
-    public int Dr2Port { get; init; } = Dr2Port20777;
-    public const int Dr2Port20777 = 20777;
+    /// <summary>DiRT Rally 2.0's own telemetry port.</summary>
+    public int Dr2Port { get; init; } = 20777;
 }
 
 /// <summary>
@@ -111,8 +111,8 @@ public sealed partial class App : IDisposable
         {
             AppVersion = Version, Channel = Settings.Channel, Stage = () => (StageInProgress, ActiveGame ?? ""),
         };
-        AppDomain.CurrentDomain.UnhandledException += (_, e) => { if (e.ExceptionObject is Exception ex) Crashed("unhandled", ex); };
-        TaskScheduler.UnobservedTaskException += (_, e) => Crashed("task", e.Exception);
+        AppDomain.CurrentDomain.UnhandledException += OnUnhandled;
+        TaskScheduler.UnobservedTaskException += OnUnobserved;
         Crashes.Prune(DateTime.UtcNow);
         CrashSender = new CrashSender(Crashes, Server.PostCrash, () => StageInProgress);
         ProfileStatsSender = new ProfileStatsSender(options.DataFolder, now => ProfileStats.Build(Store.List(), Version, now),
@@ -203,6 +203,13 @@ public sealed partial class App : IDisposable
         try { action(); }
         catch (Exception ex) { Crashed(where, ex); _print($"Error in {where}: {ex.Message}"); }
     }
+
+    private void OnUnhandled(object? sender, UnhandledExceptionEventArgs e)
+    {
+        if (e.ExceptionObject is Exception ex) Crashed("unhandled", ex);
+    }
+
+    private void OnUnobserved(object? sender, UnobservedTaskExceptionEventArgs e) => Crashed("task", e.Exception);
 
     public void Crashed(string source, Exception ex)
     {
@@ -348,6 +355,8 @@ public sealed partial class App : IDisposable
 
     public void Dispose()
     {
+        AppDomain.CurrentDomain.UnhandledException -= OnUnhandled;
+        TaskScheduler.UnobservedTaskException -= OnUnobserved;
         _stop.Cancel();
         _tick.Dispose();
         _wrcListener.Dispose();
