@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Versioning;
 using JalriTix.Core.Analysis;
 using JalriTix.Core.Crash;
 using JalriTix.Core.Games;
@@ -11,13 +10,12 @@ using JalriTix.Core.Games.Rbr;
 using JalriTix.Core.Games.Wrc;
 using JalriTix.Core.Knowledge;
 using JalriTix.Core.Online;
-using JalriTix.Core.Versioning;
 using JalriTix.Core.Overlay;
-using JalriTix.Core.Screen;
 using JalriTix.Core.Speech;
+using JalriTix.Core.Survey;
 using JalriTix.Core.Telemetry;
 using JalriTix.Core.Text;
-using JalriTix.Core.Video;
+using JalriTix.Core.Versioning;
 using JalriTix.Win;
 
 namespace JalriTix;
@@ -178,6 +176,10 @@ public sealed partial class App : IDisposable
                 NotRunning.Add((part, why));
             print("No voice off Windows: what the voice would say is shown as text.");
         }
+        if (SurveyRules.CardShown(SurveyStore.InDataFolder(options.DataFolder).Value, DateTime.UtcNow))
+            _print("A two-minute survey helps shape the coach: survey questions, then survey answer, or survey not-now.");
+        if (ProfileStatsOffer.Shown(options.Server is not null, Settings.ProfileStats, Settings.ProfileStatsAnswered, StageInProgress))
+            _print("Show your stage statistics on your online profile? profile-stats on, or profile-stats off.");
     }
 
     /// <summary>True while a stage is being recorded in any game.</summary>

@@ -12,7 +12,7 @@ public sealed partial class Commands
     private IEnumerable<(string, string, string, Func<string[], string>)> ServiceCommands() =>
     [
         ("crash", "crash [list|show <id>|approve <id> [note]|send|delete <id>]", "crash reports kept on this PC", Crash),
-        ("survey", "survey [questions|answer <key>=<option,...>... [keep]|send|delete]", "the short survey", Survey),
+        ("survey", "survey [questions|answer <key>=<option,...>... [keep]|not-now|send|delete]", "the short survey", Survey),
         ("profile-stats", "profile-stats [on|off|send]", "your stage statistics on your online profile", ProfileStats),
         ("update", "update [channel <stable|staging>]", "check for a newer version", Update),
         ("changelog", "changelog [channel]", "what changed in the channel's releases", Changelog),
@@ -76,6 +76,9 @@ public sealed partial class Commands
                 var send = !a.Contains("keep");
                 var state = store.Update(st => SurveyRules.Save(st, answers, send));
                 return send ? SendSurvey() : $"Kept on this PC{(state.Pending == SurveyPending.Delete ? "; the sent answers are deleted on send" : "")}.";
+            case "not-now":
+                store.Update(st => SurveyRules.NotNow(st, DateTime.UtcNow));
+                return "Not now.";
             case "send":
                 return SendSurvey();
             case "delete":
@@ -98,8 +101,8 @@ public sealed partial class Commands
         var sender = _app.ProfileStatsSender;
         switch (Opt(a, 1))
         {
-            case "on": _app.Settings.ProfileStats = true; sender.TurnedOn(); break;
-            case "off": _app.Settings.ProfileStats = false; sender.TurnedOff(); break;
+            case "on": _app.Settings.ProfileStats = _app.Settings.ProfileStatsAnswered = true; sender.TurnedOn(); break;
+            case "off": (_app.Settings.ProfileStats, _app.Settings.ProfileStatsAnswered) = (false, true); sender.TurnedOff(); break;
             case "send": break;
             case null:
                 return $"Profile stats {(_app.Settings.ProfileStats ? "on" : "off")}, last sent {_app.ProfileStatsSender.State.LastSentUtc?.ToString("u") ?? "never"}.";

@@ -31,6 +31,7 @@ public sealed class Settings
     public List<string> DismissedControls { get; set; } = new();
     public string Channel { get; set; } = "stable";
     public bool ProfileStats { get; set; }
+    public bool ProfileStatsAnswered { get; set; }
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
