@@ -73,6 +73,8 @@ public sealed partial class App : IDisposable
     public CrashSender CrashSender { get; }
     public ProfileStatsSender ProfileStatsSender { get; }
     public KnowledgeBase Knowledge { get; }
+    /// <summary>The articles that come with the program, their figures in its figures folder.</summary>
+    public static string ArticlesFolder => Path.Combine(AppContext.BaseDirectory, "articles");
     private readonly UpdateSchedule _updates = new(DateTime.UtcNow);
 
     /// <summary>Parts that are not running, and why.</summary>
@@ -102,7 +104,7 @@ public sealed partial class App : IDisposable
         Store = new RunStore(Path.Combine(options.DataFolder, "runs"));
         if (Settings.VideoFolder is { } videos) Store.UseVideoFolders(videos, []);
         Server = new ServerLink(options.Server, Version, options.Driver);
-        Knowledge = new KnowledgeBase(Path.Combine(AppContext.BaseDirectory, "articles"), Path.Combine(options.DataFolder, "notes"));
+        Knowledge = new KnowledgeBase(ArticlesFolder, Path.Combine(options.DataFolder, "notes"));
 
         Crashes = CrashStore.InDataFolder(options.DataFolder);
         _crashContext = new CrashContext(CrashScrubber.ForThisPc(), Environment.TickCount64)

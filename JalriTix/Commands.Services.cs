@@ -1,4 +1,5 @@
 using System.Text;
+using JalriTix.Core.Knowledge;
 using JalriTix.Core.Online;
 using JalriTix.Core.Survey;
 using JalriTix.Core.Text;
@@ -147,7 +148,10 @@ public sealed partial class Commands
                 return all.Count == 0 ? "No articles or notes yet." : string.Join(Environment.NewLine, all.Select(x => $"{x.Id}  {x.Category}: {x.Title}"));
             case "show":
                 var article = kb.Get(Arg(a, 2, "article id")) ?? throw new InvalidOperationException("No such article.");
-                return $"{article.Title}{Environment.NewLine}{article.Body}";
+                var figures = Path.Combine(App.ArticlesFolder, "figures");
+                return string.Join(Environment.NewLine, KnowledgeFigures.ReferencedIn(article.Body).Select(name =>
+                        $"Figure {name}: " + (KnowledgeFigures.Load(figures, name) is null ? "missing, or not a safe SVG" : Path.Combine(figures, name + ".svg")))
+                    .Prepend(article.Body).Prepend(article.Title));
             case "note":
                 var note = kb.SaveNote(null, Arg(a, 2, "title"), "My notes", "", null, Rest(a, 3, "text"));
                 return $"Saved note {note.Id}.";
