@@ -113,7 +113,7 @@ public sealed partial class Commands
                 s.VideoFolder = folder;
                 _app.Store.UseVideoFolders(folder, old);
                 _app.SaveSettings();
-                if (items.Count == 0) return $"Videos go to {folder}.";
+                if (items.Count == 0) break;
                 var mover = Mover();
                 if (!mover.Start(folder, items)) return "A move is still under way: see video moves.";
                 mover.Resume().Wait();
@@ -126,8 +126,14 @@ public sealed partial class Commands
         _app.SaveSettings();
         return $"Video {(s.Video ? "on" : "off")}, {VideoSizes.Of(s.VideoSize).Name}, sound {(s.VideoSound ? "on" : "off")}, in {_app.Store.VideoDirectory}. " +
             VideoSizes.FiveMinutes(VideoSizes.Of(s.VideoSize)) + " for five minutes." +
-            (OperatingSystem.IsWindows() ? "" : " Recording needs Windows.");
+            (OperatingSystem.IsWindows() ? "" : " Recording needs Windows.") +
+            (VideoFolders.ShowNotice(VideoFolders.CoveringRoot(_app.Store.VideoDirectory, SyncedRoots()) is not null, s.Video, "")
+                ? " " + VideoFolders.OneDriveWarning(VideoSizes.Of(s.VideoSize)) : "");
     }
+
+    /// <summary>The folders OneDrive backs up on this PC.</summary>
+    private static IEnumerable<string> SyncedRoots() =>
+        new[] { "OneDrive", "OneDriveConsumer", "OneDriveCommercial" }.Select(Environment.GetEnvironmentVariable).OfType<string>();
 
     private static string MoveText(VideoMoveStatus? s) => s is null ? "No move." :
         $"Move to {s.Target}: {s.State}, {s.Moved} of {s.Total} moved" +
