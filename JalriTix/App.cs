@@ -76,6 +76,7 @@ public sealed partial class App : IDisposable
     /// <summary>The articles that come with the program, their figures in its figures folder.</summary>
     public static string ArticlesFolder => Path.Combine(AppContext.BaseDirectory, "articles");
     private readonly UpdateSchedule _updates = new(DateTime.UtcNow);
+    private StageBriefing? _briefed;
 
     /// <summary>Parts that are not running, and why.</summary>
     public List<(string Part, string Why)> NotRunning { get; } = new();
@@ -252,6 +253,11 @@ public sealed partial class App : IDisposable
         if (Options.Server is not null)
             _ = ProfileStatsSender.StepAsync(Settings.ProfileStats).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         Briefing.Update(live, Settings.Briefing, (l, _) => BriefingFor(l.Game, l.StageKey, l.Car, l.Stage));
+        if (Briefing.Current is { } briefing && !ReferenceEquals(briefing, _briefed))
+        {
+            _briefed = briefing;
+            _print(string.Join(Environment.NewLine, briefing.Lines.Select(l => l.Text).Prepend($"Before {briefing.Title}:")));
+        }
         // A game that was running and is gone has ended its stage.
         foreach (var game in GameCatalog.All)
         {
