@@ -75,7 +75,7 @@ public sealed partial class App
     /// <summary>The briefing before a stage, from the runs already driven on it in this car.</summary>
     public StageBriefing BriefingFor(string game, string stageKey, string car, string title)
     {
-        var metas = BriefingRuns(game, stageKey, car);
+        var metas = Core.Analysis.Briefing.ComparableRuns(Store.List(), game, stageKey, car, Attempts());
         var finished = metas.Where(m => m.Finished).ToList();
         double? theoretical = null;
         string? launchTry = null, remember = null;
@@ -100,16 +100,13 @@ public sealed partial class App
     /// <summary>
     /// The trend of a run's stage and car, up to that run; null with fewer than two runs to hold it against.
     /// </summary>
-    public (TrendFacts Facts, TrendCoaching Coaching, IReadOnlyList<TrendSpot> Spots)? Trend(RunMeta meta)
+    public (TrendCoaching Coaching, IReadOnlyList<TrendSpot> Spots)? Trend(RunMeta meta)
     {
         var runs = StageTrend.SameStageRuns(Store.List(), meta, Attempts()).Where(m => m.RecordedUtc <= meta.RecordedUtc)
             .TakeLast(CauseTuning.TrendWindow - 1).Append(meta)
             .Select(m => Store.Load(m.Id)).OfType<Run>().Select(r => (r, Review(r).Review)).ToList();
         if (runs.Count < 2) return null;
         var facts = StageTrend.Build(runs);
-        return (facts, TrendCoach.Write(facts, Units), StageTrend.Spots(facts, Units));
+        return (TrendCoach.Write(facts, Units), StageTrend.Spots(facts, Units));
     }
-
-    private List<RunMeta> BriefingRuns(string game, string stageKey, string car) =>
-        Core.Analysis.Briefing.ComparableRuns(Store.List(), game, stageKey, car, Attempts());
 }

@@ -15,9 +15,6 @@ public sealed class ConsoleOverlay(Action<string> print, App app) : IOverlayHost
     private string[] _lines = [];
     private int _at;
 
-    public bool Shown { get; private set; }
-    public string? Pinned { get; private set; }
-
     public string ExclusiveFullscreenGame()
     {
         if (!OperatingSystem.IsWindows() || !ForegroundWindow.ExclusiveFullscreen()) return null!;
@@ -33,26 +30,22 @@ public sealed class ConsoleOverlay(Action<string> print, App app) : IOverlayHost
             ? app.ReviewText(run).Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             : ["No run yet."];
         _at = 0;
-        Shown = true;
         print($"[overlay] {_lines[0]}");
     }
 
     public void Hide(bool restoreFocus)
     {
-        Shown = false;
         print("[overlay] closed");
         if (restoreFocus && OperatingSystem.IsWindows() && _before != IntPtr.Zero) ForegroundWindow.Activate(_before);
     }
 
     public void ShowPinned(string change, string backup, string corner)
     {
-        Pinned = change;
         print($"[overlay {corner}] {change}" + (string.IsNullOrEmpty(backup) ? "" : $" (was {backup})"));
     }
 
     public void HidePinned()
     {
-        Pinned = null;
         print("[overlay] pinned line removed");
     }
 
