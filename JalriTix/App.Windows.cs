@@ -26,12 +26,12 @@ public sealed partial class App
     private ScreenOcr? _ocr;
 
     /// <summary>What each binding does when its hotkey or wheel button is pressed.</summary>
-    public void Press(string binding)
+    public void Press(string binding, OverlayOpenedBy by = OverlayOpenedBy.Keyboard)
     {
         switch (binding)
         {
             case OverlayBindings.Speech: Voice.Toggle(); break;
-            case OverlayBindings.Open: Overlay.Toggle(OverlayOpenedBy.Keyboard); break;
+            case OverlayBindings.Open: Overlay.Toggle(by); break;
             case OverlayBindings.Next: Overlay.Next(); break;
             case OverlayBindings.Select: Overlay.Select(); break;
         }
@@ -66,13 +66,13 @@ public sealed partial class App
             Refuse = (slot, button) => OverlayBindings.WheelRefused(slot, button, WheelBindings()),
         };
         _windows.Add(Wheel);
-        Wheel.Pressed += () => Press(OverlayBindings.Speech);
+        Wheel.Pressed += () => Press(OverlayBindings.Speech, OverlayOpenedBy.Wheel);
         Wheel.Bound += button => Remember(s => s.WheelButtons[OverlayBindings.Speech] = button);
         if (Settings.WheelButtons.TryGetValue(OverlayBindings.Speech, out var speechButton)) Wheel.Bind(speechButton);
         foreach (var binding in new[] { OverlayBindings.Open, OverlayBindings.Next, OverlayBindings.Select })
         {
             var slot = Wheel.AddSlot(binding, () => StageInProgress);
-            slot.Pressed += () => Press(binding);
+            slot.Pressed += () => Press(binding, OverlayOpenedBy.Wheel);
             slot.Bound += button => Remember(s => s.WheelButtons[binding] = button);
             if (Settings.WheelButtons.TryGetValue(binding, out var button)) slot.Bind(button);
             WheelSlots[binding] = slot;
@@ -84,11 +84,11 @@ public sealed partial class App
         _windows.Add(reader);
         var block = new RbrGapBlock();
         _windows.Add(block);
-        var gapTimer = new Timer(_ =>
+        var gapTimer = new Timer(_ => Guard("RBR live gap", () =>
         {
             var (show, text) = RbrGap.Draw();
             block.Write(show, text, 0.5f, 0.1f, (float)(RbrGap.LastGap ?? 0));
-        }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(50));
+        }), null, TimeSpan.Zero, TimeSpan.FromMilliseconds(50));
         _windows.Add(gapTimer);
 
         _ocr = ScreenOcr.Create();
@@ -105,7 +105,7 @@ public sealed partial class App
     private void WatchScreens()
     {
         var game = GameCatalog.All.FirstOrDefault(g => ForegroundWindow.ProcessName(ForegroundWindow.Get()) == g.ProcessName);
-        if (_screens is { HasExited: false } && game is not null && _screens.Target.ProcessId != 0) return;
+        if (_screens is { HasExited: false } && game is not null && _screens.Target.ProcessId != 0 && !StageInProgress) return;
         _screens?.Dispose();
         _screens = null;
         if (game is null || StageInProgress || CaptureTarget.ForProcess(game.ProcessName) is not { } target) return;
@@ -139,6 +139,8 @@ public sealed partial class App
     {
         if (Interlocked.Exchange(ref _recording, null) is not { } recording) return;
         recording.StopAsync().GetAwaiter().GetResult();
+        if (recording.LastError.Length > 0) _print("Recording: " + recording.LastError);
+        if (recording.FellBack) _print("Recording: " + VideoSizes.FellBackLine(recording.Size));
         if (meta is null || !File.Exists(recording.FilePath))
         {
             try { File.Delete(recording.FilePath); } catch (IOException) { }

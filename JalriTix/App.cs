@@ -103,7 +103,7 @@ public sealed partial class App : IDisposable
         _settingsPath = Path.Combine(options.DataFolder, "settings.json");
         Settings = Settings.Load(_settingsPath);
         Store = new RunStore(Path.Combine(options.DataFolder, "runs"));
-        if (Settings.VideoFolder is { } videos) Store.UseVideoFolders(videos, []);
+        if (Settings.VideoFolder is { } videos) Store.UseVideoFolders(videos, Settings.EarlierVideoFolders);
         Server = new ServerLink(options.Server, Version, options.Driver);
         Knowledge = new KnowledgeBase(ArticlesFolder, Path.Combine(options.DataFolder, "notes"));
 
@@ -336,6 +336,7 @@ public sealed partial class App : IDisposable
         {
             case GameCatalog.Wrc:
                 meta.Setup ??= WrcSetup.ToSetup();
+                if (WrcSetup.Surface.Length > 0) (meta.Conditions ??= new RunConditions()).Surface = WrcSetupCapture.SurfaceName(WrcSetup.Surface);
                 WrcSetup.Clear();
                 break;
             case GameCatalog.Acr or GameCatalog.Dr2:
@@ -374,7 +375,7 @@ public sealed partial class App : IDisposable
         _dr2Socket?.Dispose();
         LiveLaunch.RunEnded();
         Voice.Stop();
-        foreach (var part in _windows) part.Dispose();
+        foreach (var part in Enumerable.Reverse(_windows)) part.Dispose();
         _rbrCapture.Dispose();
         _acrCapture.Dispose();
     }

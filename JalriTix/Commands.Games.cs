@@ -105,12 +105,13 @@ public sealed partial class Commands
                 break;
             case "folder":
                 var folder = Path.GetFullPath(Rest(a, 2, "folder"));
-                if (VideoFolders.Problem(folder, [_app.Options.DataFolder]) is { } problem) return problem;
+                if (VideoFolders.Problem(folder, [AppContext.BaseDirectory]) is { } problem) return problem;
                 var items = _app.Store.List().Select(m => (Meta: m, Path: _app.Store.VideoPath(m))).Where(v => v.Path is not null)
                     .Select(v => new VideoMoveItem { RunId = v.Meta.Id, Name = App.Title(v.Meta), File = Path.GetFileName(v.Path!),
                         From = Path.GetDirectoryName(v.Path!)!, Bytes = new FileInfo(v.Path!).Length }).ToList();
                 var old = _app.Store.VideoDirectories;
                 s.VideoFolder = folder;
+                s.EarlierVideoFolders = [.. old];
                 _app.Store.UseVideoFolders(folder, old);
                 _app.SaveSettings();
                 if (items.Count == 0) break;

@@ -134,7 +134,8 @@ public sealed partial class Commands
         var log = ChannelChangelog.FromJson(_app.Server.Changelog(channel, CancellationToken.None).GetAwaiter().GetResult());
         if (log is null) return $"No changelog for {channel}.";
         var text = new StringBuilder();
-        foreach (var v in log.Versions) text.AppendLine(v.ToMarkdown());
+        foreach (var v in log.Versions)
+            text.Append("## ").Append(v.Version).AppendLine(v.Date.Length > 0 ? " - " + v.Date : "").AppendLine(v.ToMarkdown());
         return text.ToString().TrimEnd();
     }
 

@@ -261,7 +261,8 @@ public sealed partial class Commands
         var names = new[] { OverlayBindings.Speech, OverlayBindings.Open, OverlayBindings.Next, OverlayBindings.Select };
         if (a.Length < 2)
             return string.Join(Environment.NewLine, names.Select(n =>
-                $"{n}: key {(_app.Settings.Hotkeys.TryGetValue(n, out var k) ? k.Label : "none")}, wheel {(_app.Settings.WheelButtons.TryGetValue(n, out var w) ? $"{w.DeviceName} {w.ButtonLabel}" : "none")}"));
+                $"{n}: key {(_app.Settings.Hotkeys.TryGetValue(n, out var k) ? k.Label : "none")}, wheel {(_app.Settings.WheelButtons.TryGetValue(n, out var w) ? $"{w.DeviceName} {w.ButtonLabel}" : "none")}" +
+                WheelCapture(n)));
         var binding = a[1];
         if (!names.Contains(binding)) return "Bindings: " + string.Join(", ", names) + ".";
         if (!OperatingSystem.IsWindows()) return "Hotkeys and wheel buttons need Windows.";
@@ -276,9 +277,12 @@ public sealed partial class Commands
         if (how == "off")
         {
             hotkey.Set(null);
+            if (binding == OverlayBindings.Speech) _app.Wheel!.Bind(null);
+            else _app.WheelSlots[binding].Bind(null);
             _app.Settings.Hotkeys.Remove(binding);
+            _app.Settings.WheelButtons.Remove(binding);
             _app.SaveSettings();
-            return $"{OverlayBindings.Purpose(binding)}: no hotkey.";
+            return $"{OverlayBindings.Purpose(binding)}: no hotkey or wheel button.";
         }
         if (how != "keys") return "bind takes keys, wheel or off.";
         // The next chord pressed anywhere is captured while the hotkey is paused.
@@ -297,6 +301,21 @@ public sealed partial class Commands
             _app.SaveSettings();
         }
         return $"{OverlayBindings.Purpose(binding)}: {keys.Label} ({state}).";
+    }
+
+    /// <summary>A wheel button capture still waiting, refused or timed out, for the bind listing.</summary>
+    private string WheelCapture(string binding)
+    {
+        if (!OperatingSystem.IsWindows() || _app.Wheel is not { } wheel) return "";
+        var (capture, refused) = binding == OverlayBindings.Speech ? (wheel.Capture, wheel.Refused)
+            : (_app.WheelSlots[binding].Capture, _app.WheelSlots[binding].Refused);
+        return capture switch
+        {
+            WheelCaptureState.Waiting => " (waiting for a wheel button)",
+            WheelCaptureState.Refused => $" (wheel button refused: {refused})",
+            WheelCaptureState.TimedOut => " (no wheel button was pressed in time)",
+            _ => "",
+        };
     }
 
     // ─── Demo drive ───────────────────────────────────────────────────────────
@@ -339,6 +358,7 @@ public sealed partial class Commands
                 return "simulate takes wrc, dr2, rbr or acr.";
         }
 
+        var rbrBefore = _app.Rbr.Live.Packets;
         var saved = SavedAfter(() =>
         {
             using var udp = new UdpClient();
@@ -359,8 +379,13 @@ public sealed partial class Commands
                 if (isEvent) Thread.Sleep(50);
                 else if (i % 5 == 4) Thread.Sleep(1);
             }
-            // RBR's demo stops half way by the game quitting; the other games say so in their packets.
-            if (half && game == GameCatalog.Rbr) _app.Rbr.GameClosed();
+            // RBR's demo stops half way by the game quitting, once the tracker has taken what was sent; the other games
+            // say so in their packets.
+            if (half && game == GameCatalog.Rbr)
+            {
+                SpinWait.SpinUntil(() => _app.Rbr.Live.Packets - rbrBefore >= packets.Count, TimeSpan.FromSeconds(5));
+                _app.Rbr.GameClosed();
+            }
         });
         return $"Sent {packets.Count} packets to port {port}. " + Recorded(saved, game);
     }

@@ -27,6 +27,8 @@ public sealed class Settings
     public bool VideoSound { get; set; } = true;
     public string VideoSize { get; set; } = "1080p";
     public string? VideoFolder { get; set; }
+    /// <summary>The folders videos went to before, where an unfinished move may have left some.</summary>
+    public List<string> EarlierVideoFolders { get; set; } = new();
     public bool RbrGap { get; set; } = true;
     public List<string> DismissedControls { get; set; } = new();
     public string Channel { get; set; } = "stable";

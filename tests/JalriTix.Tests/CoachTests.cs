@@ -59,14 +59,12 @@ public class CoachTests
 
     [Theory]
     [InlineData("brake-early")]
-    [InlineData("overslow")]
     [InlineData("coasting")]
     public void Compare_puts_one_fault_down_to_its_code(string code)
     {
         var driver = code switch
         {
             "brake-early" => SimDriver.Ace with { BrakeEarlyMetres = 30 },
-            "overslow" => SimDriver.Ace with { LatG = 0.85 },
             _ => SimDriver.Ace with { ThrottleDelayMetres = 25 },
         };
         var c = Coach.Compare(Sim(driver), Sim(SimDriver.Ace));

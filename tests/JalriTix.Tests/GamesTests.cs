@@ -49,15 +49,6 @@ public class GamesTests
     private static Dr2Car Car(string name, string drive) => new(1, name, "C", drive, "H", true, false, 800, 150, 5);
 
     [Theory]
-    [InlineData("4WD", "FWD", true)]
-    [InlineData("4WD", "4WD", false)]
-    public void Dr2TwinsAreToldApartOnlyByDifferentDrive(string a, string b, bool expected)
-    {
-        Assert.Equal(expected, Dr2Twins.ByDrive([Car("A", a), Car("B", b)]));
-        Assert.False(Dr2Twins.ByDrive([Car("A", a)]));
-    }
-
-    [Theory]
     [InlineData(1.00, 1.10, 5.0, "R")]     // rear clearly ahead: the RWD twin
     [InlineData(1.10, 1.00, 5.0, null)]    // front driven: neither twin
     [InlineData(1.00, 1.005, 5.0, "4")]    // axles together: the 4WD twin

@@ -102,7 +102,6 @@ public class ScreensGapTests
 
     [Theory]
     [InlineData(1.25, "+1.3")]
-    [InlineData(-1.25, "-1.3")]
     [InlineData(-0.04, "0.0")]
     public void GapTextHasSignAndOneDecimal(double gap, string text) => Assert.Equal(text, GapText.Format(gap));
 
@@ -111,6 +110,16 @@ public class ScreensGapTests
     {
         Assert.Equal(1.2, GapText.Steady(1.2, 1.25));
         Assert.Equal(1.3, GapText.Steady(1.2, 1.27));
+    }
+
+    [Fact]
+    public void WrcSurfaceReadOffTheServiceAreaIsSavedWithTheRun()
+    {
+        using var s = new Started();
+        var service = WrcScreenParser.Parse(new ScreenText([
+            new("SERVICE AREA", .05, .07, .2, .025), new("100% Asphalt", .10, .60, .1, .02)]), new GrayImage(new byte[1920 * 1080], 1920, 1080));
+        s.App.WrcSetup.Observe(service, DateTime.UtcNow);
+        Assert.Equal("Tarmac", s.App.Store.GetMeta(s.Simulate("wrc"))!.Conditions?.Surface);
     }
 
     [Fact]

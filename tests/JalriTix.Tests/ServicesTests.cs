@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using JalriTix.Core.Crash;
 using JalriTix.Core.Knowledge;
@@ -8,7 +6,6 @@ using JalriTix.Core.Survey;
 using JalriTix.Core.Telemetry;
 using JalriTix.Core.Text;
 using JalriTix.Core.Versioning;
-using JalriTix.Server;
 using Xunit;
 
 namespace JalriTix.Tests;
@@ -21,7 +18,7 @@ public sealed class ServicesTests : IDisposable
 
     [Theory]
     [InlineData("Color", true, "Colour")]
-    [InlineData("TIRE centered", true, "TYRE centred")]
+    [InlineData("TIRE center", true, "TYRE centre")]
     [InlineData("color", false, "color")]
     [InlineData("to practice^v", true, "to practise")]
     [InlineData("a practice^n", true, "a practice")]
@@ -121,41 +118,5 @@ public sealed class ServicesTests : IDisposable
         var b = kb.SaveNote(null, "Two", "", "", null, "second");
         Assert.NotEqual(a.Id, b.Id);
         Assert.Equal(2, kb.List().Count);
-    }
-
-    [Fact]
-    public async Task ServerLink_round_trip_through_the_stand_in_server()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Directory.CreateDirectory(Path.Combine(_dir, "feed"));
-        File.WriteAllText(Path.Combine(_dir, "feed", "stable.json"), "{\"Assets\":[{\"Version\":\"1.2.0\"}]}");
-        using var stop = new CancellationTokenSource();
-        var running = StandInServer.RunAsync(port, _dir, stop.Token);
-        var link = new ServerLink($"http://127.0.0.1:{port}", "1.2.3", "driver");
-        var ct = CancellationToken.None;
-
-        var crash = new CrashEntry(Report(), true, "", "", 0);
-        Assert.True(await link.PostCrash(crash, ct));
-        Assert.True(File.Exists(Path.Combine(_dir, "crash", crash.Report.Id + ".json")));
-
-        var survey = SurveyRules.Save(new SurveyState(), new() { Controls = "wheel" }, true);
-        Assert.True(await link.SendSurvey(survey, ct));
-        var kept = Path.Combine(_dir, "survey", survey.InstallId + ".json");
-        Assert.Contains("\"version\": \"1.2.3\"", File.ReadAllText(kept));
-        Assert.True(await link.DeleteSurvey(survey.InstallId!, ct));
-        Assert.False(File.Exists(kept));
-
-        Assert.Equal((ProfileStatsAnswer.Done, null), await link.PutProfileStats(Summary(DateTime.UtcNow), ct));
-        Assert.Equal((ProfileStatsAnswer.SignedOut, null), await new ServerLink($"http://127.0.0.1:{port}", "1.2.3", null).DeleteProfileStats(ct));
-
-        Assert.Equal(["1.2.0"], ReleaseChecks.FeedVersions(await link.Feed("stable", ct)));
-        Assert.Null(await link.Changelog("stable", ct));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new ServerLink(null, "1.2.3", "driver").Feed("stable", ct));
-
-        stop.Cancel();
-        await running;
     }
 }

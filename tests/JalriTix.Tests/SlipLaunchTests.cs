@@ -18,7 +18,6 @@ public class SlipLaunchTests
     [InlineData("short", SlipIds.NoWheelSpeeds)]
     [InlineData("zero", SlipIds.WheelsAllZero)]
     [InlineData("rbr", SlipIds.WheelsEqualSpeed)]
-    [InlineData("copied", SlipIds.WheelsEqualSpeed)]
     [InlineData("acr-launch", SlipIds.CalibrationFailed)]
     public void CalibrateNotAvailable(string which, string reason)
     {
@@ -34,9 +33,6 @@ public class SlipLaunchTests
             case "rbr":
                 run.Meta.Game = "rbr";
                 GroundSpeed.Apply(run);
-                break;
-            case "copied":
-                run = Simulator.Record(SimStage.Generate(3, 3000), SimDriver.Ace)!;
                 break;
             case "acr-launch":
                 // Rear-driven, never coasting nor on the clutch: the driven wheels have no scale.

@@ -38,7 +38,7 @@ public class StartJobsTests
         using var s = new Started();
         var id = s.Simulate("dr2");
         Assert.Contains("Unknown stage (3.00 km)", s.Do("runs") + s.Do($"show {id}"), StringComparison.Ordinal);
-        Assert.Contains("notes", s.Do($"edit {id} notes wet in places") + "notes");
+        Assert.StartsWith(id[..8], s.Do($"edit {id} notes wet in places"));
         Assert.Equal("wet in places", s.App.Store.GetMeta(id)!.Notes);
         var file = Path.Combine(s.Folder, "shared.rcrun");
         Assert.StartsWith("Exported", s.Do($"export {id} \"{file}\" me"));
@@ -153,6 +153,14 @@ public class StartJobsTests
         Assert.Contains("1 of 1 moved", s.Do($"video folder \"{moved}\""));
         Assert.True(File.Exists(Path.Combine(moved, id + ".mp4")));
         Directory.Delete(moved, true);
+    }
+
+    [Fact]
+    public void VideoFolderInsideTheProgramsOwnFolderIsRefusedAndTheDefaultOneAccepted()
+    {
+        using var s = new Started();
+        Assert.Contains("where JalriTix itself is installed", s.Do($"video folder \"{Path.Combine(AppContext.BaseDirectory, "videos")}\""));
+        Assert.StartsWith("Video off", s.Do($"video folder \"{s.App.Store.DefaultVideoDirectory}\""));
     }
 
     [Fact]

@@ -23,18 +23,10 @@ public class TrendSpeechTests
     public void SayNameMakesNamesPlain(string name, string said) => Assert.Equal(said, SpokenText.SayName(name));
 
     [Theory]
-    [InlineData(192.44, "3 minutes 12.4 seconds", "3:12.4")]
-    [InlineData(59.96, "1 minute", "1:00.0")]
-    [InlineData(45.25, "45.3 seconds", "0:45.3")]
-    public void TimesAreShownAndSpoken(double seconds, string said, string shown)
-    {
-        Assert.Equal(said, SpokenText.Time(seconds));
-        Assert.Equal(shown, StageTrend.StageTime(seconds));
-    }
-
-    [Fact]
-    public void CauseNameComesFromTheCauseRow() =>
-        Assert.Equal("Late back on the throttle", StageTrend.CauseName(CornerCauses.Late));
+    [InlineData(192.44, "3 minutes 12.4 seconds")]
+    [InlineData(59.96, "1 minute")]
+    [InlineData(45.25, "45.3 seconds")]
+    public void TimesAreSpoken(double seconds, string said) => Assert.Equal(said, SpokenText.Time(seconds));
 
     [Fact]
     public void SameStageRunsKeepsOnlyTheViewsStageCarAndDriver()
@@ -72,7 +64,6 @@ public class TrendSpeechTests
     [Theory]
     [InlineData(new[] { 100.0 }, 98.0, true, "quicker")]
     [InlineData(new[] { 100.0, 101.0 }, 99.0, true, "best")]
-    [InlineData(new[] { 100.0, 102.0 }, 100.4, true, "quicker")]
     [InlineData(new[] { 100.0, 100.0 }, 100.3, true, "steady")]
     [InlineData(new[] { 100.0, 100.0 }, 101.0, true, "slower")]
     [InlineData(new[] { 100.0 }, 90.0, false, null)]

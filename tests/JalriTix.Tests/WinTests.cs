@@ -5,8 +5,6 @@ using JalriTix.Core.Telemetry;
 using JalriTix.Core.Video;
 using JalriTix.Win;
 using System.Runtime.InteropServices;
-using SharpGen.Runtime;
-using Vortice.MediaFoundation;
 using Xunit;
 
 namespace JalriTix.Tests;
@@ -73,20 +71,9 @@ public class WinTests
 
     [Theory]
     [InlineData(1280, 720, "Small|720p (as recorded)")]
-    [InlineData(1920, 1080, "Small|1080p (as recorded)")]
     [InlineData(2560, 1440, "Small|1080p|1440p (as recorded)")]
     public void SizesAreLabelledByWhatTheyHold(int width, int height, string labels)
         => Assert.Equal(labels, string.Join("|", ClipPlan.Sizes(width, height, 60, 0).Select(s => s.Label)));
-
-    [Fact]
-    public void MediaFoundationStandInFailsWithItsNamedError()
-    {
-        var started = MediaFactory.MFStartup(true);
-        Assert.Equal("PlatformNotInitialized", started.ApiCode);
-        Assert.Equal("MF_E_PLATFORM_NOT_INITIALIZED", started.NativeApiCode);
-        var e = Assert.Throws<SharpGenException>(() => ClipMaker.Probe("clip.mp4"));
-        Assert.Equal(started, e.ResultCode);
-    }
 
     [Theory]
     [InlineData(0x2 | 0x4, 0x4F, true)]

@@ -1,4 +1,3 @@
-
 namespace JalriTix.Core.Analysis;
 
 public sealed record StartSummary(

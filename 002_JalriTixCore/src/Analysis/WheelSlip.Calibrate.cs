@@ -2,8 +2,7 @@ using JalriTix.Core.Telemetry;
 
 namespace JalriTix.Core.Analysis;
 
-public static partial class WheelSlip
-{
+public static partial class WheelSlip {
     /// <summary>
     /// How one run's wheel speeds read against the car's own ground speed: each
     /// wheel's scale (as sent, or the median wheel to ground ratio of the wheel
@@ -15,8 +14,7 @@ public static partial class WheelSlip
     /// the free wheels run off the ground speed, a scale came from coasting, or the
     /// game sends no slide angle.
     /// </summary>
-    public static SlipCalibration Calibrate(Run run)
-    {
+    public static SlipCalibration Calibrate(Run run) {
         int n = run.Count;
         string? known = KnownDrive(run.Meta);
         var (droopEnd, droopLow) = DroopEnds(run);

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using JalriTix.Core.Games.Rbr;
-using JalriTix.Core.Telemetry;
 
 namespace JalriTix.Core.Simulation;
 
@@ -51,19 +50,5 @@ public static class RbrSimulator
         F(112, f.LongAccel); F(116, f.Speed * f.Speed * f.Curvature);       // m/s²
         F(136, f.Rpm);
         return d;
-    }
-
-    /// <summary>Packets → tracker → run, as the live capture would; null when the tracker kept nothing.</summary>
-    public static Run? Record(SimStage stage, SimDriver driver, RbrRunTracker? tracker = null)
-    {
-        tracker ??= new RbrRunTracker(new RbrNames(() => null), () => driver.Name);
-        Run? recorded = null;
-        Action<Run> onCompleted = r => recorded = r;
-        tracker.RunCompleted += onCompleted;
-        var t0 = DateTime.UtcNow;
-        foreach (var (time, data) in Packets(stage, Simulator.Drive(stage, driver)))
-            tracker.Handle(data, t0.AddSeconds(time));
-        tracker.RunCompleted -= onCompleted;
-        return recorded;
     }
 }
