@@ -317,8 +317,8 @@ public sealed partial class App : IDisposable
         LastSavedId = meta.Id;
         _print($"Saved {Describe(meta)}");
         _print(ReviewText(run));
-        RunSaved?.Invoke(meta);
         Voice.RunSaved(meta.Id, Settings.SpeakAfterRun);
+        RunSaved?.Invoke(meta);
         _ = Profiles.Refresh();
     }
 
