@@ -17,6 +17,7 @@ public sealed class SlipProfileService
     private readonly Func<string, Run?> _load;
     private readonly Func<bool> _busy;
     private bool _again;
+    private bool _running;
 
     /// <summary>The facts of one run, with the stamp of the catalog entry they were read for.</summary>
     private readonly ConcurrentDictionary<string, (string Stamp, SlipRunFacts? Facts)> _facts = new();
@@ -71,7 +72,8 @@ public sealed class SlipProfileService
     {
         lock (_gate)
         {
-            if (!_building.IsCompleted) { _again = true; return _building; }
+            if (_running && !_building.IsCompleted) { _again = true; return _building; }
+            _running = true;
             _building = Task.Run(async () =>
             {
                 if (after is { } wait) await Task.Delay(wait);
@@ -89,7 +91,7 @@ public sealed class SlipProfileService
                     catch (Exception) { }
                     lock (_gate)
                     {
-                        if (!_again) break;
+                        if (!_again) { _running = false; break; }
                         _again = false;
                     }
                 }
