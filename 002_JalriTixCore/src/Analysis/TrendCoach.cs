@@ -375,7 +375,7 @@ public static class TrendCoach
 
         if ((launchWorse is not null || f.KeepsLaunch is not null) && fixFor is null && !keepsSaid && !accident)
         {
-            var launchFix = LaunchCoach.TryOf(f.LaunchVerdict ?? f.KeepsLaunch ?? "", null, "", UnitSystem.Metric);
+            var launchFix = LaunchCoach.TryOf(f.LaunchVerdict ?? f.KeepsLaunch ?? "", null, "", units);
             if (launchFix is not null)
                 launch.Say("fix-launch", $"{launchFix}");
         }
