@@ -227,6 +227,8 @@ public static class WorkNextWords
                 }
                 else
                 {
+                    worst = affected.Where(c => CornerCauses.LockOf(c) == "turn-in")
+                        .OrderByDescending(c => c.Seconds).ThenBy(c => c.ZoneIndex).FirstOrDefault();
                     title = "Ease off the brake before you turn in";
                     says = [worst is not null ? $"Your front wheels were still locked as you turned into {worst.Name}, so the car could not turn." : null,
                         "A locked wheel cannot steer, on any surface.",
