@@ -299,6 +299,10 @@ public static partial class AcrScreenParser
     public static string Clean(string value)
     {
         value = value.Trim();
+        if (Letters(value) is "on" or "off")
+        {
+            return value;
+        }
         Match match = NumberThenUnit().Match(value);
         if (!match.Success)
         {
@@ -323,10 +327,10 @@ public static partial class AcrScreenParser
             return null;
         }
 
-        (string Value, int Distance) best = Weathers
-            .Select(w => (w.Value, Distance: Distance(key, w.Label)))
+        (string Value, int Distance, string Label) best = Weathers
+            .Select(w => (w.Value, Distance: Distance(key, w.Label), w.Label))
             .OrderBy(w => w.Distance).First();
-        return best.Distance <= Math.Max(1, best.Value.Length / 4) ? best.Value : null;
+        return best.Distance <= Math.Max(1, best.Label.Length / 4) ? best.Value : null;
     }
 
     /// <summary>
@@ -399,7 +403,7 @@ public static partial class AcrScreenParser
         return d[a.Length, b.Length];
     }
 
-    [GeneratedRegex(@"^car\s*setup\s*[|Il1!]?\s*(.*)$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^car\s*setup\s*(?:[|!]|[Il1](?![a-z]))?\s*(.*)$", RegexOptions.IgnoreCase)]
     private static partial Regex SetupHeader();
 
     [GeneratedRegex(@"^([-+]?[0-9OoDQIl][0-9OoDQIl.,]*(?:\s*/\s*[0-9OoDQIl.,]+)?)\s*([A-Za-z/%°]*)$")]
