@@ -62,7 +62,7 @@ public static partial class Dr2ScreenParser
             string? key = null, page = null;
             if (front || rear)
             {
-                var match = Axle.FirstOrDefault(o => Close(option, o.Option));
+                var match = Axle.Where(o => Close(option, o.Option)).OrderBy(o => Distance(option, o.Option)).FirstOrDefault();
                 if (match.Option is not null)
                 {
                     key = front ? match.Front : match.Rear;
@@ -79,7 +79,7 @@ public static partial class Dr2ScreenParser
                 }
                 else
                 {
-                    var match = Single.FirstOrDefault(o => Close(option, o.Option));
+                    var match = Single.Where(o => Close(option, o.Option)).OrderBy(o => Distance(option, o.Option)).FirstOrDefault();
                     if (match.Option is not null)
                     {
                         key = match.Key;
