@@ -92,7 +92,7 @@ public static partial class WrcScreenParser
     private static readonly (string Fragment, string Unit)[] Units =
     [
         ("align.", "°"), ("brakes.force", "Nm"), ("brakes.handbrake", "Nm"),
-        ("Preload", "Nm"), ("Height", "mm"), ("Rate", "N/mm"), ("Arb", "N/mm"), ("Division", "m/s"),
+        ("Preload", "Nm"), ("preload", "Nm"), ("Height", "mm"), ("Rate", "N/mm"), ("Arb", "N/mm"), ("Division", "m/s"),
     ];
 
     /// <summary>Every key the view can carry, for the fact definitions.</summary>
