@@ -80,7 +80,10 @@ public sealed class WrcTelemetrySetup : IGameIntegration
         // Read the game's own file as text and add to it — a round trip through
         // our model would lose any structure or option it knows that we don't.
         string original = File.ReadAllText(ConfigPath);
-        if (JsonNode.Parse(original) is not JsonObject config)
+        JsonNode? parsed;
+        try { parsed = JsonNode.Parse(original); }
+        catch (JsonException) { return status with { Problem = "The game's config.json is not valid JSON; left untouched." }; }
+        if (parsed is not JsonObject config)
             return status with { Problem = "The game's config.json is not a JSON object; left untouched." };
 
         string backup = ConfigPath + ".bak-jalritix";
@@ -204,7 +207,13 @@ public sealed class WrcTelemetrySetup : IGameIntegration
 
     private static bool IsGameRunning()
     {
-        try { return System.Diagnostics.Process.GetProcessesByName("WRC").Length > 0; }
+        try
+        {
+            var procs = System.Diagnostics.Process.GetProcessesByName("WRC");
+            foreach (var p in procs)
+                p.Dispose();
+            return procs.Length > 0;
+        }
         catch (Exception) { return false; }
     }
 
@@ -214,9 +223,18 @@ public sealed class WrcTelemetrySetup : IGameIntegration
     {
         try
         {
-            return System.Diagnostics.Process.GetProcessesByName("WRC")
-                .Select(p => (DateTime?)p.StartTime)
-                .Min();
+            var procs = System.Diagnostics.Process.GetProcessesByName("WRC");
+            try
+            {
+                return procs
+                    .Select(p => (DateTime?)p.StartTime)
+                    .Min();
+            }
+            finally
+            {
+                foreach (var p in procs)
+                    p.Dispose();
+            }
         }
         catch (Exception) { return null; }
     }
