@@ -24,7 +24,9 @@ public sealed partial class KnowledgeBase
         var byId = new List<Article>();
         if (Directory.Exists(_builtInDir))
             byId.AddRange(Directory.EnumerateFiles(_builtInDir, "*.md").Select(p => TryRead(p, false)).OfType<Article>());
-        byId.AddRange(Directory.EnumerateFiles(_userDir, "*.md").Select(p => TryRead(p, true)).OfType<Article>());
+        var userNotes = Directory.EnumerateFiles(_userDir, "*.md").Select(p => TryRead(p, true)).OfType<Article>().ToList();
+        byId.RemoveAll(a => userNotes.Any(u => u.Id == a.Id));
+        byId.AddRange(userNotes);
         return byId.OrderBy(a => a.Category).ThenBy(a => a.Title).ToList();
     }
 
