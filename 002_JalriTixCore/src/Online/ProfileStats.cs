@@ -349,8 +349,12 @@ public sealed class ProfileStatsSender
             return false;
         }
         var fingerprint = ProfileStats.Fingerprint(summary);
+        ProfileStatsState state;
+        bool pending;
         lock (_gate)
         {
+            state = _state;
+            pending = _state.DeletePending;
             if (fingerprint == _state.LastSentFingerprint)
             {
                 if (_changes == changes)
@@ -368,10 +372,17 @@ public sealed class ProfileStatsSender
             switch (answer.Answer)
             {
                 case ProfileStatsAnswer.Done:
+                    if (!ReferenceEquals(state, _state))
+                    {
+                        return true;
+                    }
                     _state.LastSentUtc = now;
                     _state.LastSentFingerprint = fingerprint;
                     _state.Removed = false;
-                    _state.DeletePending = false;
+                    if (pending)
+                    {
+                        _state.DeletePending = false;
+                    }
                     if (_changes == changes)
                     {
                         _dirty = false;
