@@ -94,7 +94,7 @@ public static class AcrSimulator
             for (var i = 1; i <= 40; i++) yield return (total + i / 60.0, At(total, printed, a.drive[Ch.Distance][end] + i * 0.8f, end, false, ref a));
         }
 
-        for (var i = 0; i < 5; i++) yield return (a.drive[Ch.Time][end] + 2f + i * 0.05, At(0, "", 0, end, blank: true, ref a));
+        for (var i = 0; i < 5; i++) yield return (a.drive[Ch.Time][end] - origin + 2f + i * 0.05, At(0, "", 0, end, blank: true, ref a));
     }
 
     /// The tracker reads exactly what it reads from the game, so the run it records is the drive's own, re-earned
