@@ -141,7 +141,7 @@ public static partial class Spelling
             if (m.Groups[2].Success)
             {
                 // The marker keys the marked word's own British form.
-                if (!Ambiguous.TryGetValue(lower, out var forms)) return m.Value;
+                if (!Ambiguous.TryGetValue(lower, out var forms)) return word;
                 return british && forms.TryGetValue(m.Groups[2].Value, out var markedForm)
                     ? KeepCase(word, markedForm)
                     : word;
