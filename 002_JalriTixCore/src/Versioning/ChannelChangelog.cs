@@ -41,6 +41,7 @@ public sealed class ChannelChangelog
             // A file on some other shape is not this channel's history. Showing it as if it were would
             // be worse than showing nothing.
             if (parsed?.Versions is null || string.IsNullOrWhiteSpace(parsed.Channel)) return null;
+            if (parsed.Format > FormatVersion) return null;
 
             // Drop an entry this client cannot order rather than failing on all of them: one odd version
             // in an otherwise readable history should not cost the user the history.
