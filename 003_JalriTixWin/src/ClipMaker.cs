@@ -216,7 +216,7 @@ public static class ClipMaker
         if (time >= end) { videoDone = true; continue; }
         if (time < at_ - step / 2) continue;
         at_ = Math.Max(at_ + step, time + step / 2);
-        if (r.Overlay is not null) DrawOn(sample, r.Overlay, r.Width, r.Height, TimeSpan.FromTicks(time));
+        if (r.Overlay is not null) DrawOn(sample, r.Overlay, r.Width, r.Height, stride, TimeSpan.FromTicks(time));
         sample.SampleTime = Math.Max(0, time - start);
         sample.SampleDuration = step;
         writer.WriteSample(video, sample);
@@ -278,7 +278,7 @@ public static class ClipMaker
   ///<summary>Lets something draw on the frame in the sample - through its two-dimensional buffer
   ///where it has one, because a picture coming out the decoder usually has rows padded past its
   ///width and overlaying in a flat-buffer view would write across those pads.</summary>
-  static void DrawOn(IMFSample sample, IClipOverlay overlay, int width, int height, TimeSpan time)
+  static void DrawOn(IMFSample sample, IClipOverlay overlay, int width, int height, int flatStride, TimeSpan time)
   {
     using var buffer = sample.GetBufferByIndex(0);
     IMF2DBuffer? two = null;
@@ -295,7 +295,8 @@ public static class ClipMaker
       return;
     }
     buffer.Lock(out nint scan, out _, out _);
-    try { overlay.Draw(scan, width, height, width * 4, time); }
+    nint first = flatStride < 0 ? scan - (nint)(height - 1) * flatStride : scan;
+    try { overlay.Draw(first, width, height, flatStride, time); }
     finally { buffer.Unlock(); }
   }
 
