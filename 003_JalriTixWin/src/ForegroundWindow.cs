@@ -73,7 +73,7 @@ public static class ForegroundWindow
 		// GetProcessById throws ArgumentException when the process is no longer running, and the
 		// ProcessName read can throw InvalidOperationException if it exits first; both give null.
 		if (window == IntPtr.Zero) return null;
-		GetWindowThreadProcessId(window, out uint processId);
+		if (GetWindowThreadProcessId(window, out uint processId) == 0) return null;
 		try {
 			using var process = Process.GetProcessById((int)processId);
 			return process.ProcessName;
