@@ -64,9 +64,10 @@ public sealed class GameAudio : IDisposable
 	public static async Task<GameAudio?> StartAsync(uint processId)
 	{
 		if (processId == 0) return null;
+		WasapiRecorder? recorder = null;
 		try
 		{
-			var recorder = await new WasapiRecorderBuilder().WithProcessLoopback(processId, ProcessLoopbackMode.IncludeTargetProcessTree).WithFormat(new WaveFormat(SampleRate, 16, Channels)).BuildAsync();
+			recorder = await new WasapiRecorderBuilder().WithProcessLoopback(processId, ProcessLoopbackMode.IncludeTargetProcessTree).WithFormat(new WaveFormat(SampleRate, 16, Channels)).BuildAsync();
 			// The handler is attached before StartRecording so the first buffers are not missed.
 			var game = new GameAudio(recorder);
 			recorder.StartRecording();
@@ -77,6 +78,7 @@ public sealed class GameAudio : IDisposable
 			// LastError is static, so it holds the latest failure of any instance; a success does
 			// not clear it.
 			LastError = $"{caught.GetType().Name} 0x{caught.HResult:X8}: {caught.Message}";
+			try { recorder?.Dispose(); } catch (Exception) { }
 			return null;
 		}
 	}
