@@ -152,15 +152,24 @@ public sealed class HardwareEncoder : IDisposable
             MediaFactory.MFStartup(true).CheckError();
 
         var manager = MediaFactory.MFCreateDXGIDeviceManager();
-        manager.ResetDevice(device);
+        IMFSinkWriter writer;
+        try
+        {
+            manager.ResetDevice(device);
 
-        using var attributes = MediaFactory.MFCreateAttributes(4);
-        attributes.Set(SinkWriterAttributeKeys.D3DManager, manager);
-        attributes.Set(SinkWriterAttributeKeys.ReadwriteEnableHardwareTransforms, 1u);
-        attributes.Set(SinkWriterAttributeKeys.DisableThrottling, 1u);
-        attributes.Set(SinkWriterAttributeKeys.LowLatency, 1u);
+            using var attributes = MediaFactory.MFCreateAttributes(4);
+            attributes.Set(SinkWriterAttributeKeys.D3DManager, manager);
+            attributes.Set(SinkWriterAttributeKeys.ReadwriteEnableHardwareTransforms, 1u);
+            attributes.Set(SinkWriterAttributeKeys.DisableThrottling, 1u);
+            attributes.Set(SinkWriterAttributeKeys.LowLatency, 1u);
 
-        var writer = MediaFactory.MFCreateSinkWriterFromURL(path, null, attributes);
+            writer = MediaFactory.MFCreateSinkWriterFromURL(path, null, attributes);
+        }
+        catch
+        {
+            manager.Dispose();
+            throw;
+        }
         try
         {
             using (var output264 = MediaFactory.MFCreateMediaType())
