@@ -355,7 +355,7 @@ public sealed class WheelButtons : IDisposable
         {
             cbSize = Marshal.SizeOf<WNDCLASSEX>(),
             lpfnWndProc = _proc,
-            lpszClassName = "JalriTixWheelButtons"
+            lpszClassName = "JalriTixWheelButtons" + Guid.NewGuid().ToString("N")
         };
         RegisterClassEx(ref cls);
         _hwnd = CreateWindowEx(0, cls.lpszClassName, "", 0x80000000u, 0, 0, 0, 0, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
@@ -1037,7 +1037,13 @@ public sealed class WheelButtons : IDisposable
             {
                 if (HidP_GetUsagesEx(0, 0, usages, ref count, Preparsed, report, length) != HIDP_STATUS_SUCCESS)
                 {
-                    return (Array.Empty<int>(), _down);
+                    // A report with no buttons may still carry the hat.
+                    if (_hat?.ReportId != reportId)
+                    {
+                        return (Array.Empty<int>(), _down);
+                    }
+                    carried = carried.Intersect(HatSwitch.Directions).ToArray();
+                    count = 0;
                 }
                 for (int i = 0; i < count; i++)
                 {
