@@ -70,32 +70,45 @@ public sealed class WindowsCapture : IDisposable
     {
         Target = target; _onFrame = onFrame; _minInterval = minInterval; _pacer = new(minInterval);
         _keepLatest = keepLatest;
-        if (keepLatest)
+        try
         {
-            // A quarter of the period (floor 20ms).
-            var period = TimeSpan.FromTicks(Math.Max(TimeSpan.TicksPerMillisecond * 20, minInterval.Ticks / 4));
-            _trailing = new(_ => PassOnHeld(), null, period, period);
+            if (keepLatest)
+            {
+                // A quarter of the period (floor 20ms).
+                var period = TimeSpan.FromTicks(Math.Max(TimeSpan.TicksPerMillisecond * 20, minInterval.Ticks / 4));
+                _trailing = new(_ => PassOnHeld(), null, period, period);
+            }
+
+            // One hardware device per session.
+            D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+                new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out _device).CheckError();
+            _context = _device.ImmediateContext;
+            // WinRT delivers captured frames on its own thread: the immediate context must be thread-safe.
+            using (var mt = _device.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
+            _winrtDevice = Interop.CreateDevice(_device);
+
+            _item = target.Window != 0 ? Interop.ItemForWindow(target.Window) : Interop.ItemForMonitor(target.Monitor);
+            // The captured window or display went away: the session never recovers.
+            _item.Closed += (_, _) => _closed = true;
+            _poolSize = _item.Size;
+            _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(_winrtDevice,
+                DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, _poolSize); // 2 buffers: 1 frame of latency, no backlog
+            _pool.FrameArrived += OnFrameArrived;
+            _session = _pool.CreateCaptureSession(_item);
+            _session.IsCursorCaptureEnabled = false;
+            TryHideBorder(_session);
+            _session.StartCapture();
         }
-
-        // One hardware device per session.
-        D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
-            new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out _device).CheckError();
-        _context = _device.ImmediateContext;
-        // WinRT delivers captured frames on its own thread: the immediate context must be thread-safe.
-        using (var mt = _device.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
-        _winrtDevice = Interop.CreateDevice(_device);
-
-        _item = target.Window != 0 ? Interop.ItemForWindow(target.Window) : Interop.ItemForMonitor(target.Monitor);
-        // The captured window or display went away: the session never recovers.
-        _item.Closed += (_, _) => _closed = true;
-        _poolSize = _item.Size;
-        _pool = Direct3D11CaptureFramePool.CreateFreeThreaded(_winrtDevice,
-            DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, _poolSize); // 2 buffers: 1 frame of latency, no backlog
-        _pool.FrameArrived += OnFrameArrived;
-        _session = _pool.CreateCaptureSession(_item);
-        _session.IsCursorCaptureEnabled = false;
-        TryHideBorder(_session);
-        _session.StartCapture();
+        catch
+        {
+            _trailing?.Dispose();
+            try { _session?.Dispose(); } catch (Exception) { }
+            try { _pool?.Dispose(); } catch (Exception) { }
+            try { ((IDisposable)_winrtDevice)?.Dispose(); } catch (Exception) { }
+            _context?.Dispose();
+            _device?.Dispose();
+            throw;
+        }
     }
 
     public static WindowsCapture? Start(CaptureTarget target,
