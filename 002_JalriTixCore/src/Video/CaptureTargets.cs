@@ -113,6 +113,7 @@ public static class CaptureTargets
     {
         foreach (var process in Process.GetProcessesByName(processName))
         {
+            using var owned = process;
             nint handle;
             try
             {
