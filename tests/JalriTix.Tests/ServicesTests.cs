@@ -24,6 +24,7 @@ public sealed class ServicesTests : IDisposable
     [InlineData("a practice^n", true, "a practice")]
     [InlineData("to practice^v", false, "to practice")]
     [InlineData("unlisted words stay", true, "unlisted words stay")]
+    [InlineData("an unlisted^v mark goes", true, "an unlisted mark goes")]
     public void Spelling_converts_listed_and_marked_words(string text, bool british, string expected) =>
         Assert.Equal(expected, Spelling.Spell(text, british));
 
@@ -106,6 +107,19 @@ public sealed class ServicesTests : IDisposable
         now += TimeSpan.FromMinutes(1);
         Assert.False(await sender.StepAsync(true));
         sender.TurnedOff();
+        Assert.True(await sender.StepAsync(false));
+        Assert.True(sender.State.Removed);
+    }
+
+    [Fact]
+    public async Task ProfileStats_turned_off_while_an_upload_waits_still_removes()
+    {
+        var now = DateTime.UtcNow;
+        ProfileStatsSender sender = null!;
+        sender = new ProfileStatsSender(_dir, Summary, (_, _) => { sender.TurnedOff(); return Task.FromResult((ProfileStatsAnswer.Done, (TimeSpan?)null)); },
+            _ => Task.FromResult((ProfileStatsAnswer.Done, (TimeSpan?)null)), () => false, () => now);
+        Assert.True(await sender.StepAsync(true));
+        now += TimeSpan.FromMinutes(1);
         Assert.True(await sender.StepAsync(false));
         Assert.True(sender.State.Removed);
     }

@@ -66,6 +66,9 @@ public class StartJobsTests
         Assert.True(File.Exists(Path.Combine(folder, "udp", "jalritix.json")));
         Assert.StartsWith("Removed", s.Do("wrc-config remove"));
         Assert.Contains("not set up", s.Do("wrc-config"));
+        File.WriteAllText(Path.Combine(folder, "config.json"), "{not json");
+        Assert.DoesNotContain("failed", s.Do("wrc-config install"));
+        Assert.Equal("{not json", File.ReadAllText(Path.Combine(folder, "config.json")));
     }
 
     [Fact]
