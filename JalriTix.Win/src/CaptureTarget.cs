@@ -38,7 +38,7 @@ public sealed record CaptureTarget(nint Window, nint Monitor, string Description
         }
 
         // No window to grab: capture the primary display instead.
-        nint monitor = MonitorFromPoint(default, 1);
+        nint monitor = MonitorFromPoint(default, MONITOR_DEFAULTTOPRIMARY);
         return monitor != 0 ? new CaptureTarget(0, monitor, "primary display", ids.Count > 0 ? ids.Min() : 0) : null;
     }
 
@@ -50,7 +50,7 @@ public sealed record CaptureTarget(nint Window, nint Monitor, string Description
     public CaptureTarget? DisplayInstead()
     {
         if (Window == 0) return null;
-        nint monitor = MonitorFromWindow(Window, 1);
+        nint monitor = MonitorFromWindow(Window, MONITOR_DEFAULTTOPRIMARY);
         return monitor != 0 ? new CaptureTarget(0, monitor, "display the game is on", ProcessId) : null;
     }
 }

@@ -192,7 +192,7 @@ public static class ClipMaker
     }
 
     writer.BeginWriting();
-    long step = 10_000_000 / r.FrameRate, at_ = start;
+    long step = 10_000_000 / r.FrameRate, nextDue = start;
     int frames = 0;
     bool videoDone = false, soundDone = !audio;
     long vTime = start, sTime = start;
@@ -204,18 +204,18 @@ public static class ClipMaker
       //whichever stream is behind is read next, which is what keeps the writer's two
       //clocks from needing the buffering - and a behind audio stream that has ended
       //must not drag the rest of the video along with it
-      bool video1 = !videoDone && (soundDone || vTime <= sTime);
-      var stream = video1 ? SourceReaderIndex.FirstVideoStream : SourceReaderIndex.FirstAudioStream;
+      bool readVideo = !videoDone && (soundDone || vTime <= sTime);
+      var stream = readVideo ? SourceReaderIndex.FirstVideoStream : SourceReaderIndex.FirstAudioStream;
       using var sample = reader.ReadSample(stream, 0, out _, out var flags, out long time);
       if (flags.HasFlag(SourceReaderFlag.EndOfStream) || flags.HasFlag(SourceReaderFlag.Error))
-      { if (video1) videoDone = true; else soundDone = true; continue; }
+      { if (readVideo) videoDone = true; else soundDone = true; continue; }
       if (sample is null) continue;
-      if (video1)
+      if (readVideo)
       {
         vTime = time;
         if (time >= end) { videoDone = true; continue; }
-        if (time < at_ - step / 2) continue;
-        at_ = Math.Max(at_ + step, time + step / 2);
+        if (time < nextDue - step / 2) continue;
+        nextDue = Math.Max(nextDue + step, time + step / 2);
         if (r.Overlay is not null) DrawOn(sample, r.Overlay, r.Width, r.Height, stride, TimeSpan.FromTicks(time));
         sample.SampleTime = Math.Max(0, time - start);
         sample.SampleDuration = step;
@@ -281,16 +281,16 @@ public static class ClipMaker
   static void DrawOn(IMFSample sample, IClipOverlay overlay, int width, int height, int flatStride, TimeSpan time)
   {
     using var buffer = sample.GetBufferByIndex(0);
-    IMF2DBuffer? two = null;
-    try { two = buffer.QueryInterfaceOrNull<IMF2DBuffer>(); }
+    IMF2DBuffer? buffer2d = null;
+    try { buffer2d = buffer.QueryInterfaceOrNull<IMF2DBuffer>(); }
     catch (SharpGen.Runtime.SharpGenException) { }
-    if (two is not null)
+    if (buffer2d is not null)
     {
-      using (two)
+      using (buffer2d)
       {
-        two.Lock2D(out nint p, out int stride);
+        buffer2d.Lock2D(out nint p, out int stride);
         try { overlay.Draw(p, width, height, stride, time); }
-        finally { two.Unlock2D(); }
+        finally { buffer2d.Unlock2D(); }
       }
       return;
     }

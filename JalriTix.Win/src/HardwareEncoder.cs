@@ -260,7 +260,7 @@ public sealed class HardwareEncoder : IDisposable
         using var sample = MediaFactory.MFCreateSample();
         sample.AddBuffer(buffer);
         sample.SampleTime = time.Ticks;
-        sample.SampleDuration = GameAudio.TimeAt(length / 4).Ticks;
+        sample.SampleDuration = GameAudio.TimeAt(length / GameAudio.BytesPerFrame).Ticks;
         lock (_gate) _writer.WriteSample(_audioStream, sample);
     }
 
