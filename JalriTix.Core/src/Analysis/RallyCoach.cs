@@ -3,15 +3,14 @@ namespace JalriTix.Core.Analysis;
 /// <summary>
 /// The rally level debrief words: stages that finished and stages that were
 /// clean, the rally's total given away, the part of it that was roadwork, and
-/// the handling habit that ran through several stages (team.coaching-language,
-/// section 3.1, R138). No seconds and no habit is claimed past the measurement,
+/// the handling habit that ran through several stages. No seconds and no habit is claimed past the measurement,
 /// and all the sentences are built here.
 /// </summary>
 public static class RallyCoach
 {
     /// <summary>The words of one cause's heading, so that the rally's
     /// statement above "Where the time went" reads of the same things as the
-    /// headings below it (team.coaching-language, section 3.1).</summary>
+    /// headings below it.</summary>
     /// <param name="code">The cause's code.</param>
     /// <returns>The words of the heading; for a code with no words, its name.</returns>
     public static string HeadingWords(string code) => code switch
