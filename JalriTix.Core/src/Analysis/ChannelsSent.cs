@@ -45,10 +45,7 @@ public sealed record ChannelsSent(bool Slide, bool Handbrake, bool Steering)
       handbrake = false;
     }
 
-    bool handbrake1 = handbrake;
-    
-    
-    return new ChannelsSent(HasData(run[JalriTix.Core.Telemetry.Ch.SlipAngle]), handbrake1, HasData(run[JalriTix.Core.Telemetry.Ch.Steering]) && SteeringAgrees(trace, corners));
+    return new ChannelsSent(HasData(run[JalriTix.Core.Telemetry.Ch.SlipAngle]), handbrake, HasData(run[JalriTix.Core.Telemetry.Ch.Steering]) && SteeringAgrees(trace, corners));
   }
 
   internal static bool HasData(float[] column)

@@ -155,7 +155,7 @@ public static partial class Coach
                                               / (2 * impactLen * step) > 25) impact = true;
         }
 
-        double stepMetres = (b - a) * step;
+        double zoneMetres = (b - a) * step;
         return new ZoneStats
         {
             Time       = t[Ch.Time][b] - t[Ch.Time][a],
@@ -167,7 +167,7 @@ public static partial class Coach
             PeakBrake       = peakBrake,
             ThrottlePoint   = pStart >= 0 ? t.Metres(pStart) : null,
             CoastMetres     = coast,
-            FullThrottlePct = stepMetres > 0 ? 100 * full / stepMetres : 0,
+            FullThrottlePct = zoneMetres > 0 ? 100 * full / zoneMetres : 0,
             MaxSlipDeg      = maxSlip,
             HandbrakeMetres = held,
             Stopped         = minS < 2.5 && a > (int)(60.0f / step),

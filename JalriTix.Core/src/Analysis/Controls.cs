@@ -233,9 +233,9 @@ public static class Controls
 			if (Math.Abs(Rest) >= 0.029999999 && Both.Count > 0 && Both.All(R => Math.Sign(R.SteeringRest!.Value) == Math.Sign(Rest) && R.SteeringRest!.Value != 0))
 			{
 				int Pc = Pct(Math.Abs(Rest));
-				string Tc = Rest < 0 ? "left" : "right";
+				string Side = Rest < 0 ? "left" : "right";
 				Findings.Add(new ControlFinding("steering-off-center", Pc,
-					$"Your steering rests {Pc}% to the {Tc} on straights in {gameName}.",
+					$"Your steering rests {Pc}% to the {Side} on straights in {gameName}.",
 					"Center the wheel in your wheel software, then calibrate it in the game.",
 					"your steering rests off center on straights"));
 			}

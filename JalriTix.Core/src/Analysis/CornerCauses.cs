@@ -379,13 +379,13 @@ public static partial class CornerCauses
         return new CornerFacts
         {
             SlowingKmh = Math.Round(speed[fastest] * 3.6, 1),
-            SlowingMetres = Math.Round((double)t.Metres(fastest)),
+            SlowingMetres = Math.Round(t.Metres(fastest)),
             BrakeMetres = you.BrakePoint,
             StrongestBrakeG = Math.Round(strongest, 3),
             AverageBrakeG = averageBrake.HasValue ? Math.Round(averageBrake.Value, 3) : null,
             BrakePresses = presses,
             SlowestPct = Math.Round(100.0 * (slowest - cornerStart) / Math.Max(1, cornerEnd - cornerStart), 1),
-            SlowestMetres = Math.Round((double)t.Metres(slowest)),
+            SlowestMetres = Math.Round(t.Metres(slowest)),
             SlowestKmh = Math.Round(speed[slowest] * 3.6, 1),
             LatGAtSlowest = Math.Round(HalfSecondLat(lat, speed, step, slowest, zoneStart, zoneEnd), 3),
             CoastSeconds = Math.Round(coast, 2),

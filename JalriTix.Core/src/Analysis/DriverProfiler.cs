@@ -7,9 +7,9 @@ public static class DriverProfiler
     /// <summary>One run to a list of observations, one per corner clear of any incident.</summary>
     public static List<CornerObservation> Observe(Run run)
     {
-        var out_ = new List<CornerObservation>();
+        var observations = new List<CornerObservation>();
         var trace = Trace.FromRun(run, step: 1f);
-        if (trace.Count < 50) return out_;
+        if (trace.Count < 50) return observations;
         var corners = StageMap.FindCorners(trace, StageMap.Curvature(trace));
         var incidents = Incidents.Detect(run, UnitSystem.Metric).Where(e => e.Kind != "penalty" && e.Metres >= 0).Select(e => e.Metres).ToList();
 
@@ -28,13 +28,13 @@ public static class DriverProfiler
             var mTo = c.End * step;
             if (incidents.Any(m => m > mFrom - 100 && m < mTo + 50)) continue;
             int apex = Math.Clamp(c.Apex, 0, last), a = Math.Clamp(c.Start, 0, last), b = Math.Clamp(c.End, 0, last);
-            double peakLat = 0, maxSlip = 0, coast = 0; int flips = 0, minAt = a;
+            double peakLat = 0, maxSlip = 0, coast = 0; int offFlatSamples = 0, minAt = a;
             for (int i = a; i <= b; i++)
             {
                 peakLat = Math.Max(peakLat, Math.Abs(latg[i]));
                 if (spd[i] > 8) maxSlip = Math.Max(maxSlip, Math.Abs(slip[i]));
                 if (throttle[i] < 0.08f && brake[i] < 0.05f && spd[i] > 5) coast += step;
-                if (throttle[i] < 0.9f || brake[i] > 0.05f) flips++;
+                if (throttle[i] < 0.9f || brake[i] > 0.05f) offFlatSamples++;
                 if (spd[i] < spd[minAt]) minAt = i;
             }
             // Sustained cornering force through the apex zone rather than the single highest sample.
@@ -47,7 +47,7 @@ public static class DriverProfiler
                 for (int j = lo; j <= hi; j++) s += Math.Abs(latg[j]);
                 mid = Math.Max(mid, s / (hi - lo + 1));
             }
-            bool flatOut = flips <= (b - a) * 0.05;
+            bool flatOut = offFlatSamples <= (b - a) * 0.05;
             if (peakLat is <= 0.15 or > 3) continue;
 
             // Peak braking going in, from the lead-in up to the apex.
@@ -63,14 +63,14 @@ public static class DriverProfiler
                 if (streak >= hold) { flatMetres = (i - streak + 1 - minAt) * step; break; }
             }
 
-            out_.Add(new CornerObservation(run.Meta.Id, run.Meta.StageKey,
+            observations.Add(new CornerObservation(run.Meta.Id, run.Meta.StageKey,
                 Math.Round(apex * step),
                 c.Severity, c.Direction, Math.Round(c.Radius, 1),
                 Math.Round(peakLat, 3), Math.Round(spd[minAt] * 3.6, 1), Math.Round(Math.Max(0, peakBrk), 3),
                 flatMetres, Math.Round(coast), Math.Round(maxSlip, 1), flatOut,
                 Math.Round(mid, 3), Math.Round(spd[b] * 3.6, 1)));
         }
-        return out_;
+        return observations;
     }
 
     public static readonly string[] SeverityOrder = ["hairpin", "1", "2", "3", "4", "5", "6"];
@@ -99,8 +99,8 @@ public static class DriverProfiler
         double brakeCeiling = Percentile(corners.Where(c => c.PeakBrakeG > 0.1).Select(c => c.PeakBrakeG), 0.90);
         double? usage(IEnumerable<CornerObservation> set)
         {
-            var takenUpon = set.Where(c => !c.FlatOut).Select(c => c.PeakLatG).ToList();
-            return takenUpon.Count < 4 ? null : Math.Round(100 * Median(takenUpon) / latCeiling, 1);
+            var cornerLatG = set.Where(c => !c.FlatOut).Select(c => c.PeakLatG).ToList();
+            return cornerLatG.Count < 4 ? null : Math.Round(100 * Median(cornerLatG) / latCeiling, 1);
         }
 
         if (latCeiling <= 0.1)
@@ -116,12 +116,12 @@ public static class DriverProfiler
             if (at.Count == 0) continue;
             var fastish = at.Where(c => !c.FlatOut).ToList();
             var taken = at.Where(c => c.ThrottleMetres is not null).Select(c => c.ThrottleMetres!.Value).ToList();
-            var takenUpon = fastish.Select(c => c.PeakLatG).ToList();
-            double conquered = takenUpon.Count > 0 ? Percentile(takenUpon, 0.9) : 0;
+            var cornerLatG = fastish.Select(c => c.PeakLatG).ToList();
+            double conquered = cornerLatG.Count > 0 ? Percentile(cornerLatG, 0.9) : 0;
             realisation.Add(new CornerTypeStat(severity, Labels[severity], at.Count, fastish.Count,
                 Math.Round(100.0 * (at.Count - fastish.Count) / at.Count),
                 usage(at),
-                takenUpon.Count < MinRealisedCorners || !(conquered > 0.1) ? null : Math.Round(100 * Median(takenUpon) / conquered, 1),
+                cornerLatG.Count < MinRealisedCorners || !(conquered > 0.1) ? null : Math.Round(100 * Median(cornerLatG) / conquered, 1),
                 Math.Round(conquered, 2), Math.Round(Median(at.Select(c => c.PeakLatG)), 2), Math.Round(Median(at.Select(c => c.MinKmh))),
                 taken.Count > 0 ? Math.Round(Median(taken)) : null, Math.Round(Median(at.Select(c => c.CoastMetres))),
                 Math.Round(Median(at.Select(c => c.MaxSlipDeg))),

@@ -207,8 +207,8 @@ public static partial class LaunchCoach
             case "revs-held-high":
                 title = "Launch: revs held high, slow to pick up speed";
                 first = "The revs stayed high and the car was slow to pick up speed.";
-                fact = e.LowRpm is { } hev && e.BestLowRpm is { } bestLow
-                    ? $"They held {Rpm(hev - bestLow)} rpm above your best starts, so the wheels were likely spinning."
+                fact = e.LowRpm is { } low && e.BestLowRpm is { } bestLow
+                    ? $"They held {Rpm(low - bestLow)} rpm above your best starts, so the wheels were likely spinning."
                     : "The wheels were likely spinning.";
                 headline = $"Launch: revs held high, likely wheelspin, {Lost()}. Use less throttle off the line.";
                 break;

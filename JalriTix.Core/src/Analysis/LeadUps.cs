@@ -58,14 +58,14 @@ public static class LeadUps
         int lo = Index(start), hi = Math.Max(lo, Index(at));
         end = Math.Max(end, hi);
 
-        bool Thumb(int i) => handbrake[i] > 0.3;
+        bool HandbrakeOn(int i) => handbrake[i] > 0.3;
         var skipped = new List<string>();
 
         var severity = corner is int c ? x.CornerZones[c].Zone.Corner.Severity : null;
         double? usualKmh = severity != null && x.UsualSlowestKmh.TryGetValue(severity, out var usual) ? usual : null;
         double? arrival = null, brakeKmh = null, had = null, needed = null, throttlePct = null;
 
-        bool shortenedThisAttempt() => x.Channels.Handbrake && Enumerable.Range(lo, hi - lo + 1).Any(Thumb);
+        bool usedHandbrake() => x.Channels.Handbrake && Enumerable.Range(lo, hi - lo + 1).Any(HandbrakeOn);
 
         double slideMax = 0;
         for (int i = lo; i <= hi; i++) if (speed[i] > 8) slideMax = Math.Max(slideMax, Math.Abs(slip[i]));
@@ -101,7 +101,7 @@ public static class LeadUps
                 arrival = speed[Math.Min(cs, hi)] * 3.6;
                 double maxBrake = 0;
                 for (int i = lo; i <= hi; i++) maxBrake = Math.Max(maxBrake, brake[i]);
-                if (arrival >= 1.15 * usualKmh && maxBrake <= 0.1 && !shortenedThisAttempt())
+                if (arrival >= 1.15 * usualKmh && maxBrake <= 0.1 && !usedHandbrake())
                     return save(NoBrake);
 
                 const float D = 3;
@@ -111,16 +111,16 @@ public static class LeadUps
                     for (int j = slow; j <= Math.Min(last, slow + need); j++) if (brake[j] <= 0.1f) return false;
                     return true;
                 }
-                int? slowest = null;
-                for (int j = lo; j <= hi && slowest == null; j++)
-                    if (brake[j] > 0.15f && Holds(j)) slowest = j;
+                int? brakePoint = null;
+                for (int j = lo; j <= hi && brakePoint == null; j++)
+                    if (brake[j] > 0.15f && Holds(j)) brakePoint = j;
 
                 if (x.StrongestBrakeG <= 0.1)
                     skipped.Add("no-standard");
                 else
                 {
                     braked = true;
-                    if (slowest is int s)
+                    if (brakePoint is int s)
                     {
                         double vs = speed[s], vu = usualKmh!.Value / 3.6;
                         brakeKmh = vs * 3.6;
@@ -164,7 +164,7 @@ public static class LeadUps
         else if (!x.Channels.Handbrake) skipped.Add("no-handbrake");
         else if (corner is int ck)
         {
-            if (usualSlide is double us && !shortenedThisAttempt())
+            if (usualSlide is double us && !usedHandbrake())
             {
                 var corner2 = x.CornerZones[ck].Zone.Corner;
                 for (int i = lo; i <= hi; i++)
@@ -213,7 +213,7 @@ public static class LeadUps
         // 5 No warning
         bool crashHereBrake = skipped.Contains("not-at-corner") || braked;
         if (x.Channels.Slide && usualSlide is double us2
-            && (shortenedThisAttempt() || !CornerCauses.ClearlyAbove(slideMax, us2))
+            && (usedHandbrake() || !CornerCauses.ClearlyAbove(slideMax, us2))
             && crashHereBrake)
             return save(NoWarning);
 

@@ -106,8 +106,7 @@ public static class Progress
 
         // Habits, by their share of corners in each period.
         var habitLines = new List<ProgressLine>();
-        var causes = CornerCauses.Habitual;
-        foreach (string cause in causes)
+        foreach (string cause in CornerCauses.Habitual)
         {
             (int nOnIt, int nOutOf) = Tally(now, cause);
             (int bOnIt, int bOutOf) = Tally(before, cause);
@@ -174,13 +173,13 @@ public static class Progress
             .OrderByDescending(l => l.Now).ThenBy(l => Array.IndexOf(CornerCauses.Habitual, l.Id)).FirstOrDefault();
         if (worst is null)
             return new ProgressNext(NoneId, null, $"Nothing stands out across your last {now.Count} runs.", null, null);
-        int engineOut = now.Sum(r => r.Causes.FirstOrDefault(c => c.Cause == "power-too-hard")?.Counted ?? 0);
-        int engineOnExit = now.Sum(r => { var c = r.Causes.FirstOrDefault(c => c.Cause == "power-too-hard"); return c is null || c.Evidence != "slip" ? 0 : c.Counted; });
-        bool leaveIt = engineOut > 0 && 2 * engineOnExit > engineOut;
-        bool slowIn = 2 * now.Sum(r => r.LockedAtTurnIn) >= now.Sum(r => r.LockedCorners);
+        int power = now.Sum(r => r.Causes.FirstOrDefault(c => c.Cause == "power-too-hard")?.Counted ?? 0);
+        int spun = now.Sum(r => { var c = r.Causes.FirstOrDefault(c => c.Cause == "power-too-hard"); return c is null || c.Evidence != "slip" ? 0 : c.Counted; });
+        bool spin = power > 0 && 2 * spun > power;
+        bool lockAtTurnIn = 2 * now.Sum(r => r.LockedAtTurnIn) >= now.Sum(r => r.LockedCorners);
         return new ProgressNext(worst.Id, worst.Name,
             $"It showed in {Percent(worst.Now!.Value)} of your corners over your last {now.Count} runs.",
-            WorkNextWords.HabitTry(worst.Id, leaveIt, slowIn), WorkNextWords.HabitArticle(worst.Id, leaveIt, slowIn));
+            WorkNextWords.HabitTry(worst.Id, spin, lockAtTurnIn), WorkNextWords.HabitArticle(worst.Id, spin, lockAtTurnIn));
     }
 
     // -- Lines ---------------------------------------------------------------

@@ -45,7 +45,7 @@ public static class RallyCoach
             .ThenBy(x => Array.IndexOf(CornerCauses.Habitual, x.c))
             .FirstOrDefault();
         int power = Stat(r => r.Review.Focus?.Causes.FirstOrDefault(c => c.Cause == "power-too-hard")?.Counted ?? 0);
-        int spund = Stat(r => r.Review.Focus?.Causes.FirstOrDefault(c => c.Cause == "power-too-hard") is { Evidence: "slip" } c ? c.Counted : 0);
+        int spun = Stat(r => r.Review.Focus?.Causes.FirstOrDefault(c => c.Cause == "power-too-hard") is { Evidence: "slip" } c ? c.Counted : 0);
         var best = runs.Count >= 2
             ? runs.Where(r => r.Meta.Finished && (r.Review.Incidents?.Count ?? 0) == 0).OrderBy(r => r.Review.MeasuredSeconds + r.Review.EstimatedSeconds).FirstOrDefault()
             : null;
@@ -60,7 +60,7 @@ public static class RallyCoach
             Habit: habit.c,
             HabitStages: habit.n,
             JudgedStages: judged.Count,
-            Spin: power > 0 && 2 * spund > power,
+            Spin: power > 0 && 2 * spun > power,
             BestStage: best is null ? null : (best.Meta.Stage, best.Review.MeasuredSeconds + best.Review.EstimatedSeconds));
     }
 

@@ -36,15 +36,15 @@ public static class Sections
         if (n < 2) return null;
         float[] dist = run[Ch.Distance];
 
-        double firstMetre = 0;
+        double farthestMetre = 0;
         for (int i = 0; i < n; i++)
-            if (float.IsFinite(dist[i]) && dist[i] > firstMetre)
-                firstMetre = dist[i];
-        if (firstMetre < 500) return null;
+            if (float.IsFinite(dist[i]) && dist[i] > farthestMetre)
+                farthestMetre = dist[i];
+        if (farthestMetre < 500) return null;
 
         double length = run.Meta.StageLength > 0
             ? run.Meta.StageLength
-            : run.Meta.Finished ? firstMetre : 0;
+            : run.Meta.Finished ? farthestMetre : 0;
         if (!(length > 0)) return null;
 
         int parts = length < 2000 ? 2 : 4;

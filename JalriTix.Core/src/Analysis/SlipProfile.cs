@@ -60,20 +60,20 @@ public sealed record SlipProfile(
             v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
         var brakings = slipped.SelectMany(r => r.Brakings.Where(b => b.Front != null).Select(b => (b.Severity, r.RunId, b.Front))).ToList();
         var rearMark = slipped.Select(r => r.RearMark).FirstOrDefault(m => m != null);
-        List<(string Grade, string RunId, double? Value)> lates = rearMark == null
+        List<(string Grade, string RunId, double? Value)> rears = rearMark == null
             ? slipped.SelectMany(r => r.Brakings.Where(b => b.Rear != null).Select(b => (b.Severity, r.RunId, b.Rear))).ToList()
             : new();
         var brakingSlip = ByGrade(brakings, v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
-        var lateSlip = ByGrade(lates, v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
+        var rearSlip = ByGrade(rears, v => new SlipLevel(Round(ProfileMath.Median(v), 4)));
         var braking = new Dictionary<string, Learned<BrakingLevel>>();
         foreach (var grade in DriverProfiler.SeverityOrder)
         {
             brakingSlip.TryGetValue(grade, out var slip);
-            lateSlip.TryGetValue(grade, out var late);
-            if (slip == null && late == null) continue;
-            var status = slip ?? late;
+            rearSlip.TryGetValue(grade, out var rear);
+            if (slip == null && rear == null) continue;
+            var status = slip ?? rear;
             var summary = status.Ready
-                ? new BrakingLevel(slip?.Value?.Slip, late != null && late.Ready ? late.Value.Slip : null, rearMark)
+                ? new BrakingLevel(slip?.Value?.Slip, rear != null && rear.Ready ? rear.Value.Slip : null, rearMark)
                 : null;
             braking[grade] = new Learned<BrakingLevel>(status.State, summary, status.Basis, status.StillNeeded, status.NeededOf);
         }
@@ -140,9 +140,9 @@ public sealed record SlipProfile(
         if (sufficient < 3 && amount >= 2000) return new Learned<PowerBand>("learning", null, basis, 3 - sufficient, "slip bands");
         return Limit(runs.Count(r => r.Power.Samples > 0), amount, "full-throttle samples", 2000, 6000, () =>
         {
-            var sufficient2 = bands.Where(b => b.Samples >= 30).ToList();
-            var best = sufficient2.MaxBy(b => b.AgainstCellG)!;
-            var overOnly = sufficient2.Any(b => b.From >= best.To && b.AgainstCellG <= best.AgainstCellG - 0.05);
+            var usableBands = bands.Where(b => b.Samples >= 30).ToList();
+            var best = usableBands.MaxBy(b => b.AgainstCellG)!;
+            var overOnly = usableBands.Any(b => b.From >= best.To && b.AgainstCellG <= best.AgainstCellG - 0.05);
             // Cells are sorted by gear and speed.
             var cells = tally.Cells.Where(kv => kv.Value.N >= 30)
                 .Select(kv => new PowerCell(kv.Key.Grid, kv.Key.Car, kv.Value.N, Round(kv.Value.Sum / kv.Value.N, 4)))
@@ -168,14 +168,14 @@ public sealed record SlipProfile(
     {
         if (t.UsableSamples == 0) return null;
         var bands = t.Bands(SlipRunFacts.BrakingEdges);
-        var newest = bands[bands.Count - 1];
+        var lastBand = bands[bands.Count - 1];
         var higher = bands.Take(bands.Count - 1).Where(b => b.Samples >= 30).ToList();
-        if (newest.Samples < 30 || higher.Count == 0)
-            return new LockFinding(NoLockUps, null, newest.Samples, bands);
-        var delta = Round(newest.AgainstCellG - higher.Max(b => b.AgainstCellG), 3);
+        if (lastBand.Samples < 30 || higher.Count == 0)
+            return new LockFinding(NoLockUps, null, lastBand.Samples, bands);
+        var delta = Round(lastBand.AgainstCellG - higher.Max(b => b.AgainstCellG), 3);
         return new LockFinding(
             delta >= 0.05 ? LockedMore : delta <= -0.05 ? LockedLess : LockedSame,
-            delta, newest.Samples, bands);
+            delta, lastBand.Samples, bands);
     }
 
     internal static double? FieldMedian(IEnumerable<double?> v)
@@ -191,41 +191,41 @@ public sealed record SlipProfile(
         var basis = new ProfileBasis(runs.Count, 0, starts.Count, 0);
         return Limit(amount, starts.Count, "starts", 5, 10, () =>
         {
-            var rpms = starts.Select(s => s.Reaction).OfType<double>().ToList();
-            var firstSpeeds = starts.Select(s => s.ToFirst).OfType<double>().ToList();
-            var secondSpeeds = starts.Select(s => s.ToSecond).OfType<double>().ToList();
-            var shortSpeeds = starts.Select(s => s.ToShort).OfType<double>().ToList();
+            var reactions = starts.Select(s => s.Reaction).OfType<double>().ToList();
+            var toFirst = starts.Select(s => s.ToFirst).OfType<double>().ToList();
+            var toSecond = starts.Select(s => s.ToSecond).OfType<double>().ToList();
+            var toShort = starts.Select(s => s.ToShort).OfType<double>().ToList();
             // Thirty-metre starts supersede fifty once they outnumber them.
-            var byShort = 2 * firstSpeeds.Count < starts.Count && shortSpeeds.Count > firstSpeeds.Count;
+            var byShort = 2 * toFirst.Count < starts.Count && toShort.Count > toFirst.Count;
             double? Target(StartSummary s) => byShort ? s.ToShort : s.ToFirst;
             var ranked = starts.Where(s => Target(s) != null).OrderBy(s => Target(s)).ToList();
             var quickest = ranked.Take(Math.Max(1, (int)Math.Ceiling(ranked.Count * (1d / 3)))).ToList();
             var wheels = starts.Any(s => s.HasWheels);
             // Fit by least squares. A start without both readings is left out, not zeroed.
             var fit = starts.Where(s => s.Slip != null && Target(s) != null).Select(s => (x: s.Slip!.Value, y: Target(s)!.Value)).ToList();
-            string framingMark = null;
-            double? framingGap0 = null;
+            string spinLink = null;
+            double? secondsPerTenPoints = null;
             if (wheels && fit.Count >= 3)
             {
                 // The slope per tenth of slip, and how closely slip and time go together.
-                var my = fit.Average(p => p.x);
-                var mt = fit.Average(p => p.y);
-                var fitNum = fit.Sum(p => (p.x - my) * (p.y - mt));
-                var fitXx = fit.Sum(p => (p.x - my) * (p.x - my));
-                var fitYy = fit.Sum(p => (p.y - mt) * (p.y - mt));
-                var framingR = fitXx > 0 && fitYy > 0 ? fitNum / Math.Sqrt(fitXx * fitYy) : 0d;
-                framingGap0 = fitXx > 0 ? Round(fitNum / fitXx * 0.1, 3) : null;
-                framingMark = Math.Abs(framingR) < 0.3 ? NoClearLink
-                    : framingR > 0 ? MoreSpinSlower : MoreSpinQuicker;
+                var meanX = fit.Average(p => p.x);
+                var meanY = fit.Average(p => p.y);
+                var fitNum = fit.Sum(p => (p.x - meanX) * (p.y - meanY));
+                var fitXx = fit.Sum(p => (p.x - meanX) * (p.x - meanX));
+                var fitYy = fit.Sum(p => (p.y - meanY) * (p.y - meanY));
+                var correlation = fitXx > 0 && fitYy > 0 ? fitNum / Math.Sqrt(fitXx * fitYy) : 0d;
+                secondsPerTenPoints = fitXx > 0 ? Round(fitNum / fitXx * 0.1, 3) : null;
+                spinLink = Math.Abs(correlation) < 0.3 ? NoClearLink
+                    : correlation > 0 ? MoreSpinSlower : MoreSpinQuicker;
             }
-            else if (wheels) framingMark = NoClearLink;
-            return new LaunchLevel(rpms.Count > 0 ? Round(rpms.Min(), 3) : null, FieldMedian(rpms.Select(v => (double?)v)),
-                firstSpeeds.Count > 0 ? Round(firstSpeeds.Min(), 3) : null, FieldMedian(firstSpeeds.Select(v => (double?)v)),
-                secondSpeeds.Count > 0 ? Round(secondSpeeds.Min(), 3) : null, FieldMedian(secondSpeeds.Select(v => (double?)v)),
+            else if (wheels) spinLink = NoClearLink;
+            return new LaunchLevel(reactions.Count > 0 ? Round(reactions.Min(), 3) : null, FieldMedian(reactions.Select(v => (double?)v)),
+                toFirst.Count > 0 ? Round(toFirst.Min(), 3) : null, FieldMedian(toFirst.Select(v => (double?)v)),
+                toSecond.Count > 0 ? Round(toSecond.Min(), 3) : null, FieldMedian(toSecond.Select(v => (double?)v)),
                 wheels ? FieldMedian(quickest.Select(s => s.Slip)) : null, wheels ? FieldMedian(quickest.Select(s => s.ExcessKmh)) : null,
                 FieldMedian(quickest.Select(s => s.RpmFall)), FieldMedian(quickest.Select(s => s.ShiftKmh)),
                 FieldMedian(quickest.Select(s => s.ShiftSeconds)), wheels ? FieldMedian(starts.Select(s => s.Slip)) : null,
-                framingMark, framingGap0, shortSpeeds.Count > 0 ? Round(shortSpeeds.Min(), 3) : null, FieldMedian(quickest.Select(s => s.LowRpm)),
+                spinLink, secondsPerTenPoints, toShort.Count > 0 ? Round(toShort.Min(), 3) : null, FieldMedian(quickest.Select(s => s.LowRpm)),
                 byShort ? "30m" : "50");
         }, basis, runsEarly: 1, runsSettled: 1);
     }

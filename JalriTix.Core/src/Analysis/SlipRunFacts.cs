@@ -121,16 +121,16 @@ public sealed record SlipRunFacts(
             // driven axle was measured.
             if (driven.Length > 0 && throttle[i] > MinPowerThrottle && kmh > MinPowerKmh && gear[i] >= MinPowerGear)
             {
-                double reductionOne = 0; bool measured = true;
+                double slipSum = 0; bool measured = true;
                 foreach (int a in driven)
                 {
                     float r = s.Axle(a, i);
                     if (float.IsNaN(r) || s.AxleOut(a, i)) { measured = false; break; }
-                    reductionOne += r;
+                    slipSum += r;
                 }
                 if (measured)
                 {
-                    double slip = reductionOne / driven.Length;
+                    double slip = slipSum / driven.Length;
                     // Keyed by gear and 10 km/h speed band.
                     power.Add(((int)Math.Round(gear[i]), (int)(kmh / 10)), Band(PowerEdges, slip), topPower, ddx);
                 }

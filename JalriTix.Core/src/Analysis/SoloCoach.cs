@@ -188,10 +188,10 @@ public static class SoloCoach
 
             // Below its own standard. This is the difference the corner is actually costing, rather
             // than "you were 1.2 g below your peak" which no amount of driving could recover.
-            if (own.TryGetValue(corner.Severity, out var ctx) && ctx > 0.15 && held < BelowStandard * ctx)
+            if (own.TryGetValue(corner.Severity, out var standardG) && standardG > 0.15 && held < BelowStandard * standardG)
             {
                 // The speed you gave away comes at a diminishing rate, so the gain is bounded.
-                var gain = Math.Min(MaxSpeedGain, Math.Sqrt(TargetShare * ctx / held));
+                var gain = Math.Min(MaxSpeedGain, Math.Sqrt(TargetShare * standardG / held));
                 // Time inside the launch is not counted here.
                 var from  = (cleanFrom > 0 ? Math.Max(corner.Start, i0) : corner.Start);
                 var slowLost  = corner.End > from
@@ -201,7 +201,7 @@ public static class SoloCoach
                 if (seconds >= WorthMentioning)
                     findings.Add(new Finding(zone.Zone.Index, "below-own-best", seconds,
                         zone.Zone.Name,
-                        $"You cornered at {G(held)} here. In your best {Grade(corner.Severity, true)} you hold {G(ctx)}, " +
+                        $"You cornered at {G(held)} here. In your best {Grade(corner.Severity, true)} you hold {G(standardG)}, " +
                         $"so the car and the surface had more to give: about {Sp(obs.MinKmh * gain)} at the slowest point " +
                         $"instead of {Sp(obs.MinKmh)}.",
                         Array.Empty<string>(), Coach.Causes["below-own-best"].Article, true));
@@ -521,9 +521,9 @@ public static class SoloCoach
             double resume = e.Time + e.Duration;
             while (resumeAt < last - 1 && (t[resumeAt] < resume || s[resumeAt] < stopped)
                 && t[resumeAt] - t[before] < 25 + e.Duration) resumeAt++;
-            var afSpan = t[resumeAt] - t[stopAt];
-            var afDist = Math.Max(0f, d[resumeAt] - d[stopAt]);
-            var driving = Math.Clamp(afSpan - afDist / stopped, Math.Min(e.Duration, afSpan), Math.Max(afSpan, 0));
+            var stoppedSeconds = t[resumeAt] - t[stopAt];
+            var stoppedMetres = Math.Max(0f, d[resumeAt] - d[stopAt]);
+            var driving = Math.Clamp(stoppedSeconds - stoppedMetres / stopped, Math.Min(e.Duration, stoppedSeconds), Math.Max(stoppedSeconds, 0));
             groups.Add(new IncidentGroup(new List<Incident> { e }, driving, e.Penalty,
                 Math.Min(d[stopAt], e.Metres), Math.Max(d[resumeAt], e.Metres)));
             spoiled = Math.Max(t[resumeAt], e.Time);

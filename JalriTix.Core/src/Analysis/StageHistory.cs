@@ -153,8 +153,8 @@ public sealed class StageHistoryBuilder
 
             var typical = attempts.Where(a => a.Seconds <= best.Seconds * OutlierFactor).Select(a => a.Seconds).OrderBy(s => s).ToList();
             var median = typical[typical.Count / 2];
-            var mine = attempts.FindIndex(a => a.RunId == currentRunId);
-            var mineIndex = mine >= 0 ? (Attempt?)attempts[mine] : null;
+            var mineAt = attempts.FindIndex(a => a.RunId == currentRunId);
+            var mine = mineAt >= 0 ? (Attempt?)attempts[mineAt] : null;
 
             var zone = _zones[i];
             zones.Add(new ZoneBest(
@@ -166,10 +166,10 @@ public sealed class StageHistoryBuilder
                 best.RunId == currentRunId,
                 Math.Round(median, 3),
                 Math.Round(median - best.Seconds, 3),
-                mineIndex is { } m ? Math.Round(m.Seconds, 3) : null,
-                mineIndex is { } n ? Math.Round(n.Seconds - best.Seconds, 3) : null,
+                mine is { } m ? Math.Round(m.Seconds, 3) : null,
+                mine is { } n ? Math.Round(n.Seconds - best.Seconds, 3) : null,
                 Math.Round(best.MinKmh, 1),
-                mineIndex is { } o ? Math.Round(o.MinKmh, 1) : null,
+                mine is { } o ? Math.Round(o.MinKmh, 1) : null,
                 attempts.Count));
         }
 

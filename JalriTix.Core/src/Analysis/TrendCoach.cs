@@ -45,16 +45,16 @@ public static class TrendCoach
         var worse = f.Worse.Any(i => i.Kind == "incidents");
         var swingSlow = Has(f.Better, "entry-too-fast") && Has(f.Worse, "entry-too-slow");
         var swingFast = !swingSlow && Has(f.Better, "entry-too-slow") && Has(f.Worse, "entry-too-fast");
-        var moreCauses = f.Better.Where(i => i.Kind == "cause" && !IsSwingOf(i)).ToList();
+        var improving = f.Better.Where(i => i.Kind == "cause" && !IsSwingOf(i)).ToList();
         var worsening = f.Worse.Where(i => i.Kind == "cause" && !IsSwingOf(i)).ToList();
         var cornersQuicker = f.Better.Where(i => i.Kind == "corner").ToList();
         var cornersSlower = f.Worse.Where(i => i.Kind == "corner").ToList();
 
-        var cleanerHere = !better && !worse && incidentsNow >= 1;
-        var noticeablyWorse = !better && !worse && incidentsNow is >= 0.05 and < 1;
+        var stillHavingIncidents = !better && !worse && incidentsNow >= 1;
+        var oddIncident = !better && !worse && incidentsNow is >= 0.05 and < 1;
         var nothingElse = f.Worse.Count == 0 && f.Trouble.Count == 0 && f.KeepsCause is null
-            && !cleanerHere && !noticeablyWorse;
-        var accident = f.Trouble.Count > 0 || worse || incidentsNow >= 1 || cleanerHere;
+            && !stillHavingIncidents && !oddIncident;
+        var accident = f.Trouble.Count > 0 || worse || incidentsNow >= 1 || stillHavingIncidents;
         var timeOrClean = f.TimeChange is "best" or "quicker" or "slower";
         var nothingHere = f.Better.Count == 0 && f.Worse.Count == 0 && !timeOrClean;
 
@@ -134,7 +134,7 @@ public static class TrendCoach
             else
                 incidentsMore.Say(key, $"Incidents cost more time than any technique can win back.");
         }
-        else if (cleanerHere)
+        else if (stillHavingIncidents)
         {
             var key = "incidents-still";
             if (pair)
@@ -142,7 +142,7 @@ public static class TrendCoach
             else
                 incidentsMore.Say(key, $"You're still having about {PerRun(incidentsNow, false)}. That has not changed, and each one costs you time.");
         }
-        else if (noticeablyWorse)
+        else if (oddIncident)
             incidentsMore.Say("incidents-odd", $"You still have the odd incident here. A clean run every time is the aim.");
         else
             incidents.Say("incidents-clean",
@@ -164,9 +164,9 @@ public static class TrendCoach
         what.Offer(steady);
 
         var fading = new Block(2);
-        if (moreCauses.Count > 0)
+        if (improving.Count > 0)
         {
-            var fixedItem = moreCauses[0];
+            var fixedItem = improving[0];
             var amount = Down(fixedItem.Before, fixedItem.Now);
             switch (Said(fixedItem.Id))
             {
@@ -238,12 +238,12 @@ public static class TrendCoach
         what.Offer(quicker);
 
         var betterAlso = new Block(3);
-        if (fadingSaid && moreCauses.Count == 2)
+        if (fadingSaid && improving.Count == 2)
             betterAlso.Say("better-also",
-                $"One more habit is fading: {HabitWords(Said(moreCauses[1].Id))}.");
-        else if (fadingSaid && moreCauses.Count >= 3)
+                $"One more habit is fading: {HabitWords(Said(improving[1].Id))}.");
+        else if (fadingSaid && improving.Count >= 3)
             betterAlso.Say("better-also",
-                $"Two more habits are fading: {HabitWords(Said(moreCauses[1].Id))} and {HabitWords(Said(moreCauses[2].Id))}.");
+                $"Two more habits are fading: {HabitWords(Said(improving[1].Id))} and {HabitWords(Said(improving[2].Id))}.");
 
         what.Offer(betterAlso);
 
@@ -450,7 +450,7 @@ public static class TrendCoach
             focus.Say("next-spots",
                 $"Make {Spot(f.Trouble[0], false)} and {Spot(f.Trouble[1], false)} your only job. Get through both clean, even if it feels slow.");
         }
-        else if (worse || cleanerHere)
+        else if (worse || stillHavingIncidents)
             focus.Say("next-clean", $"Drive at nine tenths and aim for no incidents at all.");
         else if (!f.Finished && f.TimeChange is null)
             focus.Say("next-finish", $"Get to the finish. A finished run gives you a time to build on.");
@@ -464,7 +464,7 @@ public static class TrendCoach
                 focus.Say("next-launch", $"Get your launch right first, the way you did in your best starts.");
             else if (cornersSlower.Count > 0 && slowerSaid)
                 focus.Say("next-corner", $"Work on {At(cornersSlower[0])} first, before anything else.");
-            else if (noticeablyWorse || (better && incidentsNow >= 0.05))
+            else if (oddIncident || (better && incidentsNow >= 0.05))
                 focus.Say("next-clean-run", $"Aim for a clean run, start to finish.");
             else if (f.TimeChange == "slower")
                 focus.Say("next-smooth", $"Drive it smooth and unhurried, and see where the time comes back.");

@@ -68,22 +68,22 @@ public sealed record VehicleStats(
 
         for (int g = 1; g <= maxGear; g++)
         {
-            double dt = 0, topKmh = 0;
+            double dt = 0, topSpeed = 0;
             var rpms = new List<double>();
             for (int i = 1; i < n; i++)
             {
                 if ((int)Math.Round(gear[i]) != g) continue;
                 dt += time[i] - time[i - 1];
-                topKmh = Math.Max(topKmh, speed[i]);
+                topSpeed = Math.Max(topSpeed, speed[i]);
                 if (throttle[i] > 0.5f && clutch[i] < 0.1f && speed[i] > 5 && rpm[i] > 500)
                     rpms.Add(rpm[i] / (speed[i] * 3.6));
             }
             if (dt <= 0) continue;
 
-            gears.Add(new GearStat(g, 100.0 * dt / span, topKmh * 3.6, Median(rpms),
+            gears.Add(new GearStat(g, 100.0 * dt / span, topSpeed * 3.6, Median(rpms),
                 shifted.TryGetValue(g, out var up) ? Median(up) : null,
                 shiftedKmh.TryGetValue(g, out var upKmh) ? Median(upKmh) : null,
-                shifted.TryGetValue(g, out var n2) ? n2.Count : 0));
+                shifted.TryGetValue(g, out var upshiftRpms) ? upshiftRpms.Count : 0));
         }
 
         // Suspension: each sample on the channel scale times 1000. Travel is the span of the
@@ -95,8 +95,8 @@ public sealed record VehicleStats(
             ("Rear left",   Ch.SuspRL, Ch.BrakeTempRL, false),
             ("Rear right",  Ch.SuspRR, Ch.BrakeTempRR, false)})
         {
-            var fit = run[sCh].Select(v => v * 1000.0).OrderBy(v => v).ToArray();
-            double lo = fit[(int)(0.01 * (n - 1))], hi = fit[(int)(0.99 * (n - 1))];
+            var travel = run[sCh].Select(v => v * 1000.0).OrderBy(v => v).ToArray();
+            double lo = travel[(int)(0.01 * (n - 1))], hi = travel[(int)(0.99 * (n - 1))];
             var temps = run[tCh];
             double avgTemp = temps.Average();
             if (front) fPair += avgTemp; else rPair += avgTemp;

@@ -418,12 +418,12 @@ public static partial class WheelSlip {
             if (i + 1 >= t.Count) continue;
             double dt = time[i + 1] - time[i];
             if (dt <= 0) continue;
-            double speeduse = (speed[i + 1] - speed[i]) / dt;
-            steps += speeduse;
+            double accel = (speed[i + 1] - speed[i]) / dt;
+            steps += accel;
             bouts++;
             var cell = ((int)Math.Round(gear[i]), (int)(speed[i] * 3.6 / 10));
             var prev = cells.GetValueOrDefault(cell);
-            cells[cell] = (prev.n + 1, prev.steps + speeduse / G);
+            cells[cell] = (prev.n + 1, prev.steps + accel / G);
         }
         // The seconds beyond the learned slip.
         double? learnedSeconds = null;
@@ -544,16 +544,16 @@ public static partial class WheelSlip {
                IReadOnlyList<Incident> incidents,
                Func<string, double?>? learnedExit = null) {
         var cal = Calibrate(run);
-        var zone = cornerZones.Count > 0 ? cornerZones[0].Zone.Corner.Start * trace.Step : (double?)null;
-        var launch = Launch.Start(run, cal, zone, null);
+        var launchEnd = cornerZones.Count > 0 ? cornerZones[0].Zone.Corner.Start * trace.Step : (double?)null;
+        var launch = Launch.Start(run, cal, launchEnd, null);
         var restarts = Launch.Restarts(run, cal, incidents);
         var exits = new ExitSlip[cornerZones.Count];
         var exitBySeverity = new Dictionary<string, double>();
-        var gapBySeverity = new Dictionary<string, double>();
-        var driveBySeverity = new Dictionary<string, double>();
+        var brakeFrontBySeverity = new Dictionary<string, double>();
+        var brakeRearBySeverity = new Dictionary<string, double>();
         if (!cal.HasSlip || cornerZones.Count == 0)
             return (new WheelSlipReview(cal, launch, restarts, exitBySeverity,
-                                        gapBySeverity, driveBySeverity), exits,
+                                        brakeFrontBySeverity, brakeRearBySeverity), exits,
                     new BrakingSlip[cornerZones.Count]);
         var s = Series(trace, run.Meta.Game, cal, owned);
         float step = trace.Step;
@@ -592,24 +592,24 @@ public static partial class WheelSlip {
             .Where(i => Judged(i) && braking[i]?.Front != null);
         foreach (var (grade, v) in CornerCauses.ByGrade(frontIdx.Select(i =>
                 (cornerZones[i].Zone.Corner.Severity, braking[i].Front!.MedianSlip)), CornerCauses.Median))
-            gapBySeverity[grade] = Math.Round(v, 4);
+            brakeFrontBySeverity[grade] = Math.Round(v, 4);
         var rearIdx = Enumerable.Range(0, cornerZones.Count)
             .Where(i => Judged(i) && braking[i]?.Rear != null);
         foreach (var (grade, v) in CornerCauses.ByGrade(rearIdx.Select(i =>
                 (cornerZones[i].Zone.Corner.Severity, braking[i].Rear!.MedianSlip)), CornerCauses.Median))
-            driveBySeverity[grade] = Math.Round(v, 4);
+            brakeRearBySeverity[grade] = Math.Round(v, 4);
         // Each exit again, against its severity's median and the
         // learned slip.
         for (int zoneIndex = 0; zoneIndex < cornerZones.Count; zoneIndex++) {
-            var ghostGrade = cornerZones[zoneIndex].Zone.Corner.Severity;
+            var grade = cornerZones[zoneIndex].Zone.Corner.Severity;
             var u = ends[zoneIndex];
             exits[zoneIndex] = firstExit[zoneIndex] == null ? null
                 : Exit(trace, s, cal, u.from, u.to, u.direction,
-                       exitBySeverity.TryGetValue(ghostGrade, out double gu) ? gu : null,
-                       learnedExit?.Invoke(ghostGrade));
+                       exitBySeverity.TryGetValue(grade, out double gu) ? gu : null,
+                       learnedExit?.Invoke(grade));
         }
         return (new WheelSlipReview(cal, launch, restarts, exitBySeverity,
-                                    gapBySeverity, driveBySeverity), exits, braking);
+                                    brakeFrontBySeverity, brakeRearBySeverity), exits, braking);
     }
 
     /// <summary>

@@ -201,11 +201,11 @@ public static class WorkNextWords
                 break;
 
             case "entry-uneven":
-                var soon = h.Parts?.FirstOrDefault(p => p.Id == "entry-too-fast")?.Counted ?? 0;
-                var late = h.Parts?.FirstOrDefault(p => p.Id == "entry-too-slow")?.Counted ?? 0;
+                var tooFast = h.Parts?.FirstOrDefault(p => p.Id == "entry-too-fast")?.Counted ?? 0;
+                var tooSlow = h.Parts?.FirstOrDefault(p => p.Id == "entry-too-slow")?.Counted ?? 0;
                 title = "Make your braking the same every time";
                 says = ["Your corner entries swing both ways.",
-                    soon > 0 && late > 0 ? $"In {soon} corners you arrived too fast, and in {late} you slowed too much." : null,
+                    tooFast > 0 && tooSlow > 0 ? $"In {tooFast} corners you arrived too fast, and in {tooSlow} you slowed too much." : null,
                     "When the entry changes every time, there is nothing to build on."];
                 tip = "Let the pacenote set how hard you brake, and decide before the corner comes into view.";
                 notes = "Your braking is uneven, sometimes too late and sometimes too early. Let the pacenote set how hard you brake.";
@@ -214,8 +214,8 @@ public static class WorkNextWords
             case "brake-locked":
             {
                 var worst = affected.OrderByDescending(c => c.Seconds).ThenBy(c => c.ZoneIndex).FirstOrDefault();
-                var lockedOften = 2 * affected.Count(c => CornerCauses.LockOf(c) == "turn-in") >= affected.Count;
-                if (!lockedOften)
+                var mostlyAtTurnIn = 2 * affected.Count(c => CornerCauses.LockOf(c) == "turn-in") >= affected.Count;
+                if (!mostlyAtTurnIn)
                 {
                     title = "Brake hard, but keep the wheels turning";
                     says = [worst is not null ? $"Your wheels locked braking for {worst.Name}, and the car slowed less than when they kept turning." : null,
