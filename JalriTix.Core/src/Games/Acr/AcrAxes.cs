@@ -119,10 +119,10 @@ public static class AcrAxes
             if (b[2] < MinSpeed) continue;
             double qx = b[10] - a[10], qz = b[12] - a[12];
             double px = c[10] - b[10], pz = c[12] - b[12];
-            double good = Math.Sqrt((qx * qx + qz * qz) * (px * px + pz * pz));
-            if (good < 1) continue;
+            double lengths = Math.Sqrt((qx * qx + qz * qz) * (px * px + pz * pz));
+            if (lengths < 1) continue;
 
-            double y = value(b) * (qx * pz - qz * px) / good;
+            double y = value(b) * (qx * pz - qz * px) / lengths;
             signed += y; absolute += Math.Abs(y);
         }
         return (signed, absolute);

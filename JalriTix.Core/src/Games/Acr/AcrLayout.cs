@@ -94,9 +94,9 @@ public static class AcrLayout
         { // no resolvable player slot
             index = 0;
         }
-        snap.X = F32(graphics, GCoordinates + (GCurrentTime * index));
-        snap.Y = F32(graphics, GCoordinates + (GCurrentTime * index) + 4);
-        snap.Z = F32(graphics, GCoordinates + (GCurrentTime * index) + 8);
+        snap.X = F32(graphics, GCoordinates + (3 * sizeof(float) * index));
+        snap.Y = F32(graphics, GCoordinates + (3 * sizeof(float) * index) + 4);
+        snap.Z = F32(graphics, GCoordinates + (3 * sizeof(float) * index) + 8);
         if (snap.X == 0 && snap.Y == 0 && snap.Z == 0)
         {
             // With no coordinates, the average of the contact patches gives a position,

@@ -19,9 +19,9 @@ public sealed class AcrReader : IDisposable
     readonly Func<bool> _gameRunning;
     readonly AcrCapture? _capture;
     readonly CancellationTokenSource _cts = new();
-    readonly byte[] _physicsBytes = new byte[800];
-    readonly byte[] _graphicsBytes = new byte[1228];
-    readonly byte[] _staticBytes = new byte[592];
+    readonly byte[] _physicsBytes = new byte[AcrLayout.PhysicsSize];
+    readonly byte[] _graphicsBytes = new byte[AcrLayout.GraphicsSize];
+    readonly byte[] _staticBytes = new byte[AcrLayout.StaticSize];
     Thread? _thread;
     MemoryMappedFile? _physicsFile, _graphicsFile, _staticFile;
     MemoryMappedViewAccessor? _physics, _graphics, _static;

@@ -54,12 +54,12 @@ public static class AcrResults
             float crash = BinaryPrimitives.ReadSingleLittleEndian(save[(off + 8)..]);
             if (!float.IsFinite(crash) || crash is < 0 or > 3600) { continue; }
 
-            string car2;
+            string savedCar;
             bool hit;
             int start = Math.Max(0, off - CarWindow);
-            car2 = Key(LastName(save[start..off]));
-            hit = carKey.Length > 0 && car2.Length > 0 &&
-                  (car2.Contains(carKey, StringComparison.Ordinal) || carKey.Contains(car2, StringComparison.Ordinal));
+            savedCar = Key(LastName(save[start..off]));
+            hit = carKey.Length > 0 && savedCar.Length > 0 &&
+                  (savedCar.Contains(carKey, StringComparison.Ordinal) || carKey.Contains(savedCar, StringComparison.Ordinal));
             matches.Add((Math.Round(crash, 3), hit));
         }
 

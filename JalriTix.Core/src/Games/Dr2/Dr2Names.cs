@@ -328,7 +328,7 @@ public static class Dr2Names {
     /// number of gears.
     /// </summary>
     public static string UnknownCar(double maxEngineRate, double gears) {
-        double rpm = Math.Round(maxEngineRate * 9.549296585513721 / 50.0) * 50.0;
+        double rpm = Math.Round(maxEngineRate * Dr2Packet.RpmPerRadS / 50.0) * 50.0;
         return $"Unknown car ({rpm.ToString("0", CultureInfo.InvariantCulture)} rpm, {Math.Round(gears).ToString("0", CultureInfo.InvariantCulture)} gears)";
     }
 

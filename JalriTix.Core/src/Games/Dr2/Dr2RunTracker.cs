@@ -316,7 +316,7 @@ public sealed class Dr2RunTracker : IRunTracker
         if (time > _lastTime && (_frames.Count == 0 || time - _lastFrameTime >= FrameInterval))
         {
             var real = (float)(nowUtc - _startUtc).TotalSeconds;
-            _frames.Add(BuildFrame(p, (float)clock, (float)distance, real, (float)_penalty));
+            _frames.Add(BuildFrame(p, (float)clock, distance, real, (float)_penalty));
             _along.Add((Dot(p, p.AxisA), Dot(p, p.AxisB)));
             _lastFrameTime = time;
             // Only while the pair of candidate cars is still undecided.
@@ -499,9 +499,9 @@ public sealed class Dr2RunTracker : IRunTracker
 
     private void UpdateLive(Dr2Packet p, double clock, float length)
     {
-        var rpm = p.EngineRate * (60 / (2 * Math.PI));
+        var rpm = p.EngineRate * Dr2Packet.RpmPerRadS;
         if (rpm > _rpmMax) _rpmMax = rpm;
-        var max = p.MaxEngineRate * (60 / (2 * Math.PI));
+        var max = p.MaxEngineRate * Dr2Packet.RpmPerRadS;
         _live = _live with
         {
             Time = clock,
@@ -529,7 +529,7 @@ public sealed class Dr2RunTracker : IRunTracker
         frame[(int)Ch.Clutch] = Math.Clamp(p.Clutch, 0, 1);
         frame[(int)Ch.Steering] = Math.Clamp(p.Steering, -1, 1);
         frame[(int)Ch.Gear] = GearOf(p);
-        frame[(int)Ch.Rpm] = (float)(p.EngineRate * (60 / (2 * Math.PI)));
+        frame[(int)Ch.Rpm] = (float)(p.EngineRate * Dr2Packet.RpmPerRadS);
         frame[(int)Ch.X] = p.PositionX;
         frame[(int)Ch.Y] = p.PositionY;
         frame[(int)Ch.Z] = p.PositionZ;
@@ -567,7 +567,7 @@ public sealed class Dr2RunTracker : IRunTracker
         double down = 0, across = 0, sumDown = 0, sumAcross = 0;
         for (var i = 0; i < frames.Count; i++)
         {
-            if (frames[i][2] < 5) continue;
+            if (frames[i][(int)Ch.Speed] < 5) continue;
             down += Math.Abs(along[i].Down);
             across += Math.Abs(along[i].Across);
             sumDown += along[i].Down;
@@ -579,7 +579,7 @@ public sealed class Dr2RunTracker : IRunTracker
         {
             var forward = travel * (isYaw ? along[i].Down : along[i].Across);
             var side = isYaw ? along[i].Across : along[i].Down;
-            frames[i][15] = frames[i][2] > 3 ? (float)(Math.Atan2(side, Math.Abs(forward) < 0.01 ? 0.01 : forward) * 180 / Math.PI) : 0;
+            frames[i][(int)Ch.SlipAngle] = frames[i][(int)Ch.Speed] > 3 ? (float)(Math.Atan2(side, Math.Abs(forward) < 0.01 ? 0.01 : forward) * 180 / Math.PI) : 0;
         }
 
         Rescale(frames);
@@ -627,10 +627,10 @@ public sealed class Dr2RunTracker : IRunTracker
         var j = 1;
         for (var target = TrailStep; j < frames.Count; target += TrailStep)
         {
-            while (j < frames.Count && frames[j][0] < target) j++;
+            while (j < frames.Count && frames[j][(int)Ch.Time] < target) j++;
             if (j >= frames.Count) break;
-            var (t0, t1) = (frames[j - 1][0], frames[j][0]);
-            var (d0, d1) = (frames[j - 1][1], frames[j][1]);
+            var (t0, t1) = (frames[j - 1][(int)Ch.Time], frames[j][(int)Ch.Time]);
+            var (d0, d1) = (frames[j - 1][(int)Ch.Distance], frames[j][(int)Ch.Distance]);
             trail.Add(t1 > t0 ? d0 + (d1 - d0) * (target - t0) / (t1 - t0) : d1);
         }
         return trail.ToArray();
@@ -682,20 +682,20 @@ public sealed class Dr2RunTracker : IRunTracker
         // rounded to whole seconds when it is nearly whole.
         if (finished && _official > 0)
         {
-            var short2 = _official - (time + _penalty);
-            if (Math.Abs(short2) < 1)
+            var shortfall = _official - (time + _penalty);
+            if (Math.Abs(shortfall) < 1)
             {
                 time = _official - _penalty;
             }
-            else if (short2 >= 1 && short2 < 900)
+            else if (shortfall >= 1 && shortfall < 900)
             {
-                var rounded = Math.Round(short2);
-                if (Math.Abs(short2 - rounded) < 0.1)
+                var rounded = Math.Round(shortfall);
+                if (Math.Abs(shortfall - rounded) < 0.1)
                 {
                     time = _official - _penalty - rounded;
-                    short2 = rounded;
+                    shortfall = rounded;
                 }
-                penalty += short2;
+                penalty += shortfall;
             }
         }
 

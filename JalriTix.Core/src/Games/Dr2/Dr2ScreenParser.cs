@@ -108,7 +108,7 @@ public static partial class Dr2ScreenParser
         }
 
         var values = new Dictionary<string, string>();
-        var lines2 = new Dictionary<string, string>();
+        var labels = new Dictionary<string, string>();
         var pageLines = new Dictionary<string, int>();
         foreach (var row in FindRows(lines))
         {
@@ -125,18 +125,18 @@ public static partial class Dr2ScreenParser
             if (gray is not null && Dr2Font.Templates.Count > 0)
             {
                 var box = ValueBox(line, gray.Width, gray.Height);
-                var fromText = FromShapes(GlyphReader.ReadNumber(gray, box.Left, box.Top, box.Right, box.Bottom, Dr2Font.Templates, strict: false), row.Key, cleaned);
+                var fromGlyphs = FromShapes(GlyphReader.ReadNumber(gray, box.Left, box.Top, box.Right, box.Bottom, Dr2Font.Templates, strict: false), row.Key, cleaned);
 
                 // Where the glyph reading and the text reading are both there and differ, the key is left out
                 // altogether rather than picking one of them.
-                if (fromText.Length > 0 && cleaned.Length > 0 && fromText != cleaned)
+                if (fromGlyphs.Length > 0 && cleaned.Length > 0 && fromGlyphs != cleaned)
                 {
                     continue;
                 }
 
-                if (fromText.Length > 0)
+                if (fromGlyphs.Length > 0)
                 {
-                    cleaned = fromText;
+                    cleaned = fromGlyphs;
                 }
             }
 
@@ -145,14 +145,14 @@ public static partial class Dr2ScreenParser
                 values[row.Key] = cleaned;
                 if (row.Key.StartsWith("dr2.", StringComparison.Ordinal))
                 {
-                    lines2[row.Key] = row.Label;
+                    labels[row.Key] = row.Label;
                 }
             }
         }
 
         if (pageLines.Count is 0 && values.Count is 0)
         {
-            return new("TUNE", values, lines2, new Dictionary<string, string>());
+            return new("TUNE", values, labels, new Dictionary<string, string>());
         }
 
         // The page is the one most matched rows belong to.
@@ -190,7 +190,7 @@ public static partial class Dr2ScreenParser
         return new(
             "SETUP " + page,
             values,
-            lines2,
+            labels,
             setup);
     }
 

@@ -25,7 +25,7 @@ public sealed class RbrCapture : System.IDisposable
     /// </summary>
     public const int EverySteps = 6;
 
-    private const int PacketBytes = 664;
+    private const int PacketBytes = RbrPacket.Size;
 
     private readonly string _dir;
     private readonly object _gate = new();

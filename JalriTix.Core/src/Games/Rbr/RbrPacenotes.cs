@@ -75,7 +75,7 @@ public static class RbrPacenotes
     {
         if (file.Length < BlockTable + 8) return Array.Empty<RbrNote>();
 
-        var count = BinaryPrimitives.ReadInt32LittleEndian(file[56..]);
+        var count = BinaryPrimitives.ReadInt32LittleEndian(file[BlockCount..]);
         if (count is <= 0 or > 16) return Array.Empty<RbrNote>();
 
         // Take the longest block.

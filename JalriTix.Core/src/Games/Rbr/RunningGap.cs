@@ -168,7 +168,7 @@ public static class GapText
     /// </summary>
     public static double Steady(double shown, double gap, double margin = 0.010)
     {
-        double te = Math.Round(gap * 10, MidpointRounding.AwayFromZero) / 10;
-        return Math.Abs(gap - shown) > 0.05 + margin ? te : shown;
+        double rounded = Math.Round(gap * 10, MidpointRounding.AwayFromZero) / 10;
+        return Math.Abs(gap - shown) > 0.05 + margin ? rounded : shown;
     }
 }

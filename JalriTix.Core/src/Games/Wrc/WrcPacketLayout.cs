@@ -153,9 +153,9 @@ public sealed class WrcPacketLayout
     /// <summary>Plain-language account of a datagram that matched nothing, for the session log.</summary>
     public string Describe(ReadOnlySpan<byte> datagram)
     {
-        var four = Convert.ToHexString(datagram[..Math.Min(8, datagram.Length)]);
-        var newExpected = string.Join(", ", _byId.Values.Select(p => $"{p.FourCC} {p.Size}"));
-        return $"{datagram.Length} bytes starting {four}; expected one of: {newExpected}";
+        var head = Convert.ToHexString(datagram[..Math.Min(8, datagram.Length)]);
+        var expected = string.Join(", ", _byId.Values.Select(p => $"{p.FourCC} {p.Size}"));
+        return $"{datagram.Length} bytes starting {head}; expected one of: {expected}";
     }
 
     public static double Read(ReadOnlySpan<byte> d, Field f)

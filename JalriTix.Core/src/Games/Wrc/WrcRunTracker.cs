@@ -234,7 +234,7 @@ public sealed class WrcRunTracker : IRunTracker
             Time = time,
             Distance = distance,
             StageLength = stageLength,
-            SpeedKmh = speedMs * MathKmh,
+            SpeedKmh = speedMs * KmhPerMetrePerSecond,
             Gear = gear,
             Rpm = def.Get(d, "vehicle_engine_rpm_current"),
             RpmMax = def.Get(d, "vehicle_engine_rpm_max"),
@@ -295,7 +295,7 @@ public sealed class WrcRunTracker : IRunTracker
         return r;
     }
 
-    private const double MathKmh = 3.6;
+    private const double KmhPerMetrePerSecond = 3.6;
 
     private void Finish()
     {

@@ -114,12 +114,12 @@ public static partial class WrcScreenParser
                 var key = KeyFor(page, label.Text);
                 var (left, top, right, bottom) = ValueBox(label, gray);
                 var value = GlyphReader.ReadNumber(gray, left, top, right, bottom, WrcFont.Templates, false);
-                var glyphs = OcrValueOn(text, label);
+                var ocrValue = OcrValueOn(text, label);
                 if (value.Length == 0)
-                    value = NumberIn(glyphs);
+                    value = NumberIn(ocrValue);
                 var unit = value.EndsWith('%') ? "" : Units.FirstOrDefault(u => key.Contains(u.Fragment, StringComparison.Ordinal)).Unit ?? "";
                 var display = value.Length == 0 ? "" : WithUnit(value, unit);
-                rows.Add(new ScreenRow(label.Text, display, glyphs, key, RangeOn(text, label, gray, unit)));
+                rows.Add(new ScreenRow(label.Text, display, ocrValue, key, RangeOn(text, label, gray, unit)));
             }
         }
         else if (page == "SERVICE AREA")
@@ -145,7 +145,7 @@ public static partial class WrcScreenParser
         else if (page == "TYRES")
         {
             var caption = text.Lines.FirstOrDefault(l => l.Y < 0.300
-                && Letters().Replace(l.Text.ToUpperInvariant(), "") is var z
+                && NotLetters().Replace(l.Text.ToUpperInvariant(), "") is var z
                 && (z.StartsWith("TYREFITTED", StringComparison.Ordinal) || z.StartsWith("CURRENTLYFITTED", StringComparison.Ordinal)));
             var name = caption is null ? null : text.Lines.FirstOrDefault(l => l.Y > caption.Y + 0.010
                 && l.Y < caption.Y + 0.050 && Math.Abs(l.X - caption.X) < 0.030 && l.Text.Any(char.IsLetter));
@@ -203,7 +203,7 @@ public static partial class WrcScreenParser
         {
             if (line.X is < 0.045 or > 0.070 || line.Y is < 0.060 or > 0.090 || line.Height < 0.020)
                 continue;
-            var shown = Letters().Replace(line.Text.ToUpperInvariant(), "");
+            var shown = NotLetters().Replace(line.Text.ToUpperInvariant(), "");
             if (shown.Length >= 4)
                 return shown;
         }
@@ -213,7 +213,7 @@ public static partial class WrcScreenParser
     /// <summary>The page the screen shows, from the heading in its top-left corner.</summary>
     private static string PageOf(ScreenText text)
     {
-        static string Letters(string line) => WrcScreenParser.Letters().Replace(line, "");
+        static string Letters(string line) => WrcScreenParser.NotLetters().Replace(line, "");
         foreach (var line in text.Lines)
         {
             if (line.X is < 0.045 or > 0.070 || line.Y is < 0.060 or > 0.090 || line.Height < 0.020)
@@ -347,7 +347,7 @@ public static partial class WrcScreenParser
     [GeneratedRegex("[^a-z0-9]+")]
     private static partial Regex NotAlphanumeric();
     [GeneratedRegex("[^A-Z]+")]
-    private static partial Regex Letters();
+    private static partial Regex NotLetters();
     [GeneratedRegex("^(\\d)(?:st|nd|rd|th)gear$")]
     private static partial Regex GearLabel();
 }

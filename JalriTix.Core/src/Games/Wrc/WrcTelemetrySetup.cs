@@ -25,8 +25,8 @@ public sealed class WrcTelemetrySetup : IGameIntegration
 
     public WrcTelemetrySetup(
         string? telemetryDirectory = null,
-        int updatePort = 29790,
-        int eventPort = 29791)
+        int updatePort = WrcListener.DefaultUpdatePort,
+        int eventPort = WrcListener.DefaultEventPort)
     {
         _dir = telemetryDirectory ?? WrcIds.DefaultTelemetryDirectory;
         _updatePort = updatePort;
@@ -47,19 +47,18 @@ public sealed class WrcTelemetrySetup : IGameIntegration
             bool structure = File.Exists(StructurePath)
                 && Normalise(File.ReadAllText(StructurePath)) == Normalise(WrcPacketLayout.EmbeddedStructureJson());
 
-            var root = JsonNode.Parse(File.ReadAllText(ConfigPath))?["udp"]?["packets"]?.AsArray();
-            bool config = root != null
-                && WantedEntries().All(w => root.Any(p => Matches(p, w)));
+            var packets = JsonNode.Parse(File.ReadAllText(ConfigPath))?["udp"]?["packets"]?.AsArray();
+            bool config = packets != null
+                && WantedEntries().All(w => packets.Any(p => Matches(p, w)));
 
             // The game reads its config once at launch, so a config written
             // while it was running has no effect until the game is restarted.
-            var status = new WrcSetupStatus(true, structure, config, running, _dir, null)
+            return new WrcSetupStatus(true, structure, config, running, _dir, null)
             {
                 RestartNeeded = structure && config
                     && GameStartTime() is DateTime start
                     && start < File.GetLastWriteTime(ConfigPath),
             };
-            return status;
         }
         catch (Exception ex) when (ex is JsonException or IOException or InvalidOperationException)
         {
