@@ -149,12 +149,11 @@ public sealed record CrashReport
         // own above; the stack trace is shortened until the report fits.
         while (s.StackTrace.Length > 200 && Encoding.UTF8.GetByteCount(s.ToJson()) > SavedBudget)
         {
-            var shorter = s with
+            s = s with
             {
                 StackTrace = JsTrimEnd(Cut(s.StackTrace, s.StackTrace.Length * 3 / 4))
                     + "\n[The rest was cut to fit the report.]",
             };
-            s = shorter;
         }
         return s;
     }

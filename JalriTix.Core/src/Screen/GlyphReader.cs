@@ -92,15 +92,14 @@ public static class GlyphReader
 
             // Each glyph's height is its ink's own extent, not the line's.
             int strokeTop = bandBottom, strokeBottom = bandTop;
-            int left2 = firstColumn, right2 = lastColumn;
             for (int row = bandTop; row <= bandBottom; row++)
-                for (int column = left2; column <= right2; column++)
+                for (int column = firstColumn; column <= lastColumn; column++)
                     if (ink[row * w + column])
                     {
                         if (row < strokeTop) strokeTop = row;
                         if (row > strokeBottom) strokeBottom = row;
                     }
-            int columnWidth = right2 - left2 + 1;
+            int columnWidth = lastColumn - firstColumn + 1;
             int strokeHeight = strokeBottom - strokeTop + 1;
 
             // The glyph's box is sampled on the grid as the share of ink in each cell.
@@ -111,11 +110,11 @@ public static class GlyphReader
                 int rowBottom = Math.Max(rowTop + 1, strokeTop + (row + 1) * strokeHeight / GridHeight);
                 for (int column = 0; column < GridWidth; column++)
                 {
-                    int cellLeft = left2 + column * columnWidth / GridWidth;
-                    int cellRight = Math.Max(cellLeft + 1, left2 + (column + 1) * columnWidth / GridWidth);
+                    int cellLeft = firstColumn + column * columnWidth / GridWidth;
+                    int cellRight = Math.Max(cellLeft + 1, firstColumn + (column + 1) * columnWidth / GridWidth);
                     int filled = 0, pixels = 0;
                     for (int y = rowTop; y < rowBottom && y <= strokeBottom; y++)
-                        for (int x2 = cellLeft; x2 < cellRight && x2 <= right2; x2++)
+                        for (int x2 = cellLeft; x2 < cellRight && x2 <= lastColumn; x2++)
                         {
                             pixels++;
                             if (ink[y * w + x2]) filled++;
@@ -193,7 +192,7 @@ public static class GlyphReader
                              - digitTop + 1;
 
         var text = new StringBuilder();
-        bool sealed_ = false;
+        bool numberEnded = false;
         void Close()
         {
             string value = Finish(text);
@@ -206,18 +205,18 @@ public static class GlyphReader
             // A wide space starts the next number: `WIN 56 LOSS 0` is two
             // values and reads as '560' otherwise, even though each template
             // matches cleanly.
-            if (i > 0 && glyph.GapBefore > 0.45) { Close(); sealed_ = false; }
-            if (sealed_) continue;
+            if (i > 0 && glyph.GapBefore > 0.45) { Close(); numberEnded = false; }
+            if (numberEnded) continue;
 
             char c = matched[i] != '\0' ? matched[i] : SmallMark(glyph, digitTop, digitHeight);
             if (c == '\0')
             {
                 Close();
-                sealed_ = true;
+                numberEnded = true;
                 continue;
             }
             text.Append(c);
-            if (c == '%') { Close(); sealed_ = true; }
+            if (c == '%') { Close(); numberEnded = true; }
         }
         Close();
         return numbers;

@@ -8,7 +8,7 @@ namespace JalriTix.Core.Simulation;
 /// ACR's shared memory re-created from a recorded drive, so a run shows what telemetry from the game itself would.
 public static class AcrSimulator
 {
-    private struct Made
+    private struct SnapshotState
     {
         public Run drive;
         public int physics;
@@ -20,7 +20,7 @@ public static class AcrSimulator
         public float sign;
     }
 
-    private static AcrSnapshot At(double clock, string printed, float distance, int i, bool blank, ref Made a)
+    private static AcrSnapshot At(double clock, string printed, float distance, int i, bool blank, ref SnapshotState a)
     {
         var speed = a.drive[Ch.Speed][i];
         var snapshot = new AcrSnapshot
@@ -74,7 +74,7 @@ public static class AcrSimulator
     /// the finish line with the clock stopped, so the end of a stage is shown the way it happens - the snapshots keep arriving.
     public static IEnumerable<(double Time, AcrSnapshot Snapshot)> Snapshots(Run drive, string track, string configuration, string car, bool mirrorAxes = false)
     {
-        Made a = new() { drive = drive, track = track, configuration = configuration, car = car, sign = mirrorAxes ? -1f : 1f, physics = 1, graphics = 1, length = drive.Meta.StageLength };
+        SnapshotState a = new() { drive = drive, track = track, configuration = configuration, car = car, sign = mirrorAxes ? -1f : 1f, physics = 1, graphics = 1, length = drive.Meta.StageLength };
 
         for (var i = 0; i < 10; i++) yield return (-3 + i * 0.05, At(0, "", 0, 0, blank: true, ref a));
         for (var i = 0; i < 60; i++) yield return (-2.5 + i / 30.0, At(0, AcrLayout.FormatClock(0), 0, 0, false, ref a));

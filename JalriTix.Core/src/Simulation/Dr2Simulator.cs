@@ -7,7 +7,7 @@ public static class Dr2Simulator
 {
     private const double Rate = 60.0, G = 9.80665;
 
-    private struct Packaging
+    private struct PacketState
     {
         public float mirror;
         public float length;
@@ -18,7 +18,7 @@ public static class Dr2Simulator
         SimStage stage, List<SimFrame> frames, Dr2SimOptions? options = null)
     {
         var o = options ?? new Dr2SimOptions();
-        var p = new Packaging
+        var p = new PacketState
         {
             o = o,
             length = o.TrackLength > 0 ? o.TrackLength : stage.Length,
@@ -26,7 +26,7 @@ public static class Dr2Simulator
         };
 
         var scale = p.length / stage.Length;  // DR2 STAGE reports game distance
-        var buf = new byte[264];
+        var buf = new byte[Dr2Packet.Size];
         double session = 400;                  // session clock (lifetime counter)
 
         if (frames.Count == 0)
@@ -113,13 +113,12 @@ public static class Dr2Simulator
         // Empty packets for the tail.
         for (var k = 0; k < 5; k++)
         {
-            double stop = tail + 1.0 + k * 0.05;
-            yield return (stop, buf);
+            yield return (tail + 1.0 + k * 0.05, buf);
         }
     }
 
     private static byte[] Make(SimFrame f, float stageTime, double distance, double sessionTime,
-        bool finished, float result, ref Packaging p)
+        bool finished, float result, ref PacketState p)
     {
         var (x, z) = (f.X, f.Z);
         var sin = Math.Sin(f.Heading); var cos = Math.Cos(f.Heading);
@@ -135,7 +134,7 @@ public static class Dr2Simulator
         var a = forwardFirst ? fwd : right;
         var b = forwardFirst ? right : fwd;
         var lat = (float)(f.Speed * f.Speed * f.Curvature / G);
-        var b2 = new Dr2PacketBuilder()
+        var builder = new Dr2PacketBuilder()
             .Clock((float)sessionTime, stageTime)
             .Stage(p.length, (float)distance)
             .Car(p.o.Car.X, p.o.Car.Y, p.o.Car.Z)
@@ -143,24 +142,24 @@ public static class Dr2Simulator
             .Motion((float)f.Speed, p.mirror * (float)(sin * f.Speed), 0, (float)(cos * f.Speed))
             .Axes(a, b)
             .Controls((float)f.Throttle, (float)f.Steering, (float)f.Brake, 0, f.Gear,
-                (float)(f.Rpm / 9.549296585513721))
+                (float)(f.Rpm / Dr2Packet.RpmPerRadS))
             .G(p.mirror * lat, (float)(f.LongAccel / G));
 
         for (var i = 0; i < 4; i++)
         {
             var rear = i < 2;
             var left = i % 2 == 0;
-            b2.Wheel(i, (float)(rear ? f.RearWheelSpeed : f.Speed),
+            builder.Wheel(i, (float)(rear ? f.RearWheelSpeed : f.Speed),
                 -20f + (left ? 1 : -1) * 15 * lat,
                 40 * lat,
                 180f + (float)f.Brake * 250);
         }
-        if (p.o.Marked) b2.Marker(31337f);
+        if (p.o.Marked) builder.Marker(Dr2RunTracker.SimulatedMarker);
 
         // Sector splits: stepped as the profile goes by.
-        b2.Sectors((float)Math.Clamp(Math.Floor(3 * distance / p.length), 0, 2), 0f, 0f);
-        if (finished) b2.Finished(result);
-        return b2.Build();
+        builder.Sectors((float)Math.Clamp(Math.Floor(3 * distance / p.length), 0, 2), 0f, 0f);
+        if (finished) builder.Finished(result);
+        return builder.Build();
     }
 
     /// <summary>Packets of a simulated launch.</summary>
@@ -182,15 +181,15 @@ public static class Dr2Simulator
                 .Motion((float)frame.Speed, 0, 0, (float)frame.Speed)
                 .Axes((1, 0, 0), (0, 0, 1))
                 .Controls((float)frame.Throttle, 0, 0, (float)frame.Clutch, frame.Gear,
-                    (float)(frame.Rpm / 9.549296585513721))
+                    (float)(frame.Rpm / Dr2Packet.RpmPerRadS))
                 .G(0, (float)(frame.LongAccel / G));
             for (var w = 0; w < 4; w++)
                 b.Wheel(w, (float)(w < 2 ? frame.RearWheelSpeed : frame.Front), -20, 0, 180);
-            if (o.Marked) b.Marker(31337f);
+            if (o.Marked) b.Marker(Dr2RunTracker.SimulatedMarker);
             yield return (frame.Time, b.Build());
         }
         for (var k = 0; k < 5; k++)
-            yield return (frames[^1].Time + 1 + k * 0.05, new byte[264]);
+            yield return (frames[^1].Time + 1 + k * 0.05, new byte[Dr2Packet.Size]);
     }
 
     public static JalriTix.Core.Telemetry.Run? RecordLaunch(SimLaunch l, Dr2SimOptions? options = null)

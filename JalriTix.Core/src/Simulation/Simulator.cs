@@ -69,17 +69,17 @@ public static partial class Simulator
         static double Accel(SimDriver d, double speed) =>
             Math.Max(0.2, Math.Min(d.TractionG * G, d.PowerPerKg / Math.Max(speed, 1)) - 0.00045 * speed * speed);
 
-        var v2 = new double[n + 1];
-        v2[0] = 0.5;
+        var speedAt = new double[n + 1];
+        speedAt[0] = 0.5;
         for (int i = 1; i <= n; i++)
         {
-            double a = throttleHold[i] ? 0 : Accel(driver, v2[i - 1]);
-            v2[i] = Math.Min(entry[i], Math.Sqrt(v2[i - 1] * v2[i - 1] + 2 * a));
+            double a = throttleHold[i] ? 0 : Accel(driver, speedAt[i - 1]);
+            speedAt[i] = Math.Min(entry[i], Math.Sqrt(speedAt[i - 1] * speedAt[i - 1] + 2 * a));
         }
 
         // time parameterisation: the car covers each metre in 1/v_mean seconds
         var time = new double[n + 1];
-        for (int i = 1; i <= n; i++) time[i] = time[i - 1] + 2.0 / (v2[i - 1] + v2[i]);
+        for (int i = 1; i <= n; i++) time[i] = time[i - 1] + 2.0 / (speedAt[i - 1] + speedAt[i]);
 
         var frames = new List<SimFrame>((int)(time[n] * FrameRate) + 2);
         int seg = 0;
@@ -87,12 +87,12 @@ public static partial class Simulator
         {
             while (seg < n - 1 && time[seg + 1] <= t) seg++;
             double frac = (t - time[seg]) / (time[seg + 1] - time[seg]);
-            double speed = v2[seg] + (v2[seg + 1] - v2[seg]) * frac;
+            double speed = speedAt[seg] + (speedAt[seg + 1] - speedAt[seg]) * frac;
             double distance = seg + frac;                       // metres
             double kappa = stage.Curvature[seg] + (stage.Curvature[seg + 1] - stage.Curvature[seg]) * frac;
 
             bool loaded = speed > cap[seg] * 0.97;
-            double longAccel = (v2[seg + 1] * v2[seg + 1] - v2[seg] * v2[seg]) / 2.0;       // m/s^2 (metre-to-metre average)
+            double longAccel = (speedAt[seg + 1] * speedAt[seg + 1] - speedAt[seg] * speedAt[seg]) / 2.0;       // m/s^2 (metre-to-metre average)
             double throttle = 0, brake = 0;
             if (longAccel > 0.3) throttle = Math.Clamp(longAccel / Accel(driver, speed), 0.2, 1);
             else if (longAccel < -0.5) brake = Math.Clamp(-longAccel / (driver.BrakeG * G), 0.08, 1);

@@ -47,7 +47,7 @@ public sealed class LiveLaunch
         Cancel(); // one watch at a time
         var (enabled, delay) = _options();
         if (!enabled) return;
-        delay = Math.Clamp(delay, 2, 30);
+        delay = Math.Clamp(delay, SpeechLiveLimits.MinDelay, SpeechLiveLimits.MaxDelay);
         var units = _unit();
         LiveLaunchState? Start(RunMeta m)
         {
@@ -135,10 +135,10 @@ public sealed class LiveLaunch
         {
             var a = frames[k - 1];
             var b = frames[k];
-            var dt = Math.Max(0.02, b[28] - a[28]);
-            if (a[1] - b[1] > 4) return true;
-            var dx = b[10] - a[10];
-            var dz = b[12] - a[12];
+            var dt = Math.Max(0.02, b[(int)Ch.Clock] - a[(int)Ch.Clock]);
+            if (a[(int)Ch.Distance] - b[(int)Ch.Distance] > 4) return true;
+            var dx = b[(int)Ch.X] - a[(int)Ch.X];
+            var dz = b[(int)Ch.Z] - a[(int)Ch.Z];
             if (Math.Sqrt((dx * dx) + (dz * dz)) > Math.Max(4.0, 100.0 * dt)) return true;
         }
         return false;

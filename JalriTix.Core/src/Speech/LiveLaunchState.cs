@@ -70,10 +70,10 @@ public sealed class LiveLaunchState
         if (_green is null)
         {
             // GO is the first frame whose stage time has started.
-            if (frames[frames.Count - 1][0] <= 0) return LiveLaunchStep.Wait;
+            if (frames[frames.Count - 1][(int)Ch.Time] <= 0) return LiveLaunchStep.Wait;
             for (var k = 0; k < frames.Count; k++)
             {
-                if (frames[k][0] > 0) { _green = frames[k][28] - frames[k][0]; break; }
+                if (frames[k][(int)Ch.Time] > 0) { _green = frames[k][(int)Ch.Clock] - frames[k][(int)Ch.Time]; break; }
             }
         }
         var green = _green!.Value;

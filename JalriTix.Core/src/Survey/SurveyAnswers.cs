@@ -21,8 +21,8 @@ public sealed record SurveyAnswers
         var games = Pick("games", Games);
         var other = string.Join(' ', (OtherGame ?? "").Split((char[])null!, StringSplitOptions.RemoveEmptyEntries));
         other = new string(other.Where(c => !char.IsControl(c)).ToArray());
-        if (other.Length > 60)
-            other = other[..60].TrimEnd();
+        if (other.Length > SurveyOptions.OtherMax)
+            other = other[..SurveyOptions.OtherMax].TrimEnd();
         return new SurveyAnswers
         {
             Games = games,

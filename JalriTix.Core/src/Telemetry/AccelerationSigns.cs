@@ -54,7 +54,7 @@ public static class AccelerationSigns
     {
         var n = run.Count;
         var time = run[Ch.Time]; var x = run[Ch.X]; var z = run[Ch.Z]; var speed = run[Ch.Speed];
-        var latitudinal = run[Ch.LatG]; var longitudinal = run[Ch.LongG];
+        var lateral = run[Ch.LatG]; var longitudinal = run[Ch.LongG];
 
         var lat = new Sums();
         var lon = new Sums();
@@ -96,7 +96,7 @@ public static class AccelerationSigns
                 while (turn > Math.PI) turn -= 2 * Math.PI;
                 while (turn < -Math.PI) turn += 2 * Math.PI;
                 var expected = speed[i] * turn / ((backward + forward) / 2) / G;
-                lat.Add(latitudinal[i], expected, Math.Abs(expected) >= CorneringG ? width : 0);
+                lat.Add(lateral[i], expected, Math.Abs(expected) >= CorneringG ? width : 0);
             }
         }
         return (lat.Judge(), lon.Judge());

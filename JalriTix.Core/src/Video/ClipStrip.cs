@@ -160,8 +160,7 @@ public sealed class ClipStrip
 
         for (var i = from; i <= to; i++)
         {
-            var dt = _time[i];
-            yield return (dt, new Reading(
+            yield return (_time[i], new Reading(
                 Math.Clamp(_throttle[i] * 100, 0, 100),
                 Math.Clamp(_brake[i] * 100, 0, 100),
                 HasClutch ? Math.Clamp(_clutch[i] * 100, 0, 100) : 0,
