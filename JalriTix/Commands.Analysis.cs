@@ -72,8 +72,8 @@ public sealed partial class Commands
     {
         var game = Arg(a, 1, "game");
         var eligible = Core.Analysis.Progress.Eligible(_app.Store.List(), game, Opt(a, 2), null, _app.Attempts());
-        if (eligible.Count < 8) return Core.Analysis.Progress.TooFewRuns(eligible.Count).TooFew;
-        var runs = eligible.Take(24).Select(m => _app.Store.Load(m.Id)).OfType<Run>()
+        if (eligible.Count < CauseTuning.ProgressMinRuns) return Core.Analysis.Progress.TooFewRuns(eligible.Count).TooFew;
+        var runs = eligible.Take(CauseTuning.ProgressWindow).Select(m => _app.Store.Load(m.Id)).OfType<Run>()
             .Select(r => Core.Analysis.Progress.RunOf(r.Meta, _app.Review(r).Review)).ToList();
         var section = Core.Analysis.Progress.Build(runs, eligible.Count, _app.Units);
         var text = new StringBuilder(section.Heading ?? section.TooFew).AppendLine();

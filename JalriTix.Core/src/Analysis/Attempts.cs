@@ -11,7 +11,7 @@ public static class Attempts
     // A quarter of the stage, capped at 2 km, so a short stage isn't held to the
     // distance a long one sets. 2 km when the stage length isn't known.
     public static double Threshold(RunMeta meta) =>
-        meta.StageLength > 0 ? Math.Min(2000, meta.StageLength * 0.25) : 2000;
+        meta.StageLength > 0 ? Math.Min(CauseTuning.AbandonedMetres, meta.StageLength * CauseTuning.AbandonedShare) : CauseTuning.AbandonedMetres;
 
     // The same test for a single run, from the distance it reached.
     public static bool IsAbandoned(RunMeta meta, double reachedMetres) =>

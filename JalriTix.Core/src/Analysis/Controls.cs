@@ -40,7 +40,7 @@ public static class Controls
 		int Presses = 0;
 		int Count = run.Count;
 		var Time = run[Ch.Time];
-		double Step(int Index) => Index == 0 ? 0 : Math.Clamp(Time[Index] - Time[Index - 1], 0, 0.25);
+		double Step(int Index) => Index == 0 ? 0 : Math.Clamp(Time[Index] - Time[Index - 1], 0, ControlsTuning.MaxStep);
 		var Throttle = run[Ch.Throttle];
 		var Brake = run[Ch.Brake];
 		var Steering = run[Ch.Steering];
@@ -54,7 +54,7 @@ public static class Controls
 			ThrottleMin = Throttle.Min();
 			for (int I = 1; I < Count; I++)
 			{
-				if (Throttle[I] > 0.8)
+				if (Throttle[I] > ControlsTuning.ThrottleBusy)
 				{
 					ThrottleAbove += Step(I);
 				}
@@ -71,13 +71,13 @@ public static class Controls
 			for (int I = 0; I < Count; I++)
 			{
 				double Frac = Brake[I] - BrakeMin!.Value;
-				if (!Down && Open && Frac >= 0.15)
+				if (!Down && Open && Frac >= ControlsTuning.PressOn)
 				{
 					Presses++;
 					Down = true;
 					Open = false;
 				}
-				else if (Frac <= 0.05)
+				else if (Frac <= ControlsTuning.PressOff)
 				{
 					Down = false;
 					Open = true;
@@ -92,7 +92,7 @@ public static class Controls
 			var Held = new List<(double Mean, double Weight)>();
 			for (int I = 1; I < Count; I++)
 			{
-				if (Speed[I] * 3.6 < 30 || Math.Abs(Lateral[I]) >= 0.1)
+				if (Speed[I] * 3.6 < ControlsTuning.StraightKmh || Math.Abs(Lateral[I]) >= ControlsTuning.StraightG)
 				{
 					continue;
 				}
@@ -180,7 +180,7 @@ public static class Controls
 		if (Throttle.Count > 0)
 		{
 			double WideOpen = Throttle.Max(R => R.ThrottleMax!.Value);
-			if (WideOpen < 0.98 && Throttle.Sum(R => R.ThrottleAboveSeconds) >= 20)
+			if (WideOpen < ControlsTuning.ThrottleFull && Throttle.Sum(R => R.ThrottleAboveSeconds) >= ControlsTuning.ThrottleBusySeconds)
 			{
 				int Pc = Pct(WideOpen);
 				Findings.Add(new ControlFinding("throttle-not-full", Pc,
@@ -189,7 +189,7 @@ public static class Controls
 					"your throttle never reached full"));
 			}
 			double Released = Throttle.Min(R => R.ThrottleMin!.Value);
-			if (Released > 0.02)
+			if (Released > ControlsTuning.Released)
 			{
 				int Pc = Pct(Released);
 				Findings.Add(new ControlFinding("throttle-not-released", Pc,
@@ -204,7 +204,7 @@ public static class Controls
 		if (Brake.Count > 0)
 		{
 			double Eased = Brake.Min(R => R.BrakeMin!.Value);
-			if (Eased > 0.02)
+			if (Eased > ControlsTuning.Released)
 			{
 				int Pc = Pct(Eased);
 				Findings.Add(new ControlFinding("brake-not-released", Pc,
@@ -213,7 +213,7 @@ public static class Controls
 					"your brake never fully released"));
 			}
 			double Hard = Brake.Max(R => R.BrakeMax!.Value);
-			if (Hard < 0.9 && Brake.Sum(R => R.BrakePresses) >= 10)
+			if (Hard < ControlsTuning.BrakeHigh && Brake.Sum(R => R.BrakePresses) >= ControlsTuning.BrakePresses)
 			{
 				int Pc = Pct(Hard);
 				Findings.Add(new ControlFinding("brake-never-high", Pc,
@@ -226,10 +226,10 @@ public static class Controls
 		// same way on every run long enough to tell.
 		var Steering = runs.Where(R => R.SteeringSeconds > 0).ToList();
 		double Held = Steering.Sum(R => R.SteeringSeconds);
-		if (Held >= 15)
+		if (Held >= ControlsTuning.SteeringSeconds)
 		{
 			double Rest = Steering.Sum(R => R.SteeringRest!.Value * R.SteeringSeconds) / Held;
-			var Both = Steering.Where(R => R.SteeringSeconds >= 5).ToList();
+			var Both = Steering.Where(R => R.SteeringSeconds >= ControlsTuning.SteeringRunSeconds).ToList();
 			if (Math.Abs(Rest) >= 0.029999999 && Both.Count > 0 && Both.All(R => Math.Sign(R.SteeringRest!.Value) == Math.Sign(Rest) && R.SteeringRest!.Value != 0))
 			{
 				int Pc = Pct(Math.Abs(Rest));

@@ -116,10 +116,10 @@ public static partial class CornerCauses
             return null;
 
         bool front = braking.Front is { } frontAxle
-            && frontAxle.LockedMetres >= 5 - 1e-9
+            && frontAxle.LockedMetres >= CauseTuning.LockedMinMetres - 1e-9
             && usual.Front?.Finding == "locked-slowed-less";
         bool rear = braking.Rear is { Mark: null } rearAxle
-            && rearAxle.LockedMetres >= 5 - 1e-9
+            && rearAxle.LockedMetres >= CauseTuning.LockedMinMetres - 1e-9
             && usual.RearMark == null
             && usual.Rear?.Finding == "locked-slowed-less";
         return front || rear ? LockedStraight : null;

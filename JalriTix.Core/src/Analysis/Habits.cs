@@ -39,7 +39,7 @@ public static partial class Habits
         {
             var possible = judged.Where(c => Possible(cause, c, channels)).ToList();
             var shown = possible.Where(c => c.Cause == cause).ToList();
-            bool habitual = HabitCauses.Contains(cause) && judged.Count >= 8 && shown.Count >= 3 && shown.Count >= 0.3 * possible.Count;
+            bool habitual = HabitCauses.Contains(cause) && judged.Count >= CauseTuning.HabitMinJudged && shown.Count >= CauseTuning.HabitMinCorners && shown.Count >= CauseTuning.HabitMinShare * possible.Count;
             causes.Add(new CauseCount(cause, shown.Count, possible.Count, Round(shown.Sum(c => c.Seconds)), habitual, cause == "power-too-hard" ? MainEvidence(shown) : null));
             if (habitual) habits.Add(Where(cause, shown, possible, judged));
         }
@@ -55,9 +55,9 @@ public static partial class Habits
         double incidentSeconds = incidents.Sum(i => i.Seconds);
         RoadFigures? road = null;
         string? chosenRoadGroup = null;
-        if (incidents.Count > 0 && (incidentSeconds >= 0.5 * total || (incidents.Count >= 3 && incidentSeconds >= 3.0)))
+        if (incidents.Count > 0 && (incidentSeconds >= CauseTuning.RoadShareOfTotal * total || (incidents.Count >= CauseTuning.RoadMinIncidents && incidentSeconds >= CauseTuning.RoadMinSeconds)))
         {
-            var biggest = incidents.Where(i => Group(i.LeadUp) != null).GroupBy(i => Group(i.LeadUp)!).Where(g => g.Count() >= 2).OrderByDescending(g => g.Count()).ThenByDescending(g => g.Sum(i => i.Seconds)).ToList().FirstOrDefault();
+            var biggest = incidents.Where(i => Group(i.LeadUp) != null).GroupBy(i => Group(i.LeadUp)!).Where(g => g.Count() >= CauseTuning.RoadMinShared).OrderByDescending(g => g.Count()).ThenByDescending(g => g.Sum(i => i.Seconds)).ToList().FirstOrDefault();
             chosenRoadGroup = biggest?.Key ?? Road;
             road = biggest == null
                 ? new RoadFigures(incidents.Count, Round(incidentSeconds), 0, 0.0, incidents.Select(i => i.ZoneIndex).ToList())
@@ -65,13 +65,13 @@ public static partial class Habits
         }
         bool owns = chosenRoadGroup != null;
         var top = owns ? null : habits.FirstOrDefault();
-        string focus = chosenRoadGroup ?? top?.Id ?? (judged.Count < 8 ? TooFew : None);
+        string focus = chosenRoadGroup ?? top?.Id ?? (judged.Count < CauseTuning.HabitMinJudged ? TooFew : None);
         var focusKinds = top?.Kinds ?? [];
-        var also = habits.Where(h => h != top && !Opposite(focus, focusKinds, h)).Take(2).ToList();
+        var also = habits.Where(h => h != top && !Opposite(focus, focusKinds, h)).Take(CauseTuning.AlsoMax).ToList();
         GoingWell? going = incidents.Count == 0
             ? new GoingWell("no-incidents")
-            : KindOrder.Select(kind => (kind, corners: judged.Where(c => c.HeldG > 0 && c.StandardG is > 0 && IsKind(c, kind)).ToList())).Where(k => k.corners.Count >= 4).Select(k => (k.kind, count: k.corners.Count, clean: k.corners.Count(c => c.HeldG >= 0.97 * c.StandardG!.Value)))
-                .Where(k => k.clean >= 0.7 * k.count)
+            : KindOrder.Select(kind => (kind, corners: judged.Where(c => c.HeldG > 0 && c.StandardG is > 0 && IsKind(c, kind)).ToList())).Where(k => k.corners.Count >= CauseTuning.WellMinCorners).Select(k => (k.kind, count: k.corners.Count, clean: k.corners.Count(c => c.HeldG >= 0.97 * c.StandardG!.Value)))
+                .Where(k => k.clean >= CauseTuning.WellMinShare * k.count)
                 .OrderByDescending(k => (double)k.clean / k.count).ThenByDescending(k => k.count)
                 .Select(k => new GoingWell("kind-at-standard", k.kind, k.clean, k.count)).FirstOrDefault();
         var run = new RunFocus(focus, top?.Kinds ?? [], top?.Counted ?? road?.Shared ?? 0, top?.Possible ?? road?.Incidents ?? 0, top?.Seconds ?? (road == null ? 0.0 : road.Shared > 0 ? road.SharedSeconds : road.Seconds), top?.Corners ?? road?.Zones ?? [], road, also, going, causes, judged.Count, Round(total));
@@ -84,7 +84,7 @@ public static partial class Habits
     }
     private static HabitItem Where(string cause, List<CornerReading> shown, List<CornerReading> possible, List<CornerReading> judged)
     {
-        string? kind = KindOrder.Select(k => (k, share: (double)shown.Count(c => IsKind(c, k)) / shown.Count, avail: judged.Count(c => IsKind(c, k)))).Where(k => k.share >= 0.7 && k.avail >= 4).OrderByDescending(k => k.share).Select(k => k.k).FirstOrDefault();
+        string? kind = KindOrder.Select(k => (k, share: (double)shown.Count(c => IsKind(c, k)) / shown.Count, avail: judged.Count(c => IsKind(c, k)))).Where(k => k.share >= CauseTuning.KindMinShare && k.avail >= CauseTuning.KindMinJudged).OrderByDescending(k => k.share).Select(k => k.k).FirstOrDefault();
         if (kind == null) return new HabitItem(cause, [], shown.Count, possible.Count, Round(shown.Sum(c => c.Seconds)), shown.Select(c => c.ZoneIndex).ToList());
         var where = shown.Where(c => IsKind(c, kind)).ToList();
         return new HabitItem(cause, [kind], where.Count, possible.Count(c => IsKind(c, kind)), Round(where.Sum(c => c.Seconds)), where.Select(c => c.ZoneIndex).ToList());
@@ -97,7 +97,7 @@ public static partial class Habits
             bool a = g.Seconds > 0, b = h.Seconds > 0;
             if (a != b) return a ? -1 : 1;
             if (!a) return h.Counted != g.Counted ? h.Counted.CompareTo(g.Counted) : Family(g.Id).CompareTo(Family(h.Id));
-            return Math.Abs(g.Seconds - h.Seconds) > 0.1 || Family(g.Id) == Family(h.Id) ? h.Seconds.CompareTo(g.Seconds) : Family(g.Id).CompareTo(Family(h.Id));
+            return Math.Abs(g.Seconds - h.Seconds) > CauseTuning.FocusTieSeconds || Family(g.Id) == Family(h.Id) ? h.Seconds.CompareTo(g.Seconds) : Family(g.Id).CompareTo(Family(h.Id));
         }
         var ordered = new List<HabitItem>();
         foreach (var habit in habits)

@@ -72,9 +72,9 @@ public static class Progress
         var ordered = runs
             .OrderByDescending(r => r.RecordedUtc)
             .ThenByDescending(r => r.RunId, StringComparer.Ordinal)
-            .Take(24).ToList();
-        if (eligible < 8 || ordered.Count < 8)
-            return TooFewRuns(eligible < 8 ? eligible : ordered.Count);
+            .Take(CauseTuning.ProgressWindow).ToList();
+        if (eligible < CauseTuning.ProgressMinRuns || ordered.Count < CauseTuning.ProgressMinRuns)
+            return TooFewRuns(eligible < CauseTuning.ProgressMinRuns ? eligible : ordered.Count);
 
         int thirds = (ordered.Count + 2) / 3;
         var now = ordered.Take(thirds).ToList();

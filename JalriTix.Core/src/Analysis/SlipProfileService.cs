@@ -108,7 +108,7 @@ public sealed class SlipProfileService
         foreach (var id in _facts.Keys)
             if (!live.Contains(id)) _facts.TryRemove(id, out _);
         // Only the 50 most recent runs of each car take part.
-        List<RunMeta> recent = [.. metas.GroupBy(SlipProfile.KeyOf).SelectMany(g => g.OrderByDescending(m => m.RecordedUtc).ThenBy(m => m.Id, StringComparer.Ordinal).Take(50))];
+        List<RunMeta> recent = [.. metas.GroupBy(SlipProfile.KeyOf).SelectMany(g => g.OrderByDescending(m => m.RecordedUtc).ThenBy(m => m.Id, StringComparer.Ordinal).Take(CauseTuning.ProfileNewestRuns))];
         List<RunMeta> stale = [.. recent.Where(m => !_facts.TryGetValue(m.Id, out var known) || known.Stamp != Stamp(m))];
         Parallel.ForEach(stale, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2) }, meta =>
         {
