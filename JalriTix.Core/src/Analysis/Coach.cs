@@ -301,7 +301,7 @@ public static partial class Coach
             var c = zone.Corner!;
             int last = trace.Count - 1;
             int lo = Math.Clamp((int)Math.Round(stats.MinAt / trace.Step), 0, last);
-            int hi = Math.Min(Math.Clamp(zone.End, 0, last), c.End + (int)(20.0 / trace.Step));
+            int hi = Math.Min(Math.Clamp(zone.End, 0, last), c.End + (int)(CauseTuning.ExitLookaheadMetres / trace.Step));
             if (hi <= lo) return null;
             return WheelSlip.Exit(trace, series, calibration, lo, hi, c.Direction, null);
         }

@@ -88,9 +88,9 @@ public static partial class CornerCauses
         bestAccel /= samples;
         accel /= samples;
         double secondsAbove = exit.SecondsAboveLearned ?? 0;
-        bool spun = exit.MedianSlip - usual.Slip >= 0.08 - 1e-9
-            && secondsAbove >= 0.3 - 1e-9
-            && accel <= bestAccel - 0.05 + 1e-9;
+        bool spun = exit.MedianSlip - usual.Slip >= CauseTuning.SpinAboveUsual - 1e-9
+            && secondsAbove >= CauseTuning.SpinMinSeconds - 1e-9
+            && accel <= bestAccel - CauseTuning.SpinAccelBelowG + 1e-9;
         return new ExitSpin(
             axle,
             usual.Slip,
@@ -152,7 +152,7 @@ public static partial class CornerCauses
     }
 
     public static bool ClearlyAbove(double slide, double usual) =>
-        slide > 1.4 * usual && slide - usual >= 4;
+        slide > CauseTuning.SlideAboveUsualFactor * usual && slide - usual >= CauseTuning.SlideAboveUsualDeg;
 
     /// <summary>Measures one corner of the trace.</summary>
     public static CornerFacts Measure(
@@ -172,8 +172,8 @@ public static partial class CornerCauses
         int cornerStart = Math.Clamp(corner.Start, 0, last);
         int cornerEnd = Math.Clamp(corner.End, 0, last);
         int slowest = At(you.MinAt);
-        int before = Math.Max(zoneStart, cornerStart - (int)(40.0 / step));
-        int after = Math.Min(zoneEnd, cornerEnd + (int)(20.0 / step));
+        int before = Math.Max(zoneStart, cornerStart - (int)(CauseTuning.EntryLookbackMetres / step));
+        int after = Math.Min(zoneEnd, cornerEnd + (int)(CauseTuning.ExitLookaheadMetres / step));
 
         float[] time = t[Ch.Time];
         float[] speed = t[Ch.Speed];
@@ -242,7 +242,7 @@ public static partial class CornerCauses
             if (throttle[i] < 0.2)
                 brakePastMiddle = Math.Max(brakePastMiddle, brake[i]);
 
-        int horizon = Math.Min(last, slowest + (int)(200.0 / step));
+        int horizon = Math.Min(last, slowest + (int)(CauseTuning.PowerSearchMetres / step));
         if (nextBrakeMetres is { } nextBrake)
             horizon = Math.Min(horizon, Math.Max(slowest, At(nextBrake)));
 
@@ -251,7 +251,7 @@ public static partial class CornerCauses
         int run = 0;
         for (int i = slowest; i <= horizon; i++)
         {
-            run = throttle[i] >= 0.8 ? run + 1 : 0;
+            run = throttle[i] >= CauseTuning.PowerThrottle ? run + 1 : 0;
             if (run >= powerRun)
             {
                 toPower = time[i - run + 1] - time[slowest];
@@ -281,7 +281,7 @@ public static partial class CornerCauses
         {
             for (int i = before; i <= cornerEnd; i++)
             {
-                if (steering[i] * dir >= 0.1)
+                if (steering[i] * dir >= CauseTuning.TurnInSteer)
                 {
                     turnIn = i;
                     break;
@@ -312,7 +312,7 @@ public static partial class CornerCauses
         int powerOn = -1;
         for (int i = slowest; i <= powerEnd; i++)
         {
-            if (throttle[i] >= 0.5)
+            if (throttle[i] >= CauseTuning.PowerOnThrottle)
             {
                 powerOn = i;
                 break;
@@ -323,7 +323,7 @@ public static partial class CornerCauses
             for (int i = powerOn + 1; i <= powerEnd; i++)
             {
                 int peak = i;
-                for (int back = i; back >= powerOn && time[i] - time[back] <= 0.3; back--)
+                for (int back = i; back >= powerOn && time[i] - time[back] <= CauseTuning.LiftSeconds; back--)
                     if (throttle[back] >= throttle[peak])
                         peak = back;
                 if (throttle[peak] - throttle[i] < 0.3999)
@@ -337,10 +337,10 @@ public static partial class CornerCauses
                     lifts++;
                     int liftStart = peak;
                     int liftEnd = i;
-                    while (liftStart > zoneStart && time[peak] - time[liftStart - 1] <= 0.5)
+                    while (liftStart > zoneStart && time[peak] - time[liftStart - 1] <= CauseTuning.LiftSlideSeconds)
                         liftStart--;
                     if (channels.Slide
-                        && MaxSlide(slip, speed, liftStart, liftEnd) - Math.Abs(slip[liftStart]) >= 3)
+                        && MaxSlide(slip, speed, liftStart, liftEnd) - Math.Abs(slip[liftStart]) >= CauseTuning.SlideRiseDeg)
                         liftsWithSlide++;
                     if (channels.Steering && channels.Slide)
                     {
@@ -368,7 +368,7 @@ public static partial class CornerCauses
             usedHandbrake = false;
             for (int i = before; i <= after; i++)
             {
-                if (handbrake[i] > 0.3)
+                if (handbrake[i] > CauseTuning.HandbrakeUsed)
                 {
                     usedHandbrake = true;
                     break;
@@ -408,10 +408,10 @@ public static partial class CornerCauses
     }
 
     private static bool BothPedals(float throttle, float brake) =>
-        brake >= 0.1 && throttle >= 0.2;
+        brake >= CauseTuning.BothPedalsBrake && throttle >= CauseTuning.BothPedalsThrottle;
 
     private static bool OppositeLockAt(float[] steering, float[] slip, float[] speed, int dir, int i) =>
-        speed[i] > 8f && steering[i] * dir <= -0.05 && Math.Abs(slip[i]) >= 5;
+        speed[i] > 8f && steering[i] * dir <= -CauseTuning.OppositeLockSteer && Math.Abs(slip[i]) >= CauseTuning.OppositeLockSlideDeg;
 
     private static double MaxSlide(float[] slip, float[] speed, int from, int to)
     {
@@ -426,7 +426,7 @@ public static partial class CornerCauses
     /// either those turning further in or those unwinding.</summary>
     private static int Legs(float[] steering, int dir, int from, int to, bool countUp)
     {
-        const double Threshold = 0.1;
+        const double Threshold = CauseTuning.CorrectionSteer;
         double start = steering[from] * dir;
         double low = start;
         double high = start;

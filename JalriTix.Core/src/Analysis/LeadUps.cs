@@ -53,12 +53,12 @@ public static class LeadUps
         for (int k = 0; k < x.CornerZones.Count && corner == null; k++)
             if (x.CornerZones[k].Zone.Corner.Start * step - 30 <= at && at <= End(k) + 30) corner = k;
         var preceding = (corner - 1) ?? Enumerable.Range(0, x.CornerZones.Count).LastOrDefault(k => End(k) < at, -1);
-        double start = Math.Max(at - 150, preceding >= 0 ? Math.Min(End(preceding), at) : 0);
+        double start = Math.Max(at - CauseTuning.LeadUpApproachMetres, preceding >= 0 ? Math.Min(End(preceding), at) : 0);
 
         int lo = Index(start), hi = Math.Max(lo, Index(at));
         end = Math.Max(end, hi);
 
-        bool HandbrakeOn(int i) => handbrake[i] > 0.3;
+        bool HandbrakeOn(int i) => handbrake[i] > CauseTuning.HandbrakeUsed;
         var skipped = new List<string>();
 
         var severity = corner is int c ? x.CornerZones[c].Zone.Corner.Severity : null;
@@ -101,7 +101,7 @@ public static class LeadUps
                 arrival = speed[Math.Min(cs, hi)] * 3.6;
                 double maxBrake = 0;
                 for (int i = lo; i <= hi; i++) maxBrake = Math.Max(maxBrake, brake[i]);
-                if (arrival >= 1.15 * usualKmh && maxBrake <= 0.1 && !usedHandbrake())
+                if (arrival >= CauseTuning.NoBrakeOverUsual * usualKmh && maxBrake <= CauseTuning.NoBrakePedal && !usedHandbrake())
                     return save(NoBrake);
 
                 const float D = 3;
@@ -172,7 +172,7 @@ public static class LeadUps
                     bool turning = x.Channels.Steering
                         ? steering[i] * corner2.Direction >= 0.1
                         : i >= corner2.Start;
-                    if (speed[i] > 8 && brake[i] > 0.3 && turning
+                    if (speed[i] > 8 && brake[i] > CauseTuning.RearBrakePedal && turning
                         && CornerCauses.ClearlyAbove(Math.Abs(slip[i]), us))
                         return save(RearBraking);
                 }
@@ -186,7 +186,7 @@ public static class LeadUps
             while (spot > lo && (speed[spot] < 8 || clock[spot] - clock[spot - 1] > 0.5)) spot--;
             var spots = new List<int> { spot };
             int worst = spot;
-            for (int i = spot; i > lo && clock[spot] - clock[i] <= 3; i--)
+            for (int i = spot; i > lo && clock[spot] - clock[i] <= CauseTuning.LeadUpSpinLookbackSeconds; i--)
                 if (speed[i] > 8 && Math.Abs(slip[i]) > Math.Abs(slip[worst])) worst = i;
             if (worst != spot) spots.Add(worst);
 
@@ -200,9 +200,9 @@ public static class LeadUps
                     if (apex < p) floor = apex;
                 }
                 int onset = p;
-                while (onset > lo && clock[p] - clock[onset - 1] <= 1) onset--;
+                while (onset > lo && clock[p] - clock[onset - 1] <= CauseTuning.LeadUpPowerSeconds) onset--;
                 bool bigger = Math.Abs(slip[p]) - Math.Abs(slip[onset]) >= 3;
-                if (onset >= floor && onset < p && throttle[onset] > 0.5 && bigger)
+                if (onset >= floor && onset < p && throttle[onset] > CauseTuning.LeadUpPowerThrottle && bigger)
                 {
                     throttlePct = Math.Round(throttle[onset] * 100);
                     return save(OnPower);

@@ -40,14 +40,14 @@ public static class Sections
         for (int i = 0; i < n; i++)
             if (float.IsFinite(dist[i]) && dist[i] > farthestMetre)
                 farthestMetre = dist[i];
-        if (farthestMetre < 500) return null;
+        if (farthestMetre < CauseTuning.SectionMinRunMetres) return null;
 
         double length = run.Meta.StageLength > 0
             ? run.Meta.StageLength
             : run.Meta.Finished ? farthestMetre : 0;
         if (!(length > 0)) return null;
 
-        int parts = length < 2000 ? 2 : 4;
+        int parts = length < CauseTuning.SectionShortStageMetres ? CauseTuning.SectionCountShort : CauseTuning.SectionCount;
         var edges = new List<Point>(parts - 1);
         for (int k = 1; k < parts; k++) edges.Add(Point.AtDistance(length * k / parts));
 

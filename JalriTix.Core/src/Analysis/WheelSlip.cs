@@ -89,8 +89,8 @@ public static partial class WheelSlip {
             // inside marks the sample.
             int lo = 0, hi = 0;
             for (int i = 0; i < n; i++) {
-                while (hi < n - 1 && ClockAt(hi + 1) <= ClockAt(i) + 0.3) hi++;
-                while (lo < i && ClockAt(lo) < ClockAt(i) - 0.3) lo++;
+                while (hi < n - 1 && ClockAt(hi + 1) <= ClockAt(i) + CauseTuning.SlipGearChangeSeconds) hi++;
+                while (lo < i && ClockAt(lo) < ClockAt(i) - CauseTuning.SlipGearChangeSeconds) lo++;
                 for (int j = lo; j <= hi; j++)
                     if (gear[j] != gear[i]) { c.GearChange[i] = true; break; }
             }
@@ -149,9 +149,9 @@ public static partial class WheelSlip {
                     && (droopLow[wheel]
                         ? run[Susp[wheel]][i] <= droopEnd[wheel]
                         : run[Susp[wheel]][i] >= droopEnd[wheel]),
-                i => speed[i] * 3.6 >= 30
-                    && Math.Abs(run[Ch.LatG][i]) < 0.1
-                    && Math.Abs(run[Ch.SlipAngle][i]) < 3
+                i => speed[i] * 3.6 >= CauseTuning.SlipScaleMinKmh
+                    && Math.Abs(run[Ch.LatG][i]) < CauseTuning.SlipScaleStraightG
+                    && Math.Abs(run[Ch.SlipAngle][i]) < CauseTuning.SlipScaleSlideDeg
                     && run[Ch.Brake][i] < 0.02f
                     && run[Ch.Handbrake][i] < 0.02f
                     && !ctx.Out[i],
@@ -169,7 +169,7 @@ public static partial class WheelSlip {
         Func<int, int, bool> air, Func<int, bool> straight,
         Func<int, int, double> ratio) {
         int n = run.Count;
-        bool Full(int j) => run[Ch.Throttle][j] >= 0.9 && run[Ch.Clutch][j] < 0.1 && !ctx.GearChange[j];
+        bool Full(int j) => run[Ch.Throttle][j] >= CauseTuning.SlipDrivenThrottle && run[Ch.Clutch][j] < CauseTuning.SlipClutchIn && !ctx.GearChange[j];
         var f = new List<double>();
         var r = new List<double>();
         double seconds = 0;
@@ -181,10 +181,10 @@ public static partial class WheelSlip {
             if (counted && i > 0 && !air(0, i) && !air(1, i) && !air(2, i) && !air(3, i))
                 seconds += Math.Clamp(TimeOf(run, i) - TimeOf(run, i - 1), 0, 0.1);
         }
-        if (f.Count < 50 || r.Count < 50)
+        if (f.Count < CauseTuning.SlipDrivenMinSamples || r.Count < CauseTuning.SlipDrivenMinSamples)
             return DriveReading.None with { Seconds = Math.Round(seconds, 3) };
         double fm = Median(f), rm = Median(r);
-        string drive = rm - fm > 0.02 ? "rear" : fm - rm > 0.02 ? "front" : "both";
+        string drive = rm - fm > CauseTuning.SlipDrivenRise ? "rear" : fm - rm > CauseTuning.SlipDrivenRise ? "front" : "both";
         return new DriveReading(drive, Math.Round(fm, 4), Math.Round(rm, 4), Math.Round(seconds, 3));
     }
 
@@ -222,14 +222,14 @@ public static partial class WheelSlip {
             double lo = rolling[0], hi = rolling[^1];
             double range = hi - lo;
             if (range < 1e-4) continue;
-            double pile = range * 0.001;
+            double pile = range * CauseTuning.SlipDroopPileShare;
             int nlo = rolling.Count(v => v <= lo + pile);
             int nhi = rolling.Count(v => v >= hi - pile);
             bool floorLow = run.Meta.Game is "wrc" or "acr" || nlo >= nhi;
             int near = floorLow ? nlo : nhi;
-            if (near < 5) continue;
+            if (near < CauseTuning.SlipDroopMinSamples) continue;
             low[axle] = floorLow;
-            end[axle] = floorLow ? lo + range * 0.005 : hi - range * 0.005;
+            end[axle] = floorLow ? lo + range * CauseTuning.SlipDroopShare : hi - range * CauseTuning.SlipDroopShare;
         }
         return (end, low);
     }
@@ -284,21 +284,21 @@ public static partial class WheelSlip {
             string? why = ctx.Why[i];
             if (why == null && hbrake[i] > 0.3) why = "handbrake";
             if (why == null && ctx.GearChange[i]) why = "gear-change";
-            if (why == null && clutch[i] > 0.1) why = "clutch";
-            if (why == null && brake[i] >= 0.1 && throttle[i] >= 0.3) why = "left-foot";
+            if (why == null && clutch[i] > CauseTuning.SlipClutchIn) why = "clutch";
+            if (why == null && brake[i] >= CauseTuning.SlipBothPedalsBrake && throttle[i] >= CauseTuning.SlipBothPedalsThrottle) why = "left-foot";
             r.LeftOut[i] = why;
             double cos = Math.Cos(slide[i] * Math.PI / 180);
             double ground = Math.Max(0, speed[i] * cos);
             // The ground speed along the car's heading, clamped
             // to zero.
             r.Ground[i] = (float)ground;
-            bool slow = speed[i] * 3.6 < 15;
+            bool slow = speed[i] * 3.6 < CauseTuning.SlipLowSpeedKmh;
             r.LowSpeed[i] = slow;
             // A large slip angle makes the comparison less exact:
             // over 20 degrees at the front and 30 at the rear.
             double angle = Math.Abs(slide[i]);
-            r.FrontLessExact[i] = angle > 20;
-            r.RearLessExact[i] = angle > 30;
+            r.FrontLessExact[i] = angle > CauseTuning.SlipFrontSlideDeg;
+            r.RearLessExact[i] = angle > CauseTuning.SlipRearSlideDeg;
             double yaw = i < ctx.YawRate.Length ? ctx.YawRate[i] : 0;
             for (int wheel = 0; wheel < 4; wheel++) {
                 r.Air[wheel][i] = cal.DroopEnd != null
@@ -386,7 +386,7 @@ public static partial class WheelSlip {
         to = Math.Clamp(to, 0, t.Count - 1);
         var bout = new List<int>();
         for (int i = from; i <= to; i++)
-            if (throttle[i] > 0.5 && !double.IsNaN(DrivenSlip(s, axles, i)))
+            if (throttle[i] > CauseTuning.SlipExitThrottle && !double.IsNaN(DrivenSlip(s, axles, i)))
                 bout.Add(i);
         if (bout.Count == 0) return null;
         var magnitudes = bout.Select(i => DrivenSlip(s, axles, i)).ToList();
@@ -399,7 +399,7 @@ public static partial class WheelSlip {
         double? excessSeconds = null;
         if (usual != null) {
             double u = usual.Value;
-            var keep = bout.Where(i => DrivenSlip(s, axles, i) > u + 0.005).ToList();
+            var keep = bout.Where(i => DrivenSlip(s, axles, i) > u + CauseTuning.SlipAboveUsualMargin).ToList();
             excess = Math.Round(keep.Count * step, 1);
             excessSeconds = Math.Round(keep.Sum(slipT), 3);
         }
@@ -429,7 +429,7 @@ public static partial class WheelSlip {
         double? learnedSeconds = null;
         if (learned != null) {
             double l = learned.Value;
-            var keep = bout.Where(i => DrivenSlip(s, axles, i) > l + 0.005).ToList();
+            var keep = bout.Where(i => DrivenSlip(s, axles, i) > l + CauseTuning.SlipAboveUsualMargin).ToList();
             learnedSeconds = Math.Round(keep.Sum(slipT), 3);
         }
         // How far the slip angle grew over the samples beyond the
@@ -438,7 +438,7 @@ public static partial class WheelSlip {
         double? bar = learned ?? usual;
         if (bar != null) {
             var slide = t[Ch.SlipAngle];
-            var over = bout.Where(i => DrivenSlip(s, axles, i) > bar.Value + 0.005).ToList();
+            var over = bout.Where(i => DrivenSlip(s, axles, i) > bar.Value + CauseTuning.SlipAboveUsualMargin).ToList();
             if (over.Count > 0)
                 slideGrowth = Math.Round(Math.Max(0f, over.Max(i => Math.Abs(slide[i]))
                                                       - Math.Abs(slide[over[0]])), 1);
