@@ -41,10 +41,10 @@ public sealed record PowerBand(double From, double To, bool FallsBeyond, IReadOn
     /// <summary>The even-grip brake g this range would produce at the given gear and speed: cell mean deceleration plus the slip gain at that speed. Null under 30 samples in the cell or with no band at the speed.</summary>
     public double? BestAt(int gear, double kmh)
     {
-        int cell = (int)(kmh / 10);
+        int cell = (int)(kmh / CauseTuning.ProfilePowerCellKmh);
         var c = Cells?.FirstOrDefault(x => x.Gear == gear && x.SpeedCell == cell);
         var b = Bands.FirstOrDefault(x => kmh >= x.From && kmh < x.To);
-        return c is not null && b is not null && c.Samples >= 30 ? Math.Round(c.MeanG + b.AgainstCellG, 4) : null;
+        return c is not null && b is not null && c.Samples >= CauseTuning.ProfileBinMinSamples ? Math.Round(c.MeanG + b.AgainstCellG, 4) : null;
     }
 }
 

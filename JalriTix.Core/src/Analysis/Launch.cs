@@ -56,29 +56,29 @@ public static class Launch
         // The frame before green, when there is one, holds what the car was
         // doing as the lights went out.
         var prev = from - 1;
-        var window = 15 * Math.Max(0, s.C(from) - origin) * 3.6;
-        var moved = (prev >= 0 && s.Ground[prev] * 3.6 > 3)
-                          || s.Ground[from] * 3.6 > window + 3;
+        var window = CauseTuning.LaunchMaxAccel * Math.Max(0, s.C(from) - origin) * 3.6;
+        var moved = (prev >= 0 && s.Ground[prev] * 3.6 > CauseTuning.LaunchMovedBeforeKmh)
+                          || s.Ground[from] * 3.6 > window + CauseTuning.LaunchMovedBeforeKmh;
         double? reaction = null;
         string? reactionMissing = null;
-        if (prev >= 0 ? s.Throttle[prev] > 0.05 : s.Throttle[from] > 0.05) reactionMissing = "throttle-before-green";
-        else for (var i = from; i < n; i++) if (s.Throttle[i] > 0.05)
+        if (prev >= 0 ? s.Throttle[prev] > CauseTuning.LaunchThrottleOn : s.Throttle[from] > CauseTuning.LaunchThrottleOn) reactionMissing = "throttle-before-green";
+        else for (var i = from; i < n; i++) if (s.Throttle[i] > CauseTuning.LaunchThrottleOn)
         {
             var at = s.C(i) - origin;
-            if (at < 0.1) reactionMissing = "throttle-at-green";
+            if (at < CauseTuning.LaunchMinReaction) reactionMissing = "throttle-at-green";
             else reaction = Math.Round(at, 3);
             break;
         }
 
         double? moveReaction = null;
         if (!moved) for (var i = from; i < n; i++)
-            if (s.Ground[i] * 3.6 > 1) { moveReaction = Math.Round(Cross(s, i, 1, origin) - origin, 3); break; }
+            if (s.Ground[i] * 3.6 > CauseTuning.LaunchMovingKmh) { moveReaction = Math.Round(Cross(s, i, CauseTuning.LaunchMovingKmh, origin) - origin, 3); break; }
 
         // A jump start is a rise in the penalty channel within the first five
         // seconds after green.
         var jump = false;
         var pen = s.Penalty[prev >= 0 ? prev : from];
-        for (var i = from; i < n && s.C(i) - origin <= 5; i++)
+        for (var i = from; i < n && s.C(i) - origin <= CauseTuning.LaunchJumpPenaltySeconds; i++)
             if (s.Penalty[i] > pen + 0.01f) { jump = true; break; }
 
         var f = Measure(s, prev >= 0 ? prev : from, origin, cal, firstCornerMetres, usualSlip);
@@ -108,8 +108,8 @@ public static class Launch
         {
             var i = 0;
             while (i < s.N && s.Time[i] < e.Time) i++;
-            while (i < s.N && s.Ground[i] * 3.6 >= 3) i++;    // still moving
-            while (i < s.N && s.Throttle[i] <= 0.05) i++;     // on the throttle
+            while (i < s.N && s.Ground[i] * 3.6 >= CauseTuning.LaunchRestartStillKmh) i++;    // still moving
+            while (i < s.N && s.Throttle[i] <= CauseTuning.LaunchThrottleOn) i++;     // on the throttle
             if (i >= s.N) continue;                           // no such instant in this run
             var f = Measure(s, i, s.C(i), cal, null, null);
             outList.Add(f with { Kind = "restart", From = Math.Round(s.C(i), 3) });
@@ -143,13 +143,13 @@ public static class Launch
 
         // The end of the measured run.
         var end = start;
-        while (end + 1 < s.N && s.C(end + 1) - from <= 15
+        while (end + 1 < s.N && s.C(end + 1) - from <= CauseTuning.LaunchSeconds
                && (firstCornerMetres is not double corner || s.Distance[end + 1] <= corner))
             end++;
 
         // Time to 30 m.
         double? toShort = null;
-        for (var i = start + 1; i < s.N && s.C(i) - from <= 15; i++)
+        for (var i = start + 1; i < s.N && s.C(i) - from <= CauseTuning.LaunchSeconds; i++)
         {
             var metres = s.Distance[i] - startDist;
             if (metres < 30) continue;
@@ -165,14 +165,14 @@ public static class Launch
         for (var i = start; i <= end; i++)
         {
             var kmh = s.Ground[i] * 3.6;
-            if (toFirst == null && kmh >= 50)
+            if (toFirst == null && kmh >= CauseTuning.LaunchFirstKmh)
             {
-                toFirst = Math.Round(Cross(s, i, 50, from) - from, 3);
+                toFirst = Math.Round(Cross(s, i, CauseTuning.LaunchFirstKmh, from) - from, 3);
                 toFirstMetres = Math.Round(s.Distance[i] - startDist, 1);
             }
-            if (toSecond == null && kmh >= 100)
+            if (toSecond == null && kmh >= CauseTuning.LaunchSecondKmh)
             {
-                toSecond = Math.Round(Cross(s, i, 100, from) - from, 3);
+                toSecond = Math.Round(Cross(s, i, CauseTuning.LaunchSecondKmh, from) - from, 3);
                 toSecondMetres = Math.Round(s.Distance[i] - startDist, 1);
                 break;
             }
@@ -197,7 +197,7 @@ public static class Launch
                 var excess = driven.Average(w => s.Wheels[w][i] / cal.Scale[w]) - ground;
                 var at = s.C(i) - from;
                 var step = i + 1 <= end ? s.C(i + 1) - s.C(i) : 0;
-                if (s.Ground[i] * 3.6 < 15)
+                if (s.Ground[i] * 3.6 < CauseTuning.SlipLowSpeedKmh)
                 {
                     if (maxExcess == null || excess * 3.6 > maxExcess)
                     {
@@ -215,7 +215,7 @@ public static class Launch
                     }
                     if (usualSlip is double usual)
                     {
-                        if (slip > usual + 0.005) aboveSum += step;
+                        if (slip > usual + CauseTuning.SlipAboveUsualMargin) aboveSum += step;
                         else belowSum += step;
                     }
                 }
@@ -259,7 +259,7 @@ public static class Launch
             var g = (int)Math.Round((double)s.Gear[i]);
             if (gear <= 0)
             {
-                if (g > 0 && s.Ground[i] * 3.6 > 1) gear = g;
+                if (g > 0 && s.Ground[i] * 3.6 > CauseTuning.LaunchMovingKmh) gear = g;
             }
             else if (g > gear)
             {
@@ -282,12 +282,12 @@ public static class Launch
         {
             rpmAtStart = Math.Round((double)s.Rpm[start]);
             var floor = start;
-            while (floor < end && s.Throttle[floor] <= 0.8) floor++;
+            while (floor < end && s.Throttle[floor] <= CauseTuning.LaunchBogThrottle) floor++;
             var floorAt = s.C(floor);
             var peak = double.NaN;
-            for (var i = floor; i <= end && s.C(i) - floorAt <= 3 && (shiftIndex < 0 || i < shiftIndex); i++)
+            for (var i = floor; i <= end && s.C(i) - floorAt <= CauseTuning.LaunchBogSeconds && (shiftIndex < 0 || i < shiftIndex); i++)
             {
-                if (s.Throttle[i] <= 0.8) continue;
+                if (s.Throttle[i] <= CauseTuning.LaunchBogThrottle) continue;
                 if (double.IsNaN(peak) || s.Rpm[i] > peak) peak = s.Rpm[i];
                 var fall = peak - s.Rpm[i];
                 if (rpmFall == null || fall > rpmFall)
@@ -313,7 +313,7 @@ public static class Launch
                 held = s.Throttle[i] > 0.8 && s.Rpm[i] >= top * 0.99 && s.Ground[i] * 3.6 > 1
                     ? held + Math.Max(0, s.C(i + 1) - s.C(i))
                     : 0;
-                limiter = held >= 0.3;
+                limiter = held >= CauseTuning.LaunchLimiterSeconds;
             }
         }
 

@@ -84,37 +84,37 @@ public static partial class LaunchCoach
             return "jump-start";
         }
 
-        if (lost < 0.1 - 1e-9)
+        if (lost < CauseTuning.LaunchAboutRightSeconds - 1e-9)
         {
             return "about-right";
         }
 
         var slipSame = e.Slip is not { } slip || e.BestSlip is not { } best || slip <= best + 1e-9;
-        if (e.RpmFall is { } fall && e.BestRpmFall is { } bestFall && fall >= bestFall + 500 - 1e-9 && slipSame)
+        if (e.RpmFall is { } fall && e.BestRpmFall is { } bestFall && fall >= bestFall + CauseTuning.LaunchBogRpm - 1e-9 && slipSame)
         {
             return "bogged-down";
         }
 
         if (f.HasWheels)
         {
-            if (((e.Slip is { } s && e.BestSlip is { } b && s >= b + 0.1 - 1e-9)
-                || (e.ExcessKmh is { } exc && e.BestExcessKmh is { } bexc && exc >= bexc + 8 - 1e-9))
+            if (((e.Slip is { } s && e.BestSlip is { } b && s >= b + CauseTuning.LaunchSpinPoints - 1e-9)
+                || (e.ExcessKmh is { } exc && e.BestExcessKmh is { } bexc && exc >= bexc + CauseTuning.LaunchExcessKmh - 1e-9))
                 && e.SpinLink == "more-spin-slower")
             {
                 return "too-much-wheelspin";
             }
         }
-        else if (e.LowRpm is { } hold && e.BestLowRpm is { } bestHold && hold >= bestHold + 500 - 1e-9)
+        else if (e.LowRpm is { } hold && e.BestLowRpm is { } bestHold && hold >= bestHold + CauseTuning.LaunchRevsHighRpm - 1e-9)
         {
             return "revs-held-high";
         }
         if (game != "dr2" && e.Reaction is { } reaction && e.UsualReaction is { } usual &&
-            reaction >= usual + 0.15 - 1e-9)
+            reaction >= usual + CauseTuning.LaunchReactionSeconds - 1e-9)
         {
             return "slow-off-the-line";
         }
 
-        if (e.ShiftKmh is { } shift && e.BestShiftKmh is { } bestShift && Math.Abs(shift - bestShift) >= 8 - 1e-9)
+        if (e.ShiftKmh is { } shift && e.BestShiftKmh is { } bestShift && Math.Abs(shift - bestShift) >= CauseTuning.LaunchShiftKmh - 1e-9)
         {
             return "shifted-early-or-late";
         }
@@ -163,9 +163,9 @@ public static partial class LaunchCoach
     {
         var phrase = measure switch
         {
-            "100" => $"to {Units.WriteSpeed(100, unit)}",
-            "50" => $"to {Units.WriteSpeed(50, unit)}",
-            _ => $"over the first {Units.WriteShort(30, unit)}",
+            "100" => $"to {Units.WriteSpeed(CauseTuning.LaunchSecondKmh, unit)}",
+            "50" => $"to {Units.WriteSpeed(CauseTuning.LaunchFirstKmh, unit)}",
+            _ => $"over the first {Units.WriteShort(CauseTuning.LaunchShortMetres, unit)}",
         };
         string Slower() => best is { } b ? $"That was {Sec(lost)} slower {phrase} than your best start, which took {Sec(b)}." : "";
         string Lost() => $"{Sec(lost)} slower than your best start";
@@ -196,7 +196,7 @@ public static partial class LaunchCoach
             case "too-much-wheelspin":
                 title = "Launch: too much wheelspin";
                 first = "The wheels spun hard off the line.";
-                fact = e.Slip is { } s && e.BestSlip is { } b && s >= b + 0.1 - 1e-9
+                fact = e.Slip is { } s && e.BestSlip is { } b && s >= b + CauseTuning.LaunchSpinPoints - 1e-9
                     ? $"Your driven wheels spun {Pct(s)} faster than the car, against {Pct(b)} in your best starts."
                     : e.ExcessKmh is { } excess && e.BestExcessKmh is { } bestExcess
                         ? $"Pulling away, your driven wheels ran {Units.WriteSpeed(excess, unit)} faster than the car, against {Units.WriteSpeed(bestExcess, unit)} in your best starts."
@@ -249,7 +249,7 @@ public static partial class LaunchCoach
                 title = "Launch: about right";
                 first = best is { } b0 && seconds < b0
                     ? $"You took {Sec(seconds)} {phrase}, quicker than your best start."
-                    : $"You took {Sec(seconds)} {phrase}, within {Sec(0.1)} of your best start.";
+                    : $"You took {Sec(seconds)} {phrase}, within {Sec(CauseTuning.LaunchAboutRightSeconds)} of your best start.";
                 return (title, lead is null ? [first] : [first, lead], TryOf(verdict),
                     $"Launch: about right, {Sec(seconds)} {phrase}.");
 

@@ -92,14 +92,14 @@ public static class Progress
             double beforeRate = 10 * before.Sum(r => r.Incidents) / beforeKm;
             double nowRate = 10 * now.Sum(r => r.Incidents) / nowKm;
             lines.Add(RateLine(IncidentsId, "Incidents", nowRate, beforeRate,
-                0.5,
+                CauseTuning.ProgressIncidentsPerTen,
                 v => $"{Units.PerTenOf(v, units).ToString("0.0", CultureInfo.InvariantCulture)} {Units.PerTen(units)}",
                 v => Units.PerTenOf(v, units).ToString("0.0", CultureInfo.InvariantCulture)));
 
             double beforeLoss = 10.0 * before.Sum(r => r.IncidentSeconds) / beforeKm;
             double nowLoss = 10.0 * now.Sum(r => r.IncidentSeconds) / nowKm;
             lines.Add(RateLine(TimeLostId, "Time lost to incidents", nowLoss, beforeLoss,
-                5.0,
+                CauseTuning.ProgressSecondsPerTen,
                 v => $"{Units.PerTenOf(v, units).ToString("0.0", CultureInfo.InvariantCulture)} s {Units.PerTen(units)}",
                 v => $"{Units.PerTenOf(v, units).ToString("0.0", CultureInfo.InvariantCulture)} s"));
         }
@@ -114,10 +114,10 @@ public static class Progress
             double? nowShare = nOutOf > 0 ? (double)nOnIt / nOutOf : null;
             double? beforeShare = bOutOf > 0 ? (double)bOnIt / bOutOf : null;
             // Showing in under one in twenty, in both periods, is no pattern, so it never earns a line.
-            if ((nowShare ?? 0) < 0.05 && (beforeShare ?? 0) < 0.05) continue;
+            if ((nowShare ?? 0) < CauseTuning.ProgressHabitShown && (beforeShare ?? 0) < CauseTuning.ProgressHabitShown) continue;
 
             string name = StageTrend.CauseName(cause);
-            if (nOutOf < 30 || bOutOf < 30)
+            if (nOutOf < CauseTuning.ProgressHabitMinCorners || bOutOf < CauseTuning.ProgressHabitMinCorners)
             {
                 string words = nowShare is { } n && beforeShare is { } b
                     ? $"{name}: {Percent(n)} of {nOutOf} corners, against {Percent(b)} of {bOutOf} before. Too little to judge yet."
@@ -131,7 +131,7 @@ public static class Progress
                 ? $"{name}: {nowWords} of corners, {(change > 0 ? "up" : "down")} from {beforeWords}."
                 : name + ": " + nowWords + " of corners, the same as before.";
             habitLines.Add(new ProgressLine(cause, name,
-                Past(Math.Abs(change), 0.1) ? (change < 0 ? Better : Worse) : Steady,
+                Past(Math.Abs(change), CauseTuning.ProgressHabitPoints) ? (change < 0 ? Better : Worse) : Steady,
                 spoken, nowShare, beforeShare, null, null, null, null));
         }
         lines.AddRange(habitLines);
@@ -142,7 +142,7 @@ public static class Progress
             rs.Count(r => r.LaunchVerdict is not null and not "not-enough-starts"));
         (int nowOk, int nowJudged) = StartTally(now);
         (int beforeOk, int beforeJudged) = StartTally(before);
-        lines.Add(CountLine(StartsId, "Starts about right", nowOk, nowJudged, beforeOk, beforeJudged, 4));
+        lines.Add(CountLine(StartsId, "Starts about right", nowOk, nowJudged, beforeOk, beforeJudged, CauseTuning.ProgressMinStarts));
 
         return new ProgressSection(
             ordered.Count, now.Count,
@@ -162,14 +162,14 @@ public static class Progress
     {
         int dirty = now.Count(r => !r.Clean);
         // Half of them or more, with a little slack for rounding.
-        if (dirty >= 0.5 * now.Count - 1e-9)
+        if (dirty >= CauseTuning.ProgressRoadShare * now.Count - 1e-9)
             return new ProgressNext(RoadId, "Keep it on the road",
                 dirty == now.Count
                     ? $"All {now.Count} of your last {now.Count} runs had an incident. Finishing clean comes first."
                     : $"{dirty} of your last {now.Count} runs had an incident. Finishing clean comes first.",
                 "Drive the next run at nine tenths and aim for no incidents at all.", WorkNextWords.Articles[RoadId]);
         var worst = habits
-            .Where(l => l.Verdict is Worse or Steady && l.Now >= 0.3 - 1e-9)
+            .Where(l => l.Verdict is Worse or Steady && l.Now >= CauseTuning.ProgressNextShare - 1e-9)
             .OrderByDescending(l => l.Now).ThenBy(l => Array.IndexOf(CornerCauses.Habitual, l.Id)).FirstOrDefault();
         if (worst is null)
             return new ProgressNext(NoneId, null, $"Nothing stands out across your last {now.Count} runs.", null, null);
@@ -203,7 +203,7 @@ public static class Progress
             : kNow == kBefore && nNow == nBefore
                 ? $"{name}: {kNow} of {nNow}, the same as before."
                 : $"{name}: {kNow} of {nNow}, the same share as {kBefore} of {nBefore} before.";
-        return new ProgressLine(id, name, Past(Math.Abs(diff), 0.2) ? (diff > 0 ? Better : Worse) : Steady,
+        return new ProgressLine(id, name, Past(Math.Abs(diff), CauseTuning.ProgressSharePoints) ? (diff > 0 ? Better : Worse) : Steady,
             spoken, sNow, sBefore, kNow, nNow, kBefore, nBefore);
     }
 
@@ -211,7 +211,7 @@ public static class Progress
         Func<double, string> withUnit, Func<double, string> bare)
     {
         double diff = now - before;
-        bool moved = Past(Math.Abs(diff), margin) && Past(Math.Abs(diff), 0.2 * before);
+        bool moved = Past(Math.Abs(diff), margin) && Past(Math.Abs(diff), CauseTuning.ProgressRateShare * before);
         string spoken = bare(now) != bare(before)
             ? $"{name}: {withUnit(now)}, {(diff > 0 ? "up" : "down")} from {bare(before)}."
             : name + ": " + withUnit(now) + ", the same as before.";

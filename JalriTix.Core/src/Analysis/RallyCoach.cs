@@ -36,7 +36,7 @@ public static class RallyCoach
     public static RallyFacts FactsOf(IReadOnlyList<RallyRun> runs, IReadOnlyList<RallyCause> largest)
     {
         int Stat(Func<RallyRun, int> pick) => runs.Sum(pick);
-        var judged = runs.Where(r => (r.Review.Focus?.Judged ?? 0) >= 8).ToList();
+        var judged = runs.Where(r => (r.Review.Focus?.Judged ?? 0) >= CauseTuning.HabitMinJudged).ToList();
         var habit = CornerCauses.Habitual
             .Select(c => (c, n: runs.Count(r => HabitIn(r, c))))
             .Where(x => x.n > 0 && judged.Count > 0 && x.n >= 0.5 * judged.Count - 1e-9)

@@ -23,7 +23,7 @@ public static class Rallies
     public static List<Rally> Find(IEnumerable<RunMeta> all, AttemptIndex attempts,
         Func<RunMeta, DateTime?> endOf)
     {
-        var gap = TimeSpan.FromMinutes(30);
+        var gap = TimeSpan.FromMinutes(CauseTuning.RallyGapMinutes);
         var rallies = new List<Rally>();
         var chain = new List<RunMeta>();
 
