@@ -43,7 +43,7 @@ public sealed record SlipProfile(
         var result = new Dictionary<string, SlipProfile>();
         foreach (var group in runs.GroupBy(f => f.Key))
         {
-            var kept = group.OrderByDescending(f => f.RecordedUtc).ThenBy(f => f.RunId, StringComparer.Ordinal).Take(50).ToList();
+            var kept = group.OrderByDescending(f => f.RecordedUtc).ThenBy(f => f.RunId, StringComparer.Ordinal).Take(CauseTuning.ProfileNewestRuns).ToList();
             result[group.Key] = BuildOne(kept);
         }
         return result;
@@ -78,9 +78,9 @@ public sealed record SlipProfile(
             braking[grade] = new Learned<BrakingLevel>(status.State, summary, status.Basis, status.StillNeeded, status.NeededOf);
         }
         var decels = slipped.SelectMany(r => r.Decels.Select(d => (RunId: r.RunId, Value: d))).ToList();
-        var strongest = Limit(decels.Select(d => d.RunId).Distinct().Count(), decels.Count, "corners", 6, 18,
+        var strongest = Limit(decels.Select(d => d.RunId).Distinct().Count(), decels.Count, "corners", CauseTuning.ProfileCornersEarly, CauseTuning.ProfileCornersSettled,
             () => new DecelLevel(Round(CornerCauses.Percentile(decels.Select(d => d.Value).ToList(), 0.9), 3)),
-            new ProfileBasis(decels.Select(d => d.RunId).Distinct().Count(), decels.Count, 0, 0), runsEarly: 2, runsSettled: 5);
+            new ProfileBasis(decels.Select(d => d.RunId).Distinct().Count(), decels.Count, 0, 0), runsEarly: CauseTuning.ProfileRunsEarly, runsSettled: CauseTuning.ProfileRunsSettled);
         var power = LearnPower(slipped);
         var locking = LearnLocking(slipped, rearMark);
         var driven = slipped.Where(r => r.Driven != null).GroupBy(r => r.Driven)
@@ -112,8 +112,8 @@ public sealed record SlipProfile(
             }
             var distinct = pool.Select(c => c.RunId).Distinct().Count();
             var basis = new ProfileBasis(distinct, pool.Count, 0, 0);
-            result[order[i]] = Limit(distinct, pool.Count, "corners", 6, 18,
-                () => summary(pool.Select(c => c.Value!.Value).ToList()), basis, runsEarly: 1, runsSettled: 5);
+            result[order[i]] = Limit(distinct, pool.Count, "corners", CauseTuning.ProfileCornersEarly, CauseTuning.ProfileCornersSettled,
+                () => summary(pool.Select(c => c.Value!.Value).ToList()), basis, runsEarly: 1, runsSettled: CauseTuning.ProfileRunsSettled);
         }
         return result;
     }
@@ -121,7 +121,7 @@ public sealed record SlipProfile(
     // The two-part gate: learning until both the amount and the runs reach the early marks,
     // early until they reach the settled ones.
     private static Learned<T> Limit<T>(int runs, int amount, string of, int early, int settled,
-        Func<T> value, ProfileBasis basis, int runsEarly = 2, int runsSettled = 5) where T : class
+        Func<T> value, ProfileBasis basis, int runsEarly = CauseTuning.ProfileRunsEarly, int runsSettled = CauseTuning.ProfileRunsSettled) where T : class
     {
         if (amount < early) return new Learned<T>("learning", null, basis, early - amount, of);
         if (runs < runsEarly) return new Learned<T>("learning", null, basis, runsEarly - runs, "runs");
@@ -135,20 +135,20 @@ public sealed record SlipProfile(
         var tally = PowerTally.Sum(runs.Select(r => r.Power));
         var bands = tally.Bands(SlipRunFacts.PowerEdges);
         var amount = tally.UsableSamples;
-        var sufficient = bands.Count(b => b.Samples >= 30);
+        var sufficient = bands.Count(b => b.Samples >= CauseTuning.ProfileBinMinSamples);
         var basis = new ProfileBasis(runs.Count(r => r.Power.Samples > 0), 0, 0, amount);
-        if (sufficient < 3 && amount >= 2000) return new Learned<PowerBand>("learning", null, basis, 3 - sufficient, "slip bands");
-        return Limit(runs.Count(r => r.Power.Samples > 0), amount, "full-throttle samples", 2000, 6000, () =>
+        if (sufficient < CauseTuning.ProfilePowerBandsEarly && amount >= CauseTuning.ProfilePowerSamplesEarly) return new Learned<PowerBand>("learning", null, basis, CauseTuning.ProfilePowerBandsEarly - sufficient, "slip bands");
+        return Limit(runs.Count(r => r.Power.Samples > 0), amount, "full-throttle samples", CauseTuning.ProfilePowerSamplesEarly, CauseTuning.ProfilePowerSamplesSettled, () =>
         {
-            var usableBands = bands.Where(b => b.Samples >= 30).ToList();
+            var usableBands = bands.Where(b => b.Samples >= CauseTuning.ProfileBinMinSamples).ToList();
             var best = usableBands.MaxBy(b => b.AgainstCellG)!;
-            var overOnly = usableBands.Any(b => b.From >= best.To && b.AgainstCellG <= best.AgainstCellG - 0.05);
+            var overOnly = usableBands.Any(b => b.From >= best.To && b.AgainstCellG <= best.AgainstCellG - CauseTuning.ProfileBandFallG);
             // Cells are sorted by gear and speed.
-            var cells = tally.Cells.Where(kv => kv.Value.N >= 30)
+            var cells = tally.Cells.Where(kv => kv.Value.N >= CauseTuning.ProfileBinMinSamples)
                 .Select(kv => new PowerCell(kv.Key.Grid, kv.Key.Car, kv.Value.N, Round(kv.Value.Sum / kv.Value.N, 4)))
                 .OrderBy(c => c.Gear).ThenBy(c => c.SpeedCell).ToList();
             return new PowerBand(best.From, best.To, overOnly, bands, cells);
-        }, basis, runsEarly: 2, runsSettled: 5);
+        }, basis, runsEarly: CauseTuning.ProfileRunsEarly, runsSettled: CauseTuning.ProfileRunsSettled);
     }
 
     private static Learned<BrakingFinding> LearnLocking(List<SlipRunFacts> runs, string rearMark)
@@ -158,8 +158,8 @@ public sealed record SlipProfile(
         var amount = front.UsableSamples;
         var runsWith = runs.Count(r => r.BrakingFront.Samples > 0);
         var basis = new ProfileBasis(runsWith, 0, 0, amount);
-        return Limit(runsWith, amount, "braking samples", 5000, 15000,
-            () => new BrakingFinding(LockedAgainst(front), rearMark == null ? LockedAgainst(rear) : null, rearMark), basis, runsEarly: 2, runsSettled: 5);
+        return Limit(runsWith, amount, "braking samples", CauseTuning.ProfileBrakingSamplesEarly, CauseTuning.ProfileBrakingSamplesSettled,
+            () => new BrakingFinding(LockedAgainst(front), rearMark == null ? LockedAgainst(rear) : null, rearMark), basis, runsEarly: CauseTuning.ProfileRunsEarly, runsSettled: CauseTuning.ProfileRunsSettled);
     }
 
     /// <summary>Compares the last braking band with the highest of the earlier bands that
@@ -169,12 +169,12 @@ public sealed record SlipProfile(
         if (t.UsableSamples == 0) return null;
         var bands = t.Bands(SlipRunFacts.BrakingEdges);
         var lastBand = bands[bands.Count - 1];
-        var higher = bands.Take(bands.Count - 1).Where(b => b.Samples >= 30).ToList();
-        if (lastBand.Samples < 30 || higher.Count == 0)
+        var higher = bands.Take(bands.Count - 1).Where(b => b.Samples >= CauseTuning.ProfileBinMinSamples).ToList();
+        if (lastBand.Samples < CauseTuning.ProfileBinMinSamples || higher.Count == 0)
             return new LockFinding(NoLockUps, null, lastBand.Samples, bands);
         var delta = Round(lastBand.AgainstCellG - higher.Max(b => b.AgainstCellG), 3);
         return new LockFinding(
-            delta >= 0.05 ? LockedMore : delta <= -0.05 ? LockedLess : LockedSame,
+            delta >= CauseTuning.ProfileLockDifferenceG ? LockedMore : delta <= -CauseTuning.ProfileLockDifferenceG ? LockedLess : LockedSame,
             delta, lastBand.Samples, bands);
     }
 
@@ -189,7 +189,7 @@ public sealed record SlipProfile(
         var starts = runs.Select(r => r.Start).Where(s => s != null).ToList();
         var amount = starts.Count;
         var basis = new ProfileBasis(runs.Count, 0, starts.Count, 0);
-        return Limit(amount, starts.Count, "starts", 5, 10, () =>
+        return Limit(amount, starts.Count, "starts", CauseTuning.ProfileStartsEarly, CauseTuning.ProfileStartsSettled, () =>
         {
             var reactions = starts.Select(s => s.Reaction).OfType<double>().ToList();
             var toFirst = starts.Select(s => s.ToFirst).OfType<double>().ToList();
@@ -199,7 +199,7 @@ public sealed record SlipProfile(
             var byShort = 2 * toFirst.Count < starts.Count && toShort.Count > toFirst.Count;
             double? Target(StartSummary s) => byShort ? s.ToShort : s.ToFirst;
             var ranked = starts.Where(s => Target(s) != null).OrderBy(s => Target(s)).ToList();
-            var quickest = ranked.Take(Math.Max(1, (int)Math.Ceiling(ranked.Count * (1d / 3)))).ToList();
+            var quickest = ranked.Take(Math.Max(1, (int)Math.Ceiling(ranked.Count * CauseTuning.ProfileBestStartsShare))).ToList();
             var wheels = starts.Any(s => s.HasWheels);
             // Fit by least squares. A start without both readings is left out, not zeroed.
             var fit = starts.Where(s => s.Slip != null && Target(s) != null).Select(s => (x: s.Slip!.Value, y: Target(s)!.Value)).ToList();
@@ -215,7 +215,7 @@ public sealed record SlipProfile(
                 var fitYy = fit.Sum(p => (p.y - meanY) * (p.y - meanY));
                 var correlation = fitXx > 0 && fitYy > 0 ? fitNum / Math.Sqrt(fitXx * fitYy) : 0d;
                 secondsPerTenPoints = fitXx > 0 ? Round(fitNum / fitXx * 0.1, 3) : null;
-                spinLink = Math.Abs(correlation) < 0.3 ? NoClearLink
+                spinLink = Math.Abs(correlation) < CauseTuning.ProfileLaunchLinkR ? NoClearLink
                     : correlation > 0 ? MoreSpinSlower : MoreSpinQuicker;
             }
             else if (wheels) spinLink = NoClearLink;

@@ -132,20 +132,20 @@ public sealed record SlipRunFacts(
                 {
                     double slip = slipSum / driven.Length;
                     // Keyed by gear and 10 km/h speed band.
-                    power.Add(((int)Math.Round(gear[i]), (int)(kmh / 10)), Band(PowerEdges, slip), topPower, ddx);
+                    power.Add(((int)Math.Round(gear[i]), (int)(kmh / CauseTuning.ProfilePowerCellKmh)), Band(PowerEdges, slip), topPower, ddx);
                 }
             }
 
             // Braking: pedal pressed, throttle off, over 30 km/h; each measured axle counts on
             // its own side, keyed by 20 km/h speed band and pedal band.
-            if (brake[i] > 0.1 && throttle[i] < 0.1 && kmh > 30d)
+            if (brake[i] > CauseTuning.ProfileBrakingPedal && throttle[i] < CauseTuning.ProfileBrakingMaxThrottle && kmh > CauseTuning.ProfileBrakingMinKmh)
             {
                 for (int a = 0; a < 2; a++)
                 {
                     float r = s.Axle(a, i);
                     if (float.IsNaN(r) || s.AxleOut(a, i)) continue;
                     (a == 0 ? front : rear).Add(
-                        ((int)(kmh / 20), (int)(brake[i] / 0.2)),
+                        ((int)(kmh / CauseTuning.ProfileBrakingCellKmh), (int)(brake[i] / CauseTuning.ProfileBrakingCellPedal)),
                         BrakingBand(r), topBraking, -ddx);
                 }
             }

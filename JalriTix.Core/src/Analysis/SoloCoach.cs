@@ -341,7 +341,7 @@ public static class SoloCoach
         string? LeftOut(int i)
         {
             var z = cornerZones[i];
-            if (incidents.Any(m => m.To >= z.StartMetres - 100 && m.From <= z.EndMetres))
+            if (incidents.Any(m => m.To >= z.StartMetres - CauseTuning.IncidentBeforeMetres && m.From <= z.EndMetres))
                 return "incident";
 
             double bend = z.Zone.Corner!.Start * step;
@@ -358,7 +358,7 @@ public static class SoloCoach
                     pause += Math.Max(0f, clock[k] - clock[k - 1] - (time[k] - time[k - 1]));
             // Recording stopped or the run was lost at the end.
             bool ended = !run.Meta.Finished && b >= last - 1;
-            return pause > 1 || ended ? "pause" : null;
+            return pause > CauseTuning.PauseSeconds || ended ? "pause" : null;
         }
 
         var facts = new CornerFacts[cornerZones.Count];
@@ -372,7 +372,7 @@ public static class SoloCoach
                 ? cornerZones[c + 1].You.BrakePoint : (double?)null;
             facts[c] = CornerCauses.Measure(t, zone.Zone, zone.You, nextBrakeM, model);
             leftOut[c] = LeftOut(c);
-            runsIntoNext[c] = nextBrakeM is { } next && next - zone.Zone.Corner!.End * step <= 30;
+            runsIntoNext[c] = nextBrakeM is { } next && next - zone.Zone.Corner!.End * step <= CauseTuning.LinkedMetres;
         }
 
         // Wheelspin out of corners and lock-ups into them, over the corners that were not left out.

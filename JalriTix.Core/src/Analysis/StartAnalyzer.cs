@@ -29,7 +29,7 @@ public sealed class PowerTally
 
     /// <summary>Vzorky ve skupinách s N&lt;30 nepatří ani do bandů: bandový rozklad počítá
     /// se stejnou množinou vzorků.</summary>
-    public int UsableSamples => Cells.Values.Where(c => c.N >= 30).Sum(c => c.N);
+    public int UsableSamples => Cells.Values.Where(c => c.N >= CauseTuning.ProfileBinMinSamples).Sum(c => c.N);
 
     public void Add((int Grid, int Car) cell, int band, int bands, double value)
     {
@@ -45,7 +45,7 @@ public sealed class PowerTally
         var cnt = new int[n];
         foreach (var c in Cells.Values)
         {
-            if (c.N < 30) continue;
+            if (c.N < CauseTuning.ProfileBinMinSamples) continue;
             double med = c.Sum / c.N;
             for (int b = 0; b < n && b < c.BandN.Length; b++)
             {

@@ -26,7 +26,7 @@ public static class TrendCoach
         var leadUpList = leadUps.ToList();
         var shared = leadUpList.Select(LeadUpGroup).OfType<string>().GroupBy(g => g)
             .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal).FirstOrDefault();
-        if (shared is null || shared.Count() < 2 || shared.Count() < 0.5 * leadUpList.Count)
+        if (shared is null || shared.Count() < CauseTuning.SpotLeadUpMin || shared.Count() < CauseTuning.SpotLeadUpShare * leadUpList.Count)
             return null;
         return shared.Key;
     }
