@@ -3,8 +3,8 @@ namespace JalriTix.Core.Analysis;
 /// <summary>
 /// The rally level debrief words: stages that finished and stages that were
 /// clean, the rally's total given away, the part of it that was roadwork, and
-/// the handling habit that ran through several stages. No seconds and no habit is claimed past the measurement,
-/// and all the sentences are built here.
+/// the handling habit that ran through several stages. No seconds and no habit
+/// is claimed past the measurement, and all the sentences are built here.
 /// </summary>
 public static class RallyCoach
 {
