@@ -112,6 +112,22 @@ public class WinTests
         Assert.False(File.Exists(Path.Combine(from, "a.mp4")));
         var status = mover.Status!;
         Assert.Equal((1, "b.mp4"), (status.Moved, Assert.Single(status.Failed).File));
+
+        // A move started while the last one is still removing an old copy is taken up when that one ends.
+        File.WriteAllBytes(Path.Combine(from, "a.mp4"), [1, 2, 3, 4, 5]);
+        File.WriteAllBytes(Path.Combine(from, "c.mp4"), [6]);
+        var plan = new VideoMovePlan { Target = to, Items = [new() { RunId = "1", File = "a.mp4", From = from, State = VideoMover.Moved, OldCopyLeft = true }] };
+        File.WriteAllText(Path.Combine(root, "plan.json"), System.Text.Json.JsonSerializer.Serialize(plan, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)));
+        using var removing = new ManualResetEventSlim();
+        using var go = new ManualResetEventSlim();
+        mover = new VideoMover(Path.Combine(root, "plan.json"), () => { removing.Set(); go.Wait(); return false; }) { RenameOnSameDrive = false };
+        var removingOld = mover.Resume();
+        removing.Wait();
+        Assert.True(mover.Start(to, [new() { RunId = "3", File = "c.mp4", From = from }]));
+        go.Set();
+        await removingOld;
+        Assert.True(SpinWait.SpinUntil(() => mover.Status!.State == "done", 10_000));
+        Assert.Equal(new byte[] { 6 }, File.ReadAllBytes(Path.Combine(to, "c.mp4")));
         Directory.Delete(root, true);
     }
 }

@@ -163,8 +163,10 @@ public sealed class VideoMover
                 item.Tries = 0;
             }
             Save();
+            // A run still stopping, or still removing the last plan's old
+            // copies, takes no more items: start afresh once it has ended.
+            _ = _running.IsCompleted ? Resume() : _running.ContinueWith(_ => Resume(), TaskScheduler.Default);
         }
-        _ = Resume();
         return true;
     }
 

@@ -19,8 +19,9 @@ public static class AcrAxes
     {
         public bool Any => MirroredX || FlippedLatG || FlippedLongG || FlippedSlip || FlippedWheels || InvertedClutch;
 
-        /// <summary>The acceleration signs in the shared telemetry vocabulary.</summary>
-        public AccelerationSigns.Result Signs { get; init; }
+        /// <summary>The acceleration signs in the shared telemetry vocabulary, as the DR2 tracker
+        /// finds them after calibrating; none where they are not checked.</summary>
+        public AccelerationSigns.Result? Signs { get; init; }
     }
 
     /// <summary>
