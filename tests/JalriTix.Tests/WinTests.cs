@@ -5,6 +5,7 @@ using JalriTix.Core.Telemetry;
 using JalriTix.Core.Video;
 using JalriTix.Win;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using Xunit;
 
 namespace JalriTix.Tests;
@@ -117,7 +118,7 @@ public class WinTests
         File.WriteAllBytes(Path.Combine(from, "a.mp4"), [1, 2, 3, 4, 5]);
         File.WriteAllBytes(Path.Combine(from, "c.mp4"), [6]);
         var plan = new VideoMovePlan { Target = to, Items = [new() { RunId = "1", File = "a.mp4", From = from, State = VideoMover.Moved, OldCopyLeft = true }] };
-        File.WriteAllText(Path.Combine(root, "plan.json"), System.Text.Json.JsonSerializer.Serialize(plan, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)));
+        File.WriteAllText(Path.Combine(root, "plan.json"), JsonSerializer.Serialize(plan, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         using var removing = new ManualResetEventSlim();
         using var go = new ManualResetEventSlim();
         mover = new VideoMover(Path.Combine(root, "plan.json"), () => { removing.Set(); go.Wait(); return false; }) { RenameOnSameDrive = false };
